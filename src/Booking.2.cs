@@ -24,6 +24,13 @@ public sealed record Block(long Id, long UnitId, DateOnly From, DateOnly To, str
 public sealed class UnavailableException : Exception
 {
     string code = ""; object[] args = Array.Empty<object>();
+
+    public UnavailableException(string code, params object[] args)
+        : base(BookingStrings.Shown(BookingStrings.German, BookingStrings.Pack(code, args)))
+    {
+        this.code = code;
+        this.args = args;
+    }
     /// <summary>
     /// Falls back to Message when BookingStrings has no entry for the code.
     /// </summary>

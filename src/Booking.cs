@@ -8,8 +8,6 @@ using NorreRo.Plugin.Abstractions;
 
 namespace NorreRo.Plugin.Booking;
 
-using Tr = Func<string, object[], string>;
-
 /// <summary>A stay: one unit, an exact interval, a person, priced term by term.</summary>
 /// <remarks>
 /// The interval is half-open - Departure minus Arrival nights, the night of
@@ -106,6 +104,13 @@ public sealed class BookingException : Exception
     /// </summary>
     private string key;
     private object[] args;
+
+    public BookingException(string key, params object[] args)
+        : base(BookingStrings.Shown(BookingStrings.German, BookingStrings.Pack(key, args)))
+    {
+        this.key = key;
+        this.args = args;
+    }
 
     /// <summary>The same notice in the host's language - otherwise the packed German Message.</summary>
     public string Text(IPluginContext ctx)

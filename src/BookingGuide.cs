@@ -8,7 +8,6 @@
  */
 using System.Globalization;
 using System.Text.Json.Nodes;
-using NorreRo.Plugin.Rentlio;
 
 namespace NorreRo.Plugin.Booking;
 

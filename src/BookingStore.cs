@@ -424,6 +424,10 @@ public sealed class BookingStore
         return r is null ? null : U(r);
     }
 
+    /// <summary>Neue Buchungen: die Anfragen, die noch auf eine Antwort warten (das Badge im Admin).</summary>
+    public Task<List<Booking>> NewAsync(CancellationToken ct = default)
+        => BookingFlow.ListAsync(data, [BookingStatus.Request], ct);
+
     /// <summary>Saisons einer Anlage, früheste zuerst.</summary>
     public async Task<List<Season>> SeasonsAsync(long propertyId, CancellationToken ct = default)
     {
