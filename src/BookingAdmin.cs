@@ -5,7 +5,8 @@
  * validates the form, writes, and redirects with a message. For a GET, it renders a Ui tree. Units
  * point to a property through PropertyId and may name other units of the same property in
  * Contains. Deleting a property or a unit therefore first checks or cleans up these links, so the
- * calendar never keeps a reference to a row that no longer exists.
+ * calendar never keeps a reference to a row that no longer exists. The price check quotes a stay
+ * the way a guest's request would be quoted.
  */
 using System.Globalization;
 
@@ -48,6 +49,12 @@ public static partial class BookingAdmin
         catch (Exception e) when (e is MissingMethodException or TypeLoadException)
         { return c; }
     }
+
+    /// <summary>
+    /// The cell of a column hidden on phones: the host hides the cells of such a column with it, so
+    /// the cell itself stays as it is.
+    /// </summary>
+    internal static UiNode NotOnPhone(UiNode cell) => cell;
 
     /// <summary>
     /// Route patterns map to handlers in this class, and the Link entries build the sidebar. The
@@ -578,7 +585,7 @@ public static partial class BookingAdmin
                         : ctx.T("booking.admin.src" + x.Source),
                     x.Source == "manual"
                         ? (object)Ui.Form(Ui.Hidden("id", B.Num(x.Id)),
-                                  Ui.Submit(ctx.T("booking.admin.unblock"), UiButtonKind.Ghost, "action", "unblock"))
+                                  Ui.Submit(ctx.T("booking.admin.remove"), UiButtonKind.Ghost, "action", "unblock", ctx.T("booking.admin.confirmRemoveBlock")))
                         : ""
                 )),
                 empty: ctx.T("booking.admin.noBlocks")),
@@ -639,4 +646,44 @@ public static partial class BookingAdmin
             below), u?.Name ?? ctx.T("booking.admin.newUnit"));
     }
 
+    /// <summary>
+    /// Preis prüfen: Einheit, Zeitraum und Personen ergeben, ob der Zeitraum frei ist, was nicht passt
+    /// und die Rechnung, die der Gast bekäme.
+    /// </summary>
+    private static async Task<PluginResult> CheckAsync(IPluginContext ctx, CancellationToken ct)
+    {
+        var store = new BookingStore(ctx.Data);
+        if ((await store.PropertiesAsync(ct)).Count == 0) return NoHouse(ctx, ctx.T("booking.admin.navCheck"));
+        var units = await store.UnitsAsync(ct);
+        var f = ctx.Request;
+        var (unit, from, to, cur) = (units.FirstOrDefault(u => B.Num(u.Id) == f.F("unit")), B.Day(f.F("from")), B.Day(f.F("to")), Cur(ctx));
+        UiNode? result = null;
+        if (f.IsPost)
+        {
+            var quote = unit is null || from is null || to is null ? null
+                : await store.QuoteAsync(unit.Id, new Stay(from.Value, to.Value, Int(f.F("adults"), 2, 1, 50), Int(f.F("children"), 0, 0, 50)), cur, ct, ctx.T);
+            var free = quote is not null && await store.IsFreeAsync(unit!, from!.Value, to!.Value, ct);
+            result = unit is null ? Ui.Empty(ctx.T("booking.admin.chooseUnit"))
+                : from is null || to is null ? Ui.Empty(ctx.T("booking.err.datesNeeded"))
+                : quote is null ? Ui.Empty(ctx.T("booking.admin.unitNotBookable"))
+                : Ui.Card(unit.Name,
+                    Ui.Inline(Ui.Badge(ctx.T(free ? "booking.admin.free" : "booking.admin.taken"), free ? UiTone.Success : UiTone.Danger),
+                        quote.Ok ? null : Ui.Badge(ctx.T("booking.admin.doesNotFit"), UiTone.Warning)),
+                    Ui.Stack([.. quote.Problems.Select(p => Ui.Text(p, UiTone.Warning))]),
+                    Ui.Table([Ui.Column(ctx.T("booking.admin.colItem")), Ui.Column(ctx.T("booking.admin.calculation")), Ui.Column(ctx.T("booking.admin.amount"), numeric: true)],
+                        [.. quote.Lines.Select(l => Ui.Row(l.Text, l.Detail, B.Money(l.Amount, cur))), Ui.Row(ctx.T("booking.admin.total"), "", B.Money(quote.Total, cur))]));
+        }
+        return PluginResult.Page(Ui.Stack(
+            Ui.PageHead(title: ctx.T("booking.admin.navCheck")),
+            Ui.Card(Ui.Form(
+                Ui.Grid(160,
+                    Ui.Select("unit", ctx.T("booking.admin.unit"), f.F("unit"),
+                        [Ui.Option("", ctx.T("booking.admin.chooseUnit")), .. units.Where(u => u.Active).Select(u => Ui.Option(B.Num(u.Id), u.Name))]),
+                    Ui.Input("from", ctx.T("booking.admin.arrival"), f.F("from"), UiInputType.Date),
+                    Ui.Input("to", ctx.T("booking.admin.departure"), f.F("to"), UiInputType.Date),
+                    Ui.Input("adults", ctx.T("booking.admin.adults"), f.F("adults") is { Length: > 0 } a ? a : "2", UiInputType.Number),
+                    Ui.Input("children", ctx.T("booking.admin.children"), f.F("children") is { Length: > 0 } c ? c : "0", UiInputType.Number)),
+                Ui.FormActions(Ui.Submit(ctx.T("booking.admin.calculate"), icon: "ti-calculator")))),
+            result), ctx.T("booking.admin.navCheck"));
+    }
 }

@@ -181,8 +181,8 @@ public static partial class BookingAdmin
                     Ui.Select("days_" + u.Id, ctx.T("booking.admin.arrivalDays"),
                         ArrivalChoices.Any(c => c.Value == days) ? days : "",
                         ArrivalChoices.Select(c => Ui.Option(c.Value, ctx.T(c.Label))).ToArray()),
-                    Ui.Input("week_" + u.Id, ctx.T("booking.admin.weekFee", cur), B.MoneyField(rate?.WeekPrice ?? 0)),
-                    Ui.Input("extra_" + u.Id, ctx.T("booking.admin.surcharge", cur), B.MoneyField(rate?.Surcharge ?? 0))));
+                    Ui.Input("week_" + u.Id, ctx.T("booking.admin.rateWeek", cur), B.MoneyField(rate?.WeekPrice ?? 0)),
+                    Ui.Input("extra_" + u.Id, ctx.T("booking.admin.ratePerson", cur), B.MoneyField(rate?.ExtraPerson ?? 0))));
         }
 
         return PluginResult.Page(Ui.Stack(
@@ -326,7 +326,7 @@ public static partial class BookingAdmin
                     { Help = ctx.T("booking.admin.feeNameHelp") },
                     Ui.Input("amount", ctx.T("booking.admin.amountCur", B.Symbol(BookingAdmin.Cur(ctx))), f is null ? "" : B.MoneyField(f.Amount)),
                     Ui.Select("per", ctx.T("booking.admin.calculation"), f?.Per ?? "stay",
-                        FeePer.Keys.Select(k => Ui.Option(k, ctx.T($"booking.per.{k}.name"))).ToArray()),
+                        FeePer.Keys.Select(k => Ui.Option(k, FeePer.Label(ctx.T, k))).ToArray()),
                     Ui.Select("unit_id", ctx.T("booking.admin.appliesTo"), B.Num(f?.UnitId ?? 0),
                         [Ui.Option("0", ctx.T("booking.admin.allUnitsLower")), .. units.Select(u => Ui.Option(B.Num(u.Id), u.Name))])),
                 Ui.Checkbox("optional", ctx.T("booking.admin.optionalCheck"), f?.Optional ?? false),

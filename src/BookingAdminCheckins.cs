@@ -87,14 +87,14 @@ public static class BookingAdminCheckins
                     // Check-in counts as done as soon as at least one traveller is recorded, and
                     // the persons column shows that same traveller count.
                     return Ui.Row(
-                        B.De(s.B.Arrival),
-                        $"{s.Unit} · {ctx.T("booking.admin.nights", s.B.Nights)}",
-                        s.B.GuestName,
-                        BookingAdmin.NotOnPhone(s.G.Count),
-                        s.G.Count > 0 ? ctx.T("booking.admin.checkinDone") : ctx.T("booking.admin.checkinNone"),
-                        Ui.Row(ctx.T("booking.admin.cardL"), R + $"bookings/{s.B.Id}/card", 0),
-                        Ui.Row(ctx.T("booking.admin.guestslist"), R + $"bookings/{s.B.Id}/meldeschein", 0),
-                        Ui.Row(ctx.T("booking.admin.csv.)"), R + $"bookings/{s.B.Id}/travellers.csv", 0));
+                        B.Date(s.B.Arrival),
+                        $"{s.Unit} · {ctx.T("booking.price.nNights", s.B.Nights)}",
+                        s.B.Name,
+                        BookingAdmin.NotOnPhone(Ui.Text(B.Num(s.G.Count))),
+                        s.G.Count > 0 ? ctx.T("booking.admin.filledN", s.G.Count) : ctx.T("booking.admin.notFilled"),
+                        Ui.Inline(Ui.Link(ctx.T("booking.bookings.title", s.B.Number), R + $"bookings/{s.B.Id}"),
+                            Ui.Link(ctx.T("booking.admin.regForm"), R + $"bookings/{s.B.Id}/meldeschein"),
+                            Ui.Link(ctx.T("booking.admin.allCsv"), R + $"bookings/{s.B.Id}/travellers.csv")));
                 }),
                 empty: ctx.T("booking.admin.noArrivals")));
         return PluginResult.Page(body, ctx.T("booking.admin.navCheckins"));
@@ -113,25 +113,20 @@ public static class BookingAdminCheckins
     {
         var (von, bis) = Range(ctx);
         var stays = await StaysAsync(ctx, von, bis, ct);
-        var sb = new StringBuilder();
-        // Header first, its fields separated by semicolons.
-        sb.AppendLine(string.Join(";", BookingCheckin.CsvHeader));
-        // Writes one line per traveller, so bookings with no travellers add nothing. The header is
-        // still written when the range is empty.
-        foreach (var s in stays)
-            foreach (var g in s.G)
-                sb.AppendLine(BookingCheckin.CsvLine(s.B, g));
-        return Csv(sb.ToString(), $"anreisen-{B.Iso(von)}-{B.Iso(bis)}.csv");
+        // One line per traveller, so bookings with no travellers add nothing. The header is still
+        // written when the range is empty.
+        return Csv(BookingCheckin.Csv(stays.Select(s => (s.B, s.Unit, s.G)), ctx.T), $"anreisen-{B.Iso(von)}-{B.Iso(bis)}.csv");
     }
 
     private static async Task<PluginResult> BookingCsvAsync(IPluginContext ctx, CancellationToken ct)
     {
         // Looks up any booking by id, whatever its status, unlike the range export, which lists
         // only confirmed ones.
-        var b = await new BookingStore(ctx.Data).BookingAsync(long.Parse(ctx.Route["id"]), ct);
+        var b = await BookingFlow.GetAsync(ctx.Data, long.Parse(ctx.Route["id"]), ct);
         if (b is null)
             return PluginResult.Text("", "text/plain; charset=utf-8", Code.NotFound);
-        return Csv(BookingCheckin.CsvAllGuests(b, await BookingCheckin.TravellersAsync(ctx.Data, b.Id, ct)),
+        return Csv(BookingCheckin.Csv([(b, (await new BookingStore(ctx.Data).UnitAsync(b.UnitId, ct))?.Name ?? "",
+                await BookingCheckin.TravellersAsync(ctx.Data, b.Id, ct))], ctx.T),
             $"buchung-{b.Id}.csv");
     }
 
@@ -141,14 +136,15 @@ public static class BookingAdminCheckins
     {
         var store = new BookingStore(ctx.Data);
         // The property pattern binds b only when the lookup returns a non-null booking.
-        if (await store.BookingAsync(long.Parse(ctx.Route["id"]), ct) is not { } b)
+        if (await BookingFlow.GetAsync(ctx.Data, long.Parse(ctx.Route["id"]), ct) is not { } b)
             return PluginResult.Text("", "text/plain; charset=utf-8", Code.NotFound);
-        var prop = await new BookingProperty(ctx.Data).GetAsync(ct);
+        var unit = await store.UnitAsync(b.UnitId, ct);
+        var prop = unit is null ? null : await store.PropertyAsync(unit.PropertyId, ct);
         var travellers = await BookingCheckin.TravellersAsync(ctx.Data, b.Id, ct);
         // Sends the same private, no-store header as the CSV exports, because the form also
         // carries traveller data.
         return PluginResult.File(
-            BookingPrint.GuestsPdf(prop, b, travellers, await BookingPrint.LoadAsync(ctx)),
+            BookingCheckin.Pdf(await BookingPrint.LetterheadAsync(ctx, ct), b, unit, prop, BookingCheckin.ProfileFor(ctx, prop), travellers, ctx.T),
             "application/pdf", $"meldeschein-{b.Id}.pdf")
             .WithHeader("Cache-Control", "private, no-store");
     }

@@ -3,7 +3,8 @@
  * with the mirrored rows other houses have stored in remote_stays. EntriesAsync turns both sources
  * into the common Entry shape, and AllAsync filters and sorts those entries for the tab named in
  * the query string before rendering them as a table. Register wires the overview page and this
- * list under the shared route prefix R.
+ * list under the shared route prefix R. PageAsync draws the overview by role (solo, member with
+ * its queue, lead with today's traffic and the houses), GuestCardAsync a guest's stays elsewhere.
  */
 using System;
 using System.Collections.Generic;
@@ -180,17 +181,98 @@ public static partial class BookingAdminFederation
         return PluginResult.Page(Ui.Stack(
             Ui.PageHead(title: ctx.T("booking.fed.title")),
             Tabs(ctx, tab),
-            Ui.Table(Columns(ctx), rows.Select(e => Ui.Row(
-                    Open(e),
-                    e.House,
-                    e.Guest,
-                    e.Unit,
-                    Period(ctx, e),
-                    B.Money(new Tr(ctx.T), e.Total, e.Currency),
-                    StatusBadge(ctx, e.Status))),
+            Ui.Table(Columns(ctx), rows.Select(e => Row(ctx, e)),
                 ctx.T("booking.fed.search"),
                 emptyMessage: tab == "offen" ? ctx.T("booking.bookings.noOpen") : ctx.T("booking.bookings.none"))),
             ctx.T("booking.fed.title"));
+    }
+
+    /// <summary>One entry as a table row, in the order of Columns.</summary>
+    private static UiRow Row(IPluginContext ctx, Entry e) => Ui.Row(
+        Open(e),
+        e.House,
+        e.Guest,
+        e.Unit,
+        Period(ctx, e),
+        B.Money(new Tr(ctx.T), e.Total, e.Currency),
+        StatusBadge(ctx, e.Status));
+
+    /// <summary>Die Verbund-Seite, je nach Rolle: für sich, Haus im Verbund oder Zentrale.</summary>
+    private static async Task<PluginResult> PageAsync(IPluginContext ctx, CancellationToken ct)
+    {
+        var page = R + "federation";
+        string T(string key, params object[] args) => ctx.T("booking.fed." + key, args);
+        string Shown(string packed) => BookingStrings.Shown(ctx.T, packed);
+        var role = BookingFederation.Role(ctx);
+        if (role == "member" && ctx.Request.IsPost)
+        {
+            if (ctx.Request.Action == "probe")
+                return await BookingFederation.ProbeAsync(ctx, ct) is { } failed
+                    ? PluginResult.Redirect(page, T("noConnection", Shown(failed)), true) : PluginResult.Redirect(page, T("connected"));
+            var (guests, stays, taken, error) = await BookingFederation.SyncAsync(ctx, ct);
+            return error.Length > 0 ? PluginResult.Redirect(page, T("syncFailed", Shown(error)), true) : PluginResult.Redirect(page, T("synced", guests, stays, taken));
+        }
+        UiNode body;
+        if (role == "member")
+        {
+            var (at, failures, error) = await BookingFederation.StateAsync(ctx.Data, ct);
+            var (guests, stays) = await BookingFederation.WaitingAsync(ctx.Data, ct);
+            body = Ui.Card(T("memberCard"),
+                Ui.Text(T("central") + ": " + (ctx.Settings.Get(BookingFederation.UrlKey) is { Length: > 0 } url ? url : T("notSet"))),
+                Ui.Text(T("lastSynced") + ": " + When(ctx, at ?? DateTime.MinValue)),
+                Ui.Text(T("waiting") + ": " + (guests.Count == 1 ? T("oneGuest") : T("guests", guests.Count)) + ", " + (stays.Count == 1 ? T("oneBooking") : T("bookings", stays.Count))),
+                failures > 0 ? Ui.Text(T("lastFailed", Shown(error)), UiTone.Danger) : null,
+                Ui.Form(Ui.FormActions(Ui.Submit(T("syncNow"), UiButtonKind.Primary, "action", "sync"), Ui.Submit(T("probe"), UiButtonKind.Secondary, "action", "probe"))),
+                Ui.Link(T("settings"), R + "_settings"));
+        }
+        else if (role == "lead")
+        {
+            var all = await EntriesAsync(ctx, ct);
+            var today = B.Today;
+            var houses = (await ctx.Data.Table("remote_stays").QueryAsync(DataQuery.Everything, ct)).GroupBy(r => r.Text("site"))
+                .Select(g => Ui.Row(g.Key, g.First().Text("site_name"), When(ctx, g.Max(r => r.Timestamp("updated")) ?? DateTime.MinValue))).ToList();
+            UiNode List(string key, IEnumerable<Entry> list) => Ui.Card(T(key), Ui.Table(Columns(ctx), list.Select(e => Row(ctx, e)), emptyMessage: T("nobody")));
+            var (open, arrivals, departures) = (all.Where(IsOpen).ToList(), all.Where(e => e.Status == "confirmed" && e.Arrival == today).ToList(),
+                all.Where(e => e.Status == "confirmed" && e.Departure == today).ToList());
+            body = Ui.Stack(Tabs(ctx, "overview"),
+                Ui.Stats(Ui.Stat(T("openRequests"), B.Num(open.Count), tone: open.Count > 0 ? UiTone.Warning : UiTone.Success, href: page + "/bookings"),
+                    Ui.Stat(T("arrivalsToday"), B.Num(arrivals.Count)), Ui.Stat(T("departuresToday"), B.Num(departures.Count)), Ui.Stat(T("houses"), B.Num(houses.Count))),
+                List("openAll", open), Ui.Grid(320, List("arrivalsToday", arrivals), List("departuresToday", departures)),
+                Ui.Card(T("housesIn"), Ui.Table([Ui.Column(T("colKey")), Ui.Column(ctx.T("booking.bookings.colHouse")), Ui.Column(T("colLastReport"))], houses, emptyMessage: T("noHouse"))));
+        }
+        else
+            body = Ui.Card(T("solo"), Ui.Text(T("soloText")), Ui.Button(T("setRole"), R + "_settings"));
+        return PluginResult.Page(Ui.Stack(Ui.PageHead(title: T("title")), body), T("title"));
+    }
+
+    /// <summary>„In anderen Häusern“: die Aufenthalte des Gastes in den anderen Häusern – bei der
+    /// Zentrale aus ihren Meldungen, bei einem Haus durch Nachfrage bei der Zentrale. Ohne Verbund null.</summary>
+    internal static async Task<UiNode?> GuestCardAsync(IPluginContext ctx, string email, CancellationToken ct)
+    {
+        string T(string key, params object[] args) => ctx.T("booking.fed." + key, args);
+        var role = BookingFederation.Role(ctx);
+        if (role == "solo" || email.Length == 0) return null;
+        var stays = new List<(string House, string Number, string Unit, string Arrival, string Departure, string Status)>();
+        if (role == "lead") stays = await BookingFederation.StaysAsync(ctx, email, null, ct);
+        else
+        {
+            try
+            {
+                var o = await BookingFederation.AskGuestAsync(ctx, email, ct);
+                foreach (var s in (o["stays"] as System.Text.Json.Nodes.JsonArray ?? []).OfType<System.Text.Json.Nodes.JsonObject>())
+                    stays.Add((s["house"]!.ToString(), s["number"]!.ToString(), s["unit"]!.ToString(), s["arrival"]!.ToString(), s["departure"]!.ToString(), s["status"]!.ToString()));
+                if (stays.Count == 0 && o["known"]?.GetValue<bool>() != true) return Ui.Card(T("otherHouses"), Ui.Empty(T("unknownThere")));
+            }
+            catch (HttpRequestException e)
+            {
+                return Ui.Card(T("otherHouses"), Ui.Text(T("unreachable", BookingStrings.Shown(ctx.T, e.Message)), UiTone.Warning));
+            }
+        }
+        return Ui.Card(T("otherHouses"), Ui.Table(
+            [Ui.Column(ctx.T("booking.bookings.colHouse")), Ui.Column(ctx.T("booking.bookings.colNumber")), Ui.Column(ctx.T("booking.bookings.colUnit")),
+             Ui.Column(ctx.T("booking.bookings.colPeriod")), Ui.Column(ctx.T("booking.bookings.colStatus"))],
+            stays.Select(s => Ui.Row(s.House, s.Number, s.Unit, B.Date(new Tr(ctx.T), s.Arrival) + " – " + B.Date(new Tr(ctx.T), s.Departure), StatusBadge(ctx, s.Status))),
+            emptyMessage: T("noOtherStays")));
     }
 
     /// <summary>

@@ -5,8 +5,11 @@
  * and by email, each booking once. On POST it either saves the edited fields or erases personal
  * data. Erasure first refuses if a local or remote stay is still open, then anonymises each
  * booking, deletes its keys, adds a note, anonymises remote stays and deletes the guest row last.
+ * The occupancy plan draws one month: units by house, days as columns, each stay or block as a bar
+ * over its nights, and free nights as links to a new booking.
  */
 using System.Globalization;
+using System.Text;
 
 namespace NorreRo.Plugin.Booking;
 
@@ -62,6 +65,70 @@ public static partial class BookingAdminMore
         .bk-plan-legend .part{background:repeating-linear-gradient(135deg,transparent 0 5px,var(--hover) 5px 10px);color:var(--text-muted);border:1px dashed var(--line)}
         @media (max-width:600px){.bk-plan .bk-plan-unit{width:110px;padding:0 8px}}
         """;
+
+    // ---- Belegungsplan ----
+
+    /// <summary>Der Belegungsplan eines Monats (?monat=JJJJ-MM, sonst der laufende).</summary>
+    private static async Task<PluginResult> PlanAsync(IPluginContext ctx, CancellationToken ct)
+    {
+        var store = new BookingStore(ctx.Data);
+        Tr t = ctx.T;
+        var today = B.Today;
+        var month = B.Day(ctx.Request.Q("monat") + "-01") ?? new DateOnly(today.Year, today.Month, 1);
+        var days = Enumerable.Range(0, month.AddMonths(1).DayNumber - month.DayNumber).Select(month.AddDays).ToList();
+        var units = (await store.UnitsAsync(ct)).Where(u => u.Active).ToList();
+        var nights = (await store.NightsAsync(units.Select(u => u.Id), month, month.AddMonths(1), ct)).ToLookup(n => (n.UnitId, n.Day));
+        var bookings = (await BookingFlow.ListAsync(ctx.Data, null, ct)).ToDictionary(b => b.Id);
+        var blocks = new Dictionary<long, Block>();
+        foreach (var u in units) foreach (var bl in await store.BlocksAsync(u.Id, ct)) blocks[bl.Id] = bl;
+        var sb = new StringBuilder("<style>" + Css + "</style><div class=\"inline\">")
+            .Append($"<a class=\"btn btn-secondary\" href=\"{R}plan?monat={Iso(month.AddMonths(-1))}\">‹</a><h1>{B.H(t("booking.admin.planTitle", B.Month(t, month)))}</h1>")
+            .Append($"<a class=\"btn btn-secondary\" href=\"{R}plan?monat={Iso(month.AddMonths(1))}\">›</a><a href=\"{R}plan\">{t("booking.admin.today")}</a></div>")
+            .Append("<div class=\"bk-plan-wrap\"><table class=\"bk-plan\"><thead><tr><th class=\"bk-plan-unit\"></th>");
+        string We(DateOnly d) => d.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday ? " we" : "";
+        foreach (var d in days) sb.Append($"<th class=\"{We(d)}{(d == today ? " today" : "")}\"><small>{B.H(B.Weekday(t, d))}</small>{d.Day}</th>");
+        sb.Append("</tr></thead><tbody>");
+        foreach (var house in await store.PropertiesAsync(ct))
+        {
+            sb.Append($"<tr class=\"bk-plan-house\"><th colspan=\"{days.Count + 1}\">{B.H(house.Name)}</th></tr>");
+            foreach (var u in units.Where(u => u.PropertyId == house.Id))
+            {
+                sb.Append($"<tr><th class=\"bk-plan-unit\"><a href=\"{R}units/{u.Id}\">{B.H(u.Name)}</a></th>");
+                // Wer die Nacht hält: eine Buchung, eine Sperre oder – beim ganzen Haus – ein belegter Teil.
+                (string Class, string Text, string Href, string Title)? Owner(DateOnly d)
+                {
+                    if (nights[(u.Id, d)].FirstOrDefault() is not { } n)
+                        return u.Contains.Any(c => nights[(c, d)].Any()) ? ("part", t("booking.admin.partTaken"), "", t("booking.admin.partTakenTitle")) : null;
+                    if (n.BookingId > 0 && bookings.TryGetValue(n.BookingId, out var b))
+                        return (b.Status, b.Name + (n.Origin != u.Id ? " " + t("booking.admin.via", units.FirstOrDefault(x => x.Id == n.Origin)?.Name ?? t("booking.admin.otherUnit")) : ""),
+                            R + "bookings/" + b.Id, b.Number + " · " + BookingStatus.Label(t, b.Status));
+                    var bl = blocks.GetValueOrDefault(n.BlockId);
+                    return bl?.Conflict.Length > 0 ? ("conflict", bl.Reason, "", BookingStrings.Shown(t, bl.Conflict))
+                        : bl?.Source.StartsWith("feed:", StringComparison.Ordinal) == true ? ("feed", bl.Reason, "", t("booking.admin.legendFeed"))
+                        : ("block", bl?.Reason is { Length: > 0 } r ? r : t("booking.admin.blockedLower"), "", t("booking.admin.blockedTitle"));
+                }
+                for (var i = 0; i < days.Count;)
+                {
+                    var o = Owner(days[i]);
+                    var j = i;
+                    while (o is not null && j + 1 < days.Count && Owner(days[j + 1]) == o) j++;
+                    if (o is { } x)
+                        sb.Append($"<td class=\"bar {x.Class}\" colspan=\"{j - i + 1}\">").Append(x.Href.Length > 0 ? $"<a href=\"{x.Href}\"" : "<span")
+                          .Append($" title=\"{B.H(x.Title)}\">{B.H(x.Text)}</{(x.Href.Length > 0 ? "a" : "span")}></td>");
+                    else
+                        sb.Append($"<td class=\"free{We(days[i])}{(days[i] < today ? " past" : "")}\">").Append(days[i] < today ? "" :
+                            $"<a href=\"{R}bookings/new?einheit={u.Id}&anreise={B.Iso(days[i])}\" title=\"{B.H(t("booking.admin.newBookingFrom", B.Date(t, days[i])))}\"></a>").Append("</td>");
+                    i = j + 1;
+                }
+                sb.Append("</tr>");
+            }
+        }
+        sb.Append("</tbody></table></div><div class=\"bk-plan-legend\">");
+        foreach (var (cls, text) in new[] { ("request", BookingStatus.Label(t, "request")), ("offer", BookingStatus.Label(t, "offer")), ("confirmed", BookingStatus.Label(t, "confirmed")),
+                     ("block", t("booking.admin.blockedTitle")), ("feed", t("booking.admin.legendFeed")), ("conflict", t("booking.admin.legendConflict")), ("part", t("booking.admin.partTaken")) })
+            sb.Append($"<span class=\"{cls}\">{B.H(text)}</span>");
+        return PluginResult.Page(sb.Append("</div>").ToString(), t("booking.admin.planTitle", B.Month(t, month)), null, []);
+    }
 
     // ---- Gäste-Register ----
 
@@ -222,6 +289,7 @@ public static partial class BookingAdminMore
         var cur = BookingPlugin.Currency(ctx);
         // Units keyed by Id so each stay's unit can be named in the table.
         var units = (await new BookingStore(ctx.Data).UnitsAsync(ct)).ToDictionary(u => u.Id);
+        var paid = await BookingPayments.PaidAsync(ctx.Data, ct);
         var form = Ui.Form(Ui.Grid(200,
                 Ui.Input("name", ctx.T("booking.admin.name"), g.Name),
                 Ui.Input("phone", ctx.T("booking.admin.phone"), g.Phone, UiInputType.Phone),
@@ -238,19 +306,18 @@ public static partial class BookingAdminMore
 
         // Each row links to the booking and lists adults, plus children only when there are any.
         // It also shows the unit, the period with its nights, the amount (marked as success when
-        // Satisfied) and the status.
+        // paid in full) and the status.
         var stays = Ui.Card(ctx.T("booking.admin.stays"), Ui.Table([
             Ui.Column(ctx.T("booking.admin.colNo")), Ui.Column(ctx.T("booking.admin.colStay")),
             Ui.Column(ctx.T("booking.admin.colPeriod")), Ui.Column(ctx.T("booking.admin.amount"), true),
             Ui.Column(ctx.T("booking.admin.colStatus"))],
             mine.Select(b => Ui.TableRow(
-                Ui.Link(b.Reference, $"{R}bookings/{b.Id}", icon: "ti-arrow-right"),
-                Ui.Text($"{B.Plural(b.Adults, ctx.T("booking.admin.adult.one"), ctx.T("booking.admin.adult.other"))}"
-                    + (b.Children > 0 ? " + " + B.Plural(b.Children, ctx.T("booking.admin.child.one"), ctx.T("booking.admin.child.other")) : "")
-                    + " · " + B.Unit(b, units, ctx.T("booking.admin.anyPlace"))),
-                Ui.Text(ctx.T("booking.admin.period", b.Arrival.ToString("dd.MM.yyyy"), b.Departure.ToString("dd.MM.yyyy"), b.Nights)),
-                Ui.Text(ctx.Format(cur, b.Total), b.Satisfied ? UiTone.Success : null),
-                Ui.Text(B.Status(ctx, b.Status)))),
+                Ui.Link(b.Number, $"{R}bookings/{b.Id}", icon: "ti-arrow-right"),
+                Ui.Text(BookingMail.Persons(ctx.T, b.Adults, b.Children)
+                    + " · " + (units.GetValueOrDefault(b.UnitId)?.Name ?? "–")),
+                Ui.Text(B.Date(ctx.T, b.Arrival) + " – " + B.Date(ctx.T, b.Departure) + " · " + ctx.T("booking.price.nNights", b.Nights)),
+                Ui.Text(ctx.Format(cur, b.Total), paid.GetValueOrDefault(b.Id) >= b.Total ? UiTone.Success : null),
+                Ui.Text(BookingStatus.Label(ctx.T, b.Status)))),
             null, 0, ctx.T("booking.admin.noStays")));
         var guestCard = Ui.Card(ctx.T("booking.admin.colGuest"), form);
         // The federation card is placed under the guest form in the second column.

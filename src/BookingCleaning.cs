@@ -280,7 +280,7 @@ public static class BookingCleaning
                 {
                     await SetAsync(data, unit, day, new()
                     {
-                        ["done_at"] = Web.Now, ["done_by"] = ctx.Identity.User,
+                        ["done_at"] = DateTime.UtcNow, ["done_by"] = ctx.Identity.User,
                     }, ct);
                 }
                 else if (act == "undo")
@@ -323,14 +323,15 @@ public static class BookingCleaning
 
         List<string> cleaners = Cleaners(ctx);
         List<Property> houses = await new BookingStore(data).PropertiesAsync(ct);
-        // Check-in times per house label the day column. A house without one gets the generic
-        // check-in label.
+        // Check-in times per house label the day of a changeover: the cleaning is due by then.
+        // Today's jobs are marked as such.
         var checkIns = houses.ToDictionary(h => h.Id, h => h.CheckIn);
         var rows = tasks
             .Select(t => new UiNode[]
             {
                 Ui.Inline(Ui.Muted(B.Date(t.Day)),
-                    checkIns.GetValueOrDefault(t.Unit.PropertyId) is { Length: > 0 } ck ? Ui.Muted(ctx.T("booking.clean.checkinAt", ck)) : Ui.Muted(ctx.T("booking.clean.checkin"))),
+                    t.Turnover && checkIns.GetValueOrDefault(t.Unit.PropertyId) is { Length: > 0 } ck ? Ui.Muted(ctx.T("booking.clean.turnoverUntil", ck))
+                    : t.Day == B.Today ? Ui.Muted(ctx.T("booking.clean.today")) : null),
                 Ui.Text(t.Unit.Name + (t.Turnover ? " " + ctx.T("booking.clean.turnover") : "")),
                 cleaners.Count == 0
                     ? Ui.Muted(t.Assignee.Length > 0 ? t.Assignee : "–")
@@ -349,21 +350,20 @@ public static class BookingCleaning
                         { ["action"] = "undo", ["unit"] = B.Num(t.Unit.Id), ["day"] = B.Iso(t.Day) }, UiButtonKind.Ghost, icon: "ti-arrow-back-up")),
             }).ToArray();
 
-        return PluginResult.Admin("admin.section.cleaning",
-            Ui.Page(ctx.T("admin.section.cleaning"),
-                Ui.Section(ctx.T("booking.rng.range"), Ui.Inline(
-                    Ui.Link(ctx.T("booking.issues.range", B.Date(from), B.Date(to)), ctx.AdminRoute("cleaning"), UiButtonKind.Secondary),
-                    Ui.Link(ctx.T("booking.rng.week"), ctx.AdminRoute("cleaning", ("von", B.Iso(from)), ("bis", B.Iso(from.AddDays(6)))), UiButtonKind.Secondary),
-                    Ui.Link(ctx.T("booking.rng.month"), ctx.AdminRoute("cleaning", ("von", B.Iso(from)), ("bis", B.Iso(from.AddDays(29)))), UiButtonKind.Secondary),
-                    Ui.Link(ctx.T("booking.rng.today"), ctx.AdminRoute("cleaning"), UiButtonKind.Ghost))),
-                Ui.Section(ctx.T("booking.clean.feed"), Ui.Inline(
-                    Ui.Text(ctx.T("booking.clean.feedHelp")),
-                    Ui.Copyable(url, ctx.T("booking.clean.feedUrl"), token))),
-                Ui.Section(ctx.T("booking.clean.list"),
+        return PluginResult.Admin("booking.admin.navCleaning",
+            Ui.Page(ctx.T("booking.admin.navCleaning"),
+                Ui.Section(ctx.T("booking.admin.colPeriod"), Ui.Form(Ui.Inline(
+                    Ui.Input("von", ctx.T("booking.clean.from"), B.Iso(from), UiInputType.Date),
+                    Ui.Input("bis", ctx.T("booking.clean.to"), B.Iso(to), UiInputType.Date),
+                    Ui.Submit(ctx.T("booking.clean.show"), UiButtonKind.Secondary))) with { Action = ctx.AdminRoute("cleaning") }),
+                Ui.Section(ctx.T("booking.clean.calendar"), Ui.Inline(
+                    Ui.Text(ctx.T("booking.clean.calendarHelp")),
+                    Ui.Copyable(url, ctx.T("booking.clean.address"), token))),
+                Ui.Section(ctx.T("booking.clean.title"),
                     rows.Length == 0
                         ? Ui.Empty(ctx.T("booking.clean.empty"), null, null, null)
-                        : Ui.Table([ctx.T("booking.clean.day"), ctx.T("booking.clean.unit"), ctx.T("booking.clean.assignee"), ctx.T("booking.clean.done")], rows),
-                    Ui.Link(ctx.T("booking.clean.print"), ctx.AdminRoute("cleaning/pdf", ("von", B.Iso(from)), ("bis", B.Iso(to)))))));
+                        : Ui.Table([ctx.T("booking.clean.col.day"), ctx.T("booking.clean.col.unit"), ctx.T("booking.clean.assignee"), ctx.T("booking.clean.done")], rows),
+                    Ui.Link(ctx.T("booking.clean.asPdf"), ctx.AdminRoute("cleaning/pdf", ("von", B.Iso(from)), ("bis", B.Iso(to)))))));
     }
 
     /// <summary>
@@ -501,17 +501,17 @@ public static class BookingCleaning
         List<CleaningTask> tasks = await TasksAsync(ctx.Data, from, to, ct, ctx.T);
         // The letterhead supplies the header, the paper size and the margins that are applied when
         // the document is finished below.
-        BookingPrint.Letterhead page = await BookingPrint.LetterheadAsync(ctx.Data, BookingEmail.BookingId(ctx.Settings), ctx.T, ct);
+        BookingPrint.Letterhead page = await BookingPrint.LetterheadAsync(ctx, ct);
 
         PdfDocument doc = new PdfDocument()
-            .Title(ctx.T("booking.pdf.cleaningTitle"))
-            .Text(ctx.T("booking.pdf.cleaningIntro", B.Date(from), B.Date(to)))
+            .Title(ctx.T("booking.clean.pdfTitle", B.Date(from), B.Date(to)))
+            .Text(ctx.T("booking.clean.pdfKicker", B.Date(from), B.Date(to)))
             .Text("");
         var rows = new List<PdfRow>();
         // Only the title row carries the column weights 3:3:3:2 and the true flag. The task rows
         // pass null and false.
-        rows.Add(new PdfRow(null, new[] { new PdfCell(ctx.T("booking.clean.day")), new PdfCell(ctx.T("booking.clean.unit")),
-            new PdfCell(ctx.T("booking.clean.assignee")), new PdfCell(ctx.T("booking.pdf.nextArrival")) }, new[] { 3.0, 3.0, 3.0, 2.0 }, true));
+        rows.Add(new PdfRow(null, new[] { new PdfCell(ctx.T("booking.clean.col.day")), new PdfCell(ctx.T("booking.clean.col.unit")),
+            new PdfCell(ctx.T("booking.clean.assignee")), new PdfCell(ctx.T("booking.clean.col.next")) }, new[] { 3.0, 3.0, 3.0, 2.0 }, true));
         foreach (CleaningTask t in tasks)
         {
             // Once a job is done, the assignee cell shows the done badge instead of the name. The
@@ -521,7 +521,7 @@ public static class BookingCleaning
             {
                 new PdfCell(B.Date(t.Day)), new PdfCell(t.Unit.Name + (t.Turnover ? " " + ctx.T("booking.clean.turnover") : "")),
                 new PdfCell(t.Done is null ? t.Assignee : ctx.T("booking.clean.doneBadge")),
-                new PdfCell(t.NextArrival is DateOnly d ? B.Date(d) + " · " + t.NextPersons + " " + ctx.T("booking.pdf.personsAbbr")
+                new PdfCell(t.NextArrival is DateOnly d ? B.Date(d) + " · " + ctx.T("booking.clean.persons", t.NextPersons)
                     + (t.NextExtras.Length > 0 ? " · " + t.NextExtras : "") : "") }, null, false));
         }
 

@@ -4,7 +4,9 @@
  * the caller passes today's date, the local hour, the check-in lead time, the check-in state and
  * the keys already sent. It returns the first unsent mail whose window matches, checked in the
  * order check-in, arrival, departure, thanks. Declare registers the switches and the review link.
- * On reads a switch when deciding whether a mail may go out.
+ * On reads a switch when deciding whether a mail may go out. RunAsync, the hourly job, sends each
+ * confirmed booking the mails that are due and records their keys in the booking's mails column;
+ * a mail that is switched off is recorded as done without being sent.
  */
 namespace NorreRo.Plugin.Booking;
 
@@ -169,5 +171,42 @@ public static class BookingGuestMails
         // Null means nothing is due: every mail is sent or today falls outside every window. Only
         // one mail is returned per call.
         return null;
+    }
+
+    /// <summary>Der Job: je bestätigter Buchung die fälligen Mails, vermerkt in <c>bookings.mails</c>.</summary>
+    public static async Task RunAsync(IPluginContext ctx, CancellationToken ct)
+    {
+        var (today, hour) = (B.Today, B.Local(DateTime.UtcNow).Hour);
+        var days = int.TryParse(ctx.Settings.Get(BookingCheckin.DaysKey), out var n) ? n : 7;
+        var store = new BookingStore(ctx.Data);
+        foreach (var b in await BookingFlow.ListAsync(ctx.Data, [BookingStatus.Confirmed], ct))
+        {
+            if (b.Departure.AddDays(14) < today || !b.Email.Contains('@') || BookingRentlio.IsExternal(b)) continue;
+            var row = (await ctx.Data.Table("bookings").GetAsync(b.Id, ct))!;
+            var sent = row.Text("mails").Split(',', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+            var count = sent.Count;
+            while (Due(b.Arrival, b.Departure, today, hour, days, row.Timestamp("checkin_at") is not null, sent) is { } mail)
+            {
+                sent.Add(mail);
+                if (!On(ctx, mail switch { CheckinMail => OnCheckin, ArrivalMail => OnArrival, DepartureMail => OnDeparture, _ => OnThanks })) continue;
+                var unit = await store.UnitAsync(b.UnitId, ct);
+                var house = unit is null ? null : await store.PropertyAsync(unit.PropertyId, ct);
+                var key = await BookingFlow.NewKeyAsync(ctx.Data, b.Id, ct);
+                var values = BookingMail.Values(ctx, b, unit, house, key);
+                var guide = mail is CheckinMail or ArrivalMail && await BookingGuide.LinkAsync(ctx, b, unit, true, ct) is { } g
+                    ? (g.Url.Length > 0 ? g.Url : (ctx.Site.Origin ?? "").TrimEnd('/') + g.Path) : "";
+                values["checkin_link"] = values["link"] + "/checkin";
+                values["gaestemappe"] = guide.Length > 0 ? "\n" + BookingStrings.German("booking.public.guide") + ": " + guide + "\n" : "";
+                values["anfahrt"] = house?.Directions ?? "";
+                values["hausregeln"] = house?.HouseRules ?? "";
+                values["zugang"] = unit?.AccessInfo ?? "";
+                values["wlan"] = unit?.Wifi ?? "";
+                values["abreise_info"] = house?.CheckoutInfo ?? "";
+                values["bewertung"] = ctx.Settings.Get(ReviewKey) is { Length: > 0 } review ? "Über eine Bewertung würden wir uns sehr freuen:\n" + review : "";
+                await BookingFlow.NoteAsync(ctx.Data, b.Id, "Gästemail " + mail + ": " + await BookingMail.SendAsync(ctx, mail, b.Email, values, ct), ct);
+            }
+            if (sent.Count > count)
+                await ctx.Data.Table("bookings").UpdateAsync(b.Id, new Dictionary<string, object?> { ["mails"] = string.Join(",", sent) }, ct);
+        }
     }
 }

@@ -4,7 +4,8 @@
  * request through the event bus and takes the first usable answer, either as a yes/no probe or as
  * a link. OpenAsync serves the guest's personal page by fetching a link and redirecting to it.
  * StayEventAsync works in the other direction: it answers lodging.stay by turning the reference
- * back into a booking id.
+ * back into a booking id, and CheckinEventAsync answers lodging.checkin with the booking's
+ * check-in state and a link to the online check-in under a guide key.
  */
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -141,6 +142,24 @@ public static class BookingGuide
             ["source"] = "booking", ["unit"] = unit?.Slug ?? "",
             ["arrival"] = booking.Arrival.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
             ["departure"] = booking.Departure.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+        };
+    }
+
+    /// <summary><c>lodging.checkin</c>: ob der Online-Check-in einer Buchung erledigt ist, mit wie vielen
+    /// Personen, und der Pfad dorthin unter einem Schlüssel der Gästemappe.</summary>
+    public static async Task<JsonNode?> CheckinEventAsync(IPluginContext ctx, JsonNode? payload, CancellationToken ct)
+    {
+        if (payload is not JsonObject o) return null;
+        var id = RefId(o["ref"] is JsonValue rv && rv.TryGetValue<string>(out var r) ? r : null);
+        // Wie bei LinkAsync nur Buchungen, die in eine Mappe gehören.
+        if (id <= 0 || await BookingFlow.GetAsync(ctx.Data, id, ct) is not { } booking || !Fits(booking))
+            return null;
+        var row = await ctx.Data.Table("bookings").GetAsync(id, ct);
+        return new JsonObject
+        {
+            ["source"] = "booking", ["done"] = row?.Timestamp("checkin_at") is not null,
+            ["persons"] = (await BookingCheckin.TravellersAsync(ctx.Data, id, ct)).Count,
+            ["path"] = BookingFlow.GuestPath + await BookingFlow.NewKeyAsync(ctx.Data, id, ct, Via) + "/checkin",
         };
     }
 }

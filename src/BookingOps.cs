@@ -648,6 +648,73 @@ internal static partial class BookingOps
         });
 
     /// <summary>
+    /// Preis und Verfügbarkeit eines Aufenthalts, wie ein Gast sie bekäme; schreibt nichts.
+    /// </summary>
+    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> PriceCheckAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+        => Guard(async () => {
+            var o = Args(args);
+            var store = new BookingStore(ctx.Data);
+            var unit = UnitOf(await store.UnitsAsync(ct), KeyOf(o, "unit"));
+            var (from, to) = (B.Day(Day(o, "arrival"))!.Value, B.Day(Day(o, "departure"))!.Value);
+            var extras = (o["extras"] as JsonArray ?? []).Select(x => long.TryParse(x?.ToString(), out var id) ? id : 0).Where(x => x > 0).ToList();
+            var cur = BookingPlugin.Currency(ctx);
+            var q = await store.QuoteAsync(unit.Id, new Stay(from, to, IntIn(o, "adults", 0, 50) ?? 2, IntIn(o, "children", 0, 50) ?? 0, extras), cur, ct)
+                ?? throw new Refused($"„{unit.Name}“ ist nicht buchbar (inaktiv).");
+            // Frei heißt: keine Nacht im Fenster samt Pufferzeit belegt, wie beim Anfragen.
+            var free = to > from && await store.IsFreeAsync(unit, from, to, ct);
+            return Answer("applied", $"{unit.Name}, {B.Date(from)} – {B.Date(to)}: {B.Money(q.Total, cur)}, {(free ? "frei" : "belegt")}"
+                    + (q.Ok ? "." : " – " + string.Join(" ", q.Problems)),
+                new JsonObject
+                {
+                    ["unit"] = unit.Id, ["free"] = free, ["ok"] = q.Ok && free, ["nights"] = to.DayNumber - from.DayNumber,
+                    ["total_cents"] = q.Total, ["currency"] = cur,
+                    ["problems"] = new JsonArray([.. q.Problems.Select(p => (JsonNode)p)]),
+                    ["lines"] = new JsonArray([.. q.Lines.Select(l => (JsonNode)new JsonObject
+                    {
+                        ["kind"] = l.Kind, ["text"] = l.Text, ["quantity"] = l.Quantity,
+                        ["unit_cents"] = l.Unit, ["amount_cents"] = l.Amount, ["detail"] = l.Detail,
+                    })]),
+                });
+        });
+
+    /// <summary>
+    /// Schaltet eine Anfrage oder Buchung weiter wie die Knöpfe im Admin. Das Angebot geht immer an
+    /// den Gast, die übrigen Mails nur mit notify. Eine Rentlio-Buchung wird in Rentlio geändert.
+    /// </summary>
+    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> StayMoveAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+        => Guard(async () => {
+            var o = Args(args);
+            var b = await StayOfAsync(ctx, o, ct);
+            var to = Str(o, "to")?.Trim() ?? "";
+            if (to is not ("offer" or "confirmed" or "declined" or "cancelled"))
+                throw new Refused("to: offer, confirmed, declined oder cancelled.");
+            if (BookingRentlio.IsExternal(b)) throw new Refused(German("booking.rl.err.changeThere"));
+            var store = new BookingStore(ctx.Data);
+            try
+            {
+                string sent;
+                if (to == "offer")
+                {
+                    b = await BookingFlow.OfferAsync(ctx.Data, b, Whole(o, "adjust_cents") ?? 0, Text(o, "adjust_text", 120) ?? "",
+                        IntIn(o, "valid_days", 1, 30) ?? BookingPlugin.OfferDays(ctx), ct);
+                    sent = await BookingAdminBookings.SendAsync(ctx, store, b, BookingMail.Offer, await BookingFlow.NewKeyAsync(ctx.Data, b.Id, ct), null, ct);
+                }
+                else
+                {
+                    b = await BookingFlow.MoveAsync(ctx.Data, b.Id, to, BookingStatus.Label(to) + " über eine Operation", ct: ct);
+                    sent = Flag(o, "notify") != true ? ""
+                        : await BookingAdminBookings.SendAsync(ctx, store, b, to switch { "confirmed" => BookingMail.Confirmed, "declined" => BookingMail.Declined, _ => BookingMail.Cancelled },
+                            to == "confirmed" ? await BookingFlow.NewKeyAsync(ctx.Data, b.Id, ct) : null, Text(o, "reason", 2000), ct);
+                }
+                if (sent.Length > 0) await BookingFlow.NoteAsync(ctx.Data, b.Id, "Mail an den Gast: " + sent, ct);
+                ctx.Log($"Buchung {b.Number} → {to} über eine Operation");
+                return Answer("applied", $"{b.Number}: {BookingStatus.Label(b.Status)}" + (sent.Length > 0 ? $", Mail {sent}." : "."),
+                    new JsonObject { ["id"] = b.Id, ["number"] = b.Number, ["status"] = b.Status, ["total_cents"] = b.Total });
+            }
+            catch (BookingException e) { throw new Refused(e.Message); }
+        });
+
+    /// <summary>
     /// Ein Objekt als Zeile, mit der Zahl seiner Einheiten.
     /// </summary>
     private static async Task<System.Text.Json.Nodes.JsonNode> HouseListAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
@@ -1625,6 +1692,38 @@ internal static partial class BookingOps
     /// </summary>
     private static string German(string packed)
         => BookingStrings.Shown(BookingStrings.German, packed);
+
+    /// <summary>
+    /// Die Portal-Kalender je Einheit mit ihrem Stand und die Rentlio-Anbindung mit der Zuordnung;
+    /// Adressen nur als Hostname.
+    /// </summary>
+    private static async Task<System.Text.Json.Nodes.JsonNode> ChannelListAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    {
+        var units = (await new BookingStore(ctx.Data).UnitsAsync(ct)).ToDictionary(u => u.Id);
+        var feeds = new JsonArray([.. (await BookingIcal.FeedsAsync(ctx.Data, ct)).Select(f => (JsonNode)new JsonObject
+        {
+            ["id"] = f.Id, ["unit"] = f.UnitId, ["unit_name"] = units.GetValueOrDefault(f.UnitId)?.Name ?? "", ["name"] = f.Name,
+            ["host"] = Host(f.Url), ["last_read"] = Stamp(f.LastOk), ["last_change"] = Stamp(f.LastChange),
+            ["error"] = f.LastError.Length > 0 ? German(f.LastError) : null, ["events"] = f.Events,
+            ["conflicts"] = new JsonArray([.. f.Conflicts.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(c => (JsonNode)German(c))]),
+            ["empty_kept"] = f.EmptySince is not null,
+        })]);
+        var (last, result) = await new BookingRentlio(ctx.Data).TaskRunAsync("pull", ct);
+        var connected = BookingRentlio.Connected(ctx);
+        var rentlio = new JsonObject
+        {
+            ["connected"] = connected, ["last_sync"] = Stamp(last),
+            ["error"] = last is not null && !result.StartsWith("OK", StringComparison.Ordinal) ? German(result) : null,
+            ["map"] = new JsonArray([.. (await BookingRentlio.MapAsync(ctx.Data, ct)).Select(m => (JsonNode)new JsonObject
+            {
+                ["unit"] = m.UnitId, ["unit_name"] = units.GetValueOrDefault(m.UnitId)?.Name ?? "", ["type"] = m.TypeId, ["type_name"] = m.TypeName,
+                ["property_name"] = m.PropertyName, ["closed_days"] = m.Closed.Count, ["pushed_at"] = Stamp(m.PushedAt),
+                ["push_error"] = m.PushError.Length > 0 ? German(m.PushError) : null,
+            })]),
+        };
+        return Answer("applied", $"{feeds.Count} Portal-Kalender; Rentlio {(connected ? "verbunden" : "nicht verbunden")}.",
+            new JsonObject { ["feeds"] = feeds, ["rentlio"] = rentlio });
+    }
 
     private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> ChannelSyncAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
         => Guard(async () => {

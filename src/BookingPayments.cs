@@ -25,7 +25,7 @@ public sealed record PaymentPlan(long Deposit, DateOnly DepositDue, long Rest, D
     {
         <= 0 => "offen",
         var p when p >= Total => "bezahlt",
-        var p when p >= Deposit && Deposit < Total => "angezahlt",
+        var p when p >= Deposit && Deposit > 0 && Deposit < Total => "angezahlt",
         _ => "teilweise"
     };
 
@@ -165,7 +165,7 @@ public static class BookingPayments
 
     /// <summary>Payment recorded, with booking log entry.</summary>
     public static async Task AddAsync(IPluginData data, long bookingId, long amount, DateOnly day, string method,
-        string note, CancellationToken ct = default)
+        string note, string currency, CancellationToken ct = default)
     {
         // Only zero is refused; negative amounts pass and reduce Paid.
         if (amount == 0) throw new BookingException("booking.pay.amountNeeded");
@@ -178,11 +178,11 @@ public static class BookingPayments
             ["method"] = B.Clip(method, 40), ["note"] = B.Clip(note, 300), ["created"] = DateTime.UtcNow
         }, ct);
         await BookingFlow.NoteAsync(data, bookingId,
-            $"Zahlung eingetragen: {B.Money(amount, "EUR")} am {B.Date(day)}{(method.Length > 0 ? $" ({method})" : "")}", ct);
+            $"Zahlung eingetragen: {B.Money(amount, currency)} am {B.Date(day)}{(method.Length > 0 ? $" ({method})" : "")}", ct);
     }
 
     /// <summary>Zahlung entfernen, mit Vermerk im Buchungsprotokoll.</summary>
-    public static async Task RemoveAsync(IPluginData data, long bookingId, long paymentId, CancellationToken ct = default)
+    public static async Task RemoveAsync(IPluginData data, long bookingId, long paymentId, string currency, CancellationToken ct = default)
     {
         var list = await ListAsync(data, bookingId, ct);
         // Searching only this booking's payments means an id belonging to another booking is left
@@ -191,7 +191,7 @@ public static class BookingPayments
         await data.Table("payments").DeleteAsync(p.Id, ct);
         // The note uses the amount and day of the stored row, read before it was deleted.
         await BookingFlow.NoteAsync(data, bookingId,
-            $"Zahlung entfernt: {B.Money(p.Amount, "EUR")} vom {B.Date(p.Day)}", ct);
+            $"Zahlung entfernt: {B.Money(p.Amount, currency)} vom {B.Date(p.Day)}", ct);
     }
 
     /// <summary>

@@ -2,7 +2,8 @@
  * Wires the rental plugin into the host: Configure declares data, strings, settings, mail
  * templates and each feature module's setup, then schedules the recurring jobs. It also adds the
  * backend attention check, the GET price route, the lodging event handlers and a load hook. The
- * static helpers read the stored settings back and fall back to fixed defaults when a value is
+ * price route answers the request form's script with the quote of the asked stay. The static
+ * helpers read the stored settings back and fall back to fixed defaults when a value is
  * missing or out of range. Jobs, the attention check and the event handler each get a context per
  * call and build their own store objects from ctx.Data, so they share no state in this class.
  */
@@ -129,7 +130,7 @@ public sealed partial class BookingPlugin : IPlugin
                 // The text returned by SendAsync is stored as a note on the booking, so the
                 // booking history records how the mail went.
                 string note = await BookingMail.SendAsync(ctx, "booking.expired", x.Email,
-                    BookingMail.Values(ctx, x, u, h), ct);
+                    BookingMail.Values(ctx, x, u, h, null), ct);
                 await BookingFlow.NoteAsync(ctx.Data, x.Id, "Mail an den Gast: " + note, ct);
             }
         });
@@ -146,16 +147,16 @@ public sealed partial class BookingPlugin : IPlugin
             if (fresh.Count > 0)
                 notes.Add(new AttentionNote("booking-new", fresh.Count,
                     "booking.admin.badge.new",
-                    "#publication/list/booking"));
-            // A feed counts as faulty when it has errors or has never loaded, e.g. feeds with
-            // Errors 2, with Ok 0 and one healthy give a count of 2.
-            List<Feed> feeds = await new BookingIcal(ctx.Data).FeedsAsync(ct);
+                    "#plugin/booking/bookings"));
+            // A feed counts as faulty when it has an error or has never loaded, e.g. one feed with
+            // an error, one never read and one healthy give a count of 2.
+            List<Feed> feeds = await BookingIcal.FeedsAsync(ctx.Data, ct);
             if (feeds.Count > 0 &&
-                feeds.Any(f => f.Errors > 0 || f.Ok == 0))
+                feeds.Any(f => f.LastError.Length > 0 || f.LastOk is null))
                 notes.Add(new AttentionNote("booking-feeds",
-                    feeds.Count(f => f.Errors > 0 || f.Ok == 0),
+                    feeds.Count(f => f.LastError.Length > 0 || f.LastOk is null),
                     "booking.admin.badge.feeds",
-                    "#plugin/booking/feeds"));
+                    "#plugin/booking/channels"));
             // Only mappings with a non-empty PushError count.
             List<RentlioMap> bad = (await new BookingRentlio(ctx.Data)
                                           .MapsAsync(ct)).Where(m => m.PushError.Length > 0)
@@ -163,7 +164,7 @@ public sealed partial class BookingPlugin : IPlugin
             if (bad.Count > 0)
                 notes.Add(new AttentionNote("booking-rentlio", bad.Count,
                     "booking.admin.badge.mapError",
-                    "#plugin/booking/feeds"));
+                    "#plugin/booking/rentlio"));
             (DateTime? last, string result) = await new BookingRentlio(ctx.Data)
                                                  .TaskRunAsync("pull", ct);
             // A note appears only after a pull has run and left a non-empty result that does not
@@ -171,7 +172,7 @@ public sealed partial class BookingPlugin : IPlugin
             if (last.HasValue && result.Length > 0 &&
                 !result.StartsWith("OK", StringComparison.Ordinal))
                 notes.Add(new AttentionNote("booking-rentlio-run", 1,
-                    "booking.admin.badge.rentlioBad", "#plugin/booking/feeds"));
+                    "booking.admin.badge.rentlioBad", "#plugin/booking/rentlio"));
             // A connection counts as failed only when its last_result metadata parses to a
             // positive number: "3" counts, while a missing value, "0" or "abc" become 0 and are
             // dropped.
@@ -182,7 +183,7 @@ public sealed partial class BookingPlugin : IPlugin
             if (flöhe.Count > 0)
                 notes.Add(new AttentionNote("booking-federation", flöhe.Count,
                     "booking.admin.badge.fedError",
-                    "#plugin/booking/feeds"));
+                    "#plugin/booking/federation"));
             return notes;
         });
 
@@ -244,5 +245,30 @@ public sealed partial class BookingPlugin : IPlugin
         // Without active units the event answers null rather than an empty list.
         return units.Count == 0 ? null
              : new JsonObject { ["source"] = "booking", ["units"] = units };
+    }
+
+    /// <summary>Preis-Endpunkt (GET): die Rechnung des Aufenthalts, ob er frei ist und was einer
+    /// Anfrage im Weg steht – für das Skript des Anfrageformulars.</summary>
+    private static async Task<PluginResult> PriceAsync(IPluginContext ctx, CancellationToken ct)
+    {
+        Tr t = ctx.T;
+        var store = new BookingStore(ctx.Data);
+        var unit = await store.UnitBySlugAsync(B.Slug(ctx.Request.Q("einheit")), ct);
+        if (unit is not { Active: true })
+            return PluginResult.Json(new JsonObject { ["ok"] = false, ["error"] = t("booking.err.unknownUnit") }, 404);
+        var (from, to, adults, children, extras) = BookingPublic.StayOf(ctx.Request.Q);
+        if (from is not { } a || to is not { } d)
+            return PluginResult.Json(new JsonObject { ["ok"] = false, ["error"] = t("booking.err.datesNeeded") }, 400);
+        var cur = Currency(ctx);
+        var q = (await store.QuoteAsync(unit.Id, new Stay(a, d, adults, children, extras), cur, ct, t))!;
+        var problems = a < B.Today ? [.. q.Problems, t("booking.public.pastArrival")] : q.Problems.ToList();
+        var available = d > a && await store.IsFreeAsync(unit, a, d, ct);
+        return PluginResult.Json(new JsonObject
+        {
+            ["ok"] = problems.Count == 0 && available, ["available"] = available,
+            ["problems"] = new JsonArray([.. problems.Select(p => (JsonNode)p)]),
+            ["lines"] = new JsonArray([.. q.Lines.Select(l => (JsonNode)new JsonObject { ["text"] = l.Text, ["detail"] = l.Detail, ["amountText"] = B.Money(t, l.Amount, cur) })]),
+            ["nights"] = Math.Max(0, d.DayNumber - a.DayNumber), ["totalText"] = B.Money(t, q.Total, cur),
+        }, 200);
     }
 }

@@ -4,7 +4,8 @@
  * letterhead, a facts block, the price table from the booking's stored lines and, for confirmed
  * bookings only, the payment schedule. Result wraps the PDF bytes as an inline response. SiteLogo
  * reads the host's logo through a separate non-inlined method, and Lines splits multi-line setting
- * text into at most max trimmed, non-empty lines.
+ * text into at most max trimmed, non-empty lines. LetterheadAsync puts these parts together from
+ * the print settings, falling back to the site's name, address and logo.
  */
 namespace NorreRo.Plugin.Booking;
 
@@ -51,6 +52,23 @@ public static class BookingPrint
     {
         // Sprache des Gasts; ohne Angabe bleibt der Beleg deutsch.
         public Tr T { get; init; } = BookingStrings.German;
+
+        /// <summary>Papier und Ränder (mm) der Seite, der Kopf rechts oben.</summary>
+        public string Paper => "A4";
+        public double Margins => 18;
+        public IReadOnlyList<string> Header => Head;
+    }
+
+    /// <summary>Der Briefkopf aus den Druckeinstellungen, in der Sprache des Kontexts; ohne Kopfzeilen
+    /// Name und Adresse der Website, ohne Logo das der Website.</summary>
+    internal static Task<Letterhead> LetterheadAsync(IPluginContext ctx, CancellationToken ct)
+    {
+        var head = Lines(ctx.Settings.Get(Head), 8);
+        var logo = ctx.Settings.Get(Logo) is { Length: > 0 } l ? l : SiteLogo(ctx.Site);
+        var rgb = int.TryParse((ctx.Settings.Get(Color) ?? "").TrimStart('#'), System.Globalization.NumberStyles.HexNumber, null, out var c) ? c : 0x334155;
+        return Task.FromResult(new Letterhead(ctx.Site.Name, head.Count > 0 ? head : [ctx.Site.Name, ctx.Site.Origin ?? ""],
+            Lines(ctx.Settings.Get(Foot), 3), ((rgb >> 16) / 255.0, (rgb >> 8 & 255) / 255.0, (rgb & 255) / 255.0),
+            logo.Length > 0 ? new PluginImage(logo) : null) { T = ctx.T });
     }
 
     // Ältere Hosts kennen LogoUrl nicht: Der Zugriff steht in einer eigenen, nicht

@@ -249,7 +249,7 @@ public sealed class BookingStore
         // The unique pair allows at most one task row per unit and day.
         b.Table(TTasks, t => t
             .Int("unit_id", required: true). Text("day", required: true)
-            .Text("assignee"). Timestamp("done_at"). Text("note")
+            .Text("assignee"). Timestamp("done_at"). Text("done_by"). Text("note")
             .UniqueIndex("unit_id", "day"));
 
         // Only a hash is stored for a key. Because it is unique, one hash leads to exactly one
@@ -697,6 +697,14 @@ public sealed class BookingStore
     public IDataTable Fees => T(TFees);
     public IDataTable Meta => T(TMeta);
     public IDataTable Bookings => T(TBookings); public IDataTable Guests => T(TGuests);
+
+    /// <summary>Schreibt einen Merker in meta; fehlt seine Zeile, wird sie angelegt.</summary>
+    public async Task SetMetaAsync(string name, string value, CancellationToken ct = default)
+    {
+        var hit = await Meta.FindAsync(DataQuery.Everything.Eq("name", name), ct);
+        if (hit is null) await Meta.InsertAsync(new Dictionary<string, object?> { ["name"] = name, ["value"] = value }, ct);
+        else await Meta.UpdateAsync(hit.Id, new Dictionary<string, object?> { ["value"] = value }, ct);
+    }
 
     /// <summary>
     /// Ein Preis für eine Einheit in einer Saison. Ohne Preis entfällt die Zelle.

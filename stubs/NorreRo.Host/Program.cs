@@ -53,6 +53,9 @@ _ = host.RunScheduleAsync(app.Lifetime.ApplicationStopping);
 app.Run(async http =>
 {
     var rq = http.Request;
+    rq.EnableBuffering();
+    var body = await new StreamReader(rq.Body, leaveOpen: true).ReadToEndAsync();
+    rq.Body.Position = 0;
     var form = rq.HasFormContentType ? (await rq.ReadFormAsync()).ToDictionary(f => f.Key, f => f.Value.ToString()) : new();
     var res = await host.HandleAsync(new RequestData
     {
@@ -62,7 +65,7 @@ app.Run(async http =>
         Form = form,
         Headers = rq.Headers.ToDictionary(h => h.Key, h => h.Value.ToString(), StringComparer.OrdinalIgnoreCase),
         Cookies = rq.Cookies.ToDictionary(c => c.Key, c => c.Value),
-        Body = rq.HasFormContentType ? "" : await new StreamReader(rq.Body).ReadToEndAsync(),
+        Body = body,
         Client = http.Connection.RemoteIpAddress?.ToString() ?? "",
     }, http.RequestAborted);
     http.Response.StatusCode = res.Status;

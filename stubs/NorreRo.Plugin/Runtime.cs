@@ -343,8 +343,8 @@ public sealed class PluginHost(SiteOptions? options = null) : IPluginBuilder, IA
             if (r.Message is { } msg) headers.Add(("Set-Cookie", $"{Flash}={Uri.EscapeDataString((r.Error ? "!" : "") + msg)}; Path=/"));
         }
         else if (admin && flash is not null) headers.Add(("Set-Cookie", $"{Flash}=; Path=/; Max-Age=0"));
-        var html = r.Ui is not null ? Html.Layout(r.Title, await ChromeAsync(ctx, flash, ct) + Html.Render(r.Ui, req.Token) + "</main>")
-            : r.Html is not null ? Html.Layout(r.Title, r.Html, r.Meta) : null;
+        var body = r.Ui is not null ? Html.Render(r.Ui, req.Token) : r.Html;
+        var html = body is null ? null : Html.Layout(r.Title, admin ? await ChromeAsync(ctx, flash, ct) + body + "</main>" : body, r.Meta);
         if (req.NewToken is not null) headers.Add(("Set-Cookie", $"{TokenField}={req.NewToken}; Path=/; HttpOnly; SameSite=Lax"));
         return new HostResponse(r.Status, r.ContentType, html is null ? r.Body ?? [] : Encoding.UTF8.GetBytes(html), headers);
     }
