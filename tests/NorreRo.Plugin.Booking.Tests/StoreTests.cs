@@ -6,7 +6,7 @@ public class StoreTests
     [Fact]
     public async Task Quote_prices_season_week_extra_persons_fees_and_tourist_tax()
     {
-        var s = await Site.TablesAsync();
+        var s = await Site.LoadAsync();
         var q = (await s.Store.QuoteAsync(s.FlatA.Id, new Stay(Site.Sat, Site.Sat.AddDays(8), 2, 1, [s.Linens])))!;
         Assert.True(q.Ok);
         Assert.Equal(["1 Woche Sommer", "1 Nacht Sommer", "1 weitere Person (ab 3. Person)", "Endreinigung", "Bettwäsche", "Kurtaxe"], q.Lines.Select(l => l.Text));
@@ -18,7 +18,7 @@ public class StoreTests
     [Fact]
     public async Task Quote_states_each_broken_rule_and_falls_back_to_the_base_price()
     {
-        var s = await Site.TablesAsync();
+        var s = await Site.LoadAsync();
         var q = (await s.Store.QuoteAsync(s.FlatA.Id, new Stay(Site.Sat.AddDays(1), Site.Sat.AddDays(3), 5, 0)))!;
         Assert.Equal(["Apartment A ist für höchstens 4 Personen.", "Mindestaufenthalt (Sommer): 3 Nächte.", "Sommer: Anreise nur Sa."], q.Problems);
         var before = (await s.Store.QuoteAsync(s.FlatB.Id, new Stay(Site.Sat.AddDays(-3), Site.Sat.AddDays(-1), 2, 0)))!;
@@ -29,7 +29,7 @@ public class StoreTests
     [Fact]
     public async Task A_held_apartment_blocks_itself_with_its_buffer_and_the_whole_house_but_not_its_neighbour()
     {
-        var s = await Site.TablesAsync();
+        var s = await Site.LoadAsync();
         var (first, _) = await s.RequestAsync(s.FlatA, Site.Sat, 3);
         Assert.Equal(3, await s.NightsOfAsync(first.Id));
         foreach (var (unit, day) in new[] { (s.FlatA, Site.Sat), (s.FlatA, Site.Sat.AddDays(3)), (s.Whole, Site.Sat.AddDays(-2)) })
@@ -44,7 +44,7 @@ public class StoreTests
     [Fact]
     public async Task The_whole_house_holds_its_parts_and_a_second_request_on_taken_nights_is_refused()
     {
-        var s = await Site.TablesAsync();
+        var s = await Site.LoadAsync();
         var (house, _) = await s.RequestAsync(s.Whole, Site.Sat, 3);
         Assert.Equal(9, await s.NightsOfAsync(house.Id));
         var e = await Assert.ThrowsAsync<BookingException>(() => s.RequestAsync(s.FlatB, Site.Sat.AddDays(1), 3, "zwei@example.org"));
@@ -54,7 +54,7 @@ public class StoreTests
     [Fact]
     public async Task Two_requests_at_once_for_the_same_nights_hold_them_once()
     {
-        var s = await Site.TablesAsync();
+        var s = await Site.LoadAsync();
         var tries = await Task.WhenAll(Enumerable.Range(0, 4).Select(i => Task.Run(async () =>
         {
             try { await s.RequestAsync(s.FlatB, Site.Sat, 3, $"g{i}@example.org"); return true; }
