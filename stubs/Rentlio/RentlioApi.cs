@@ -2,7 +2,8 @@
  * Stand-in for the Rentlio channel-manager web API (the real service can't be reached here): the
  * v1 calls the booking plug-in makes, answered from memory. Properties and unit types come from a
  * seed; reservations and closed days live in memory. A wrong key gets 401, an unknown unit type 404.
- * The /_portal calls act as the portals do: they add or cancel a reservation and announce it.
+ * The /_portal calls act as the portals do: they add, change (the same id again) or cancel a
+ * reservation and announce it.
  */
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -13,6 +14,7 @@ public sealed class RentlioApi(string key, JsonArray properties)
 {
     private readonly List<JsonObject> reservations = [];
     private readonly Dictionary<long, SortedSet<string>> closed = new();
+    private int next = 70001;
 
     /// <summary>Called with each change, the way Rentlio announces it to a webhook.</summary>
     public Func<JsonObject, Task>? Announce { get; set; }
@@ -54,11 +56,13 @@ public sealed class RentlioApi(string key, JsonArray properties)
         if (method == "POST" && path == "/_portal/reservations" && body is JsonObject r)
         {
             if (Types.All(t => t["id"]!.GetValue<long>() != r["unitTypeId"]?.GetValue<long>())) return (404, Error("Unit type not found"));
+            var old = reservations.FirstOrDefault(x => r["id"] is not null && x["id"]!.ToString() == r["id"]!.ToString());
             r = (JsonObject)r.DeepClone();
-            r["id"] = 70000 + reservations.Count + 1;
+            r["id"] ??= next++;
             r["cancelledAt"] = null;
+            if (old is not null) reservations.Remove(old);
             reservations.Add(r);
-            return await ChangedAsync("reservation.created", r);
+            return await ChangedAsync(old is null ? "reservation.created" : "reservation.changed", r);
         }
         if (method == "POST" && (m = Regex.Match(path, @"^/_portal/reservations/(\d+)/cancel$")).Success
             && reservations.FirstOrDefault(x => x["id"]!.ToString() == m.Groups[1].Value) is { } hit)
