@@ -36,12 +36,11 @@ public static class BookingAdminChannels
         var feeds = await BookingIcal.FeedsAsync(ctx.Data, ct);
         var mapped = new HashSet<long>((await BookingRentlio.MapAsync(ctx.Data, ct)).Select(m => m.UnitId));
         // The newline joins the intro paragraphs with a blank line and also splits a feed's error
-        // text from its repair note.
+        // text from its last change.
         var nl = System.Environment.NewLine;
-        // The feed table is left out (null) when there are no feeds; a feed's status is the
-        // primary-app text when it has no URL, otherwise a warning with its last error plus a
-        // repair note if there were changes, otherwise the last sync with "?" as the time when no
-        // changes were recorded.
+        // The feed table is left out (null) when there are no feeds; a feed's status is "pasted"
+        // when it has no URL, otherwise its last error with the time of its last change, otherwise
+        // when it was last read; a unit mapped to Rentlio says that Rentlio is its source.
         var page = Ui.Stack(
             Ui.PageHead(null, ctx.T("booking.admin.navChannels")),
             Ui.Intro([ctx.T("booking.admin.channelsNote")], nl + nl),

@@ -141,7 +141,7 @@ public class GuestTests
         var s = await Site.LoadAsync();
         var (b, key) = await s.ConfirmedAsync(s.FlatA, Site.Sat, 7);
         Assert.Equal("/buchung/gast/" + key, (await s.Get($"/buchung/gast/{key}/mappe")).Header("Location"));
-        s.Host.On(BookingGuide.LinkEvent, (ctx, p, ct) => Task.FromResult<JsonNode?>(new JsonObject { ["available"] = true, ["url"] = "https://guide.example/" + p!["ref"] }));
+        s.Host.On(BookingGuide.LinkEvent, (ctx, p, ct) => Task.FromResult<JsonNode>(new JsonObject { ["available"] = true, ["url"] = "https://guide.example/" + p!["ref"] }));
         Assert.Equal("https://guide.example/booking:" + b.Id, (await s.Get($"/buchung/gast/{key}/mappe")).Header("Location"));
         Assert.Contains("Gästemappe öffnen", Html(await s.Get("/buchung/gast/" + key)));
     }
