@@ -101,6 +101,7 @@ public sealed class BookingRentlio(IPluginData data)
     {
         var maps = await MapAsync(ctx.Data, ct);
         var old = maps.FirstOrDefault(m => m.UnitId == unitId);
+        if (old?.TypeId == typeId) return null;
         RentlioType? type = null;
         if (typeId is { } tid)
         {
