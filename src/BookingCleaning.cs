@@ -385,19 +385,8 @@ public static class BookingCleaning
     }
 
     /// Speichert den Schlüssel des Feeds und legt den Eintrag an, wenn er fehlt.
-    static async Task SetTokenAsync(IPluginData data, string token, CancellationToken ct)
-    {
-        IDataTable tab = data.Table("meta");
-        DataRow? hit = await tab.FindAsync(DataQuery.Everything.Eq("name", TokenMeta), ct);
-        if (hit is not null)
-        {
-            await tab.UpdateAsync(hit.Id, new Dictionary<string, object?> { ["value"] = token }, ct);
-        }
-        else
-        {
-            await tab.InsertAsync(new Dictionary<string, object?> { ["name"] = TokenMeta, ["value"] = token }, ct);
-        }
-    }
+    static Task SetTokenAsync(IPluginData data, string token, CancellationToken ct)
+        => new BookingStore(data).SetMetaAsync(TokenMeta, token, ct);
 
     /// Der Feed. Der Schlüssel steht im Pfad, damit Kalender-Programme ihn ohne
     /// Anmeldung abonnieren können; ein unbekannter Schlüssel ergibt 404.
