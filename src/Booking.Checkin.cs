@@ -101,7 +101,7 @@ public static class BookingCheckin
     /// and idx becomes the Traveller's position.
     /// </summary>
     public static async Task<List<Traveller>> TravellersAsync(IPluginData data, long bookingId, CancellationToken ct = default) =>
-        (await data.Table("travellers").QueryAsync(DataQuery.Everything.Eq("booking_id", bookingId).OrderBy("idx", false), ct))
+        (await data.Table("travellers").QueryAsync(DataQuery.Everything.Eq("booking_id", bookingId).OrderBy("idx"), ct))
         .Select(r => new Traveller((int)r.Int("idx"), Columns.ToDictionary(c => c, c => r.Text(c)))).ToList();
 
     /// <summary>Ersetzt die Reisenden der Buchung und stempelt sie ab. <paramref name="remember"/> legt

@@ -207,16 +207,23 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task The_checkin_list_exports_csv_with_a_formula_escaped_and_prints_the_registration_form()
+    public async Task The_checkin_list_exports_csv_in_person_order_with_a_formula_escaped_and_prints_the_registration_form()
     {
         var s = await Site.LoadAsync();
         var (b, _) = await s.ConfirmedAsync(s.FlatB, B.Today.AddDays(3), 3);
-        await BookingCheckin.SaveAsync(s.Data, b, [new Traveller(0, new Dictionary<string, string> { ["first"] = "=cmd", ["last"] = "Gast", ["born"] = "1990-05-01", ["nationality"] = "DE" })], "", "", false);
-        Assert.Contains("ausgefüllt (1)", Html(await s.Get(A + "checkins")));
+        // Person 1 gives the address; the others, a child among them, do not.
+        var people = new[] { "=cmd", "Paul", "Kim" }.Select((first, i) => new Traveller(i, new Dictionary<string, string>
+            { ["first"] = first, ["last"] = "Gast", ["born"] = "1990-05-01", ["nationality"] = "DE", ["street"] = i == 0 ? "Seeweg 1" : "" })).ToList();
+        await BookingCheckin.SaveAsync(s.Data, b, people, "", "", false);
+        Assert.Contains("ausgefüllt (3)", Html(await s.Get(A + "checkins")));
         var csv = Encoding.UTF8.GetString((await s.Get(A + $"checkins/csv?von={B.Iso(B.Today)}&bis={B.Iso(B.Today.AddDays(5))}")).Body);
         Assert.Contains($"\"{B.Date(b.Arrival)}\";\"{B.Date(b.Departure)}\";\"Apartment B\";\"{b.Number}\";\"1\";\"'=cmd\";\"Gast\"", csv);
-        Assert.Contains("\"'=cmd\"", (await s.Get(A + $"bookings/{b.Id}/travellers.csv")).Text);
-        Assert.Contains($"(Meldeschein · Gästeliste · Nr. {b.Number})", Encoding.Latin1.GetString((await s.Get(A + $"bookings/{b.Id}/meldeschein")).Body));
+        const string inOrder = "\"1\";\"'=cmd\".*\"2\";\"Paul\".*\"3\";\"Kim\"";
+        Assert.Matches(new Regex(inOrder, RegexOptions.Singleline), csv);
+        Assert.Matches(new Regex(inOrder, RegexOptions.Singleline), (await s.Get(A + $"bookings/{b.Id}/travellers.csv")).Text);
+        var form = Encoding.Latin1.GetString((await s.Get(A + $"bookings/{b.Id}/meldeschein")).Body);
+        Assert.Contains($"(Meldeschein · Gästeliste · Nr. {b.Number})", form);
+        Assert.Contains("(=cmd Gast) Tj ET\n", form[form.IndexOf("Anschrift des Hauptgastes")..]);
     }
 
     [Fact]

@@ -129,7 +129,7 @@ public class GuestTests
         var done = await s.PostForm(url, [.. person(0, "Gina"), ("t0_street", "Seeweg 1"), ("t0_zip", "10115"), ("t0_city", "Berlin"), ("t0_res_country", "DE"),
             .. person(1, "Paul"), ("arrival_time", "16–18 Uhr"), ("travel", "Auto"), ("remember", "1")]);
         Assert.Contains("Danke! Ihr Check-in ist bei uns angekommen.", Html(done));
-        Assert.Equal(["Gina Gast", "Paul Gast"], (await BookingCheckin.TravellersAsync(s.Data, b.Id)).Select(t => t.Name).Order());
+        Assert.Equal(["Gina Gast", "Paul Gast"], (await BookingCheckin.TravellersAsync(s.Data, b.Id)).Select(t => t.Name));
         Assert.Equal(2, (await BookingCheckin.RememberedAsync(s.Data, b.GuestId)).Count);
         var guide = await BookingFlow.NewKeyAsync(s.Data, b.Id, via: BookingGuide.Via);
         Assert.Contains("Der Online-Check-in ist erledigt", Html(await s.Get($"/buchung/gast/{guide}/checkin")));
