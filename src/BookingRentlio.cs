@@ -2,10 +2,10 @@
  * Talks to the Rentlio channel manager over its v1 web API (key in the apiKey header). Each mapped
  * unit has one Rentlio unit type. PullAsync turns the type's reservations into confirmed bookings
  * (source "rentlio", ext_ref the reservation id) that hold their nights; a clash is kept and
- * written to bookings.conflict, and date changes and cancellations follow. PushAsync closes the
- * taken days of each mapped unit in Rentlio and reopens only the days this site closed, which the
- * mapping row remembers. A job every ten minutes and the webhook route run pull then push; the
- * last pull's time and result stay in meta.
+ * written to bookings.conflict, and changes (dates, party, price) and cancellations follow.
+ * PushAsync closes the taken days of each mapped unit in Rentlio and reopens only the days this
+ * site closed, which the mapping row remembers. A job every ten minutes and the webhook route run
+ * pull then push; the last pull's time and result stay in meta.
  */
 using System.Globalization;
 using System.Net;
@@ -174,10 +174,13 @@ public sealed class BookingRentlio(IPluginData data)
                         await CreateAsync(ctx, store, unit, r, a, d, ct);
                         created++;
                     }
-                    else if (b.Arrival == a && b.Departure == d || b.Status != BookingStatus.Confirmed) skipped++;
+                    else if (b.Status != BookingStatus.Confirmed) skipped++;
                     else
                     {
-                        await MoveNightsAsync(ctx, store, unit, b, a, d, ct);
+                        // Nur wenn sich Daten, Gäste oder Preis geändert haben.
+                        var stay = StayOf(r, a, d);
+                        if (stay.All(f => row!.Text(f.Key) == Convert.ToString(f.Value, CultureInfo.InvariantCulture))) { skipped++; continue; }
+                        await MoveNightsAsync(ctx, store, unit, b, a, d, stay, ct);
                         updated++;
                     }
                 }
@@ -191,10 +194,23 @@ public sealed class BookingRentlio(IPluginData data)
         return new RentlioPull(created, updated, cancelled, skipped, error);
     }
 
+    /// <summary>Was eine Reservierung in ihre Buchung schreibt: Daten, Gäste, den Preis und sein Angebot.</summary>
+    private static Dictionary<string, object?> StayOf(JsonObject r, DateOnly arrival, DateOnly departure)
+    {
+        var total = (long)Math.Round(Dec(r, "totalPrice") * 100);
+        var channel = Str(r, "salesChannelName");
+        return new()
+        {
+            ["arrival"] = B.Iso(arrival), ["departure"] = B.Iso(departure),
+            ["adults"] = Math.Max(1, Num(r, "adults")), ["children"] = Num(r, "children"),
+            ["quote"] = BookingFlow.QuoteJson([new QuoteLine("rentlio", channel.Length > 0 ? channel : "Rentlio", 1, total, total)]),
+            ["total"] = total,
+        };
+    }
+
     /// <summary>Eine neue Reservierung als bestätigte Buchung; sind die Nächte belegt, bleibt sie mit dem Konflikt stehen.</summary>
     private static async Task CreateAsync(IPluginContext ctx, BookingStore store, Unit unit, JsonObject r, DateOnly arrival, DateOnly departure, CancellationToken ct)
     {
-        var total = (long)Math.Round(Dec(r, "totalPrice") * 100);
         var channel = Str(r, "salesChannelName");
         var email = B.Clip(Str(r, "guestEmail"), 200).ToLowerInvariant();
         long id = 0;
@@ -204,16 +220,14 @@ public sealed class BookingRentlio(IPluginData data)
             id = await tx.Table("bookings").InsertAsync(new Dictionary<string, object?>
             {
                 ["number"] = arrival.Year + "-" + seq.ToString("0000", CultureInfo.InvariantCulture),
-                ["unit_id"] = unit.Id, ["arrival"] = B.Iso(arrival), ["departure"] = B.Iso(departure),
-                ["adults"] = Math.Max(1, Num(r, "adults")), ["children"] = Num(r, "children"),
+                ["unit_id"] = unit.Id,
                 ["status"] = BookingStatus.Confirmed, ["source"] = "rentlio",
                 ["ext_ref"] = B.Num(Num(r, "id")), ["ext_channel"] = B.Clip(channel, 60),
-                ["quote"] = BookingFlow.QuoteJson([new QuoteLine("rentlio", channel.Length > 0 ? channel : "Rentlio", 1, total, total)]),
-                ["total"] = total, ["name"] = B.Clip(Str(r, "guestName"), 120), ["email"] = email,
+                ["name"] = B.Clip(Str(r, "guestName"), 120), ["email"] = email,
                 ["phone"] = B.Clip(Str(r, "guestContactNumber"), 60), ["locale"] = "",
                 ["confirmed_at"] = DateTime.UtcNow, ["created"] = DateTime.UtcNow, ["updated"] = DateTime.UtcNow,
                 ["history"] = new JsonArray(new JsonObject { ["at"] = DateTime.UtcNow.ToString("o"), ["text"] = "Über Rentlio" + (channel.Length > 0 ? " (" + channel + ")" : "") }).ToJsonString(),
-            }, ct);
+            }.Concat(StayOf(r, arrival, departure)).ToDictionary(x => x.Key, x => x.Value), ct);
             return (id, 0L);
         }
         try
@@ -230,10 +244,12 @@ public sealed class BookingRentlio(IPluginData data)
             await ctx.Data.Table("bookings").UpdateAsync(id, new Dictionary<string, object?> { ["guest_id"] = gid }, ct);
     }
 
-    /// <summary>Neue Daten aus Rentlio: die Nächte ziehen mit, ein Konflikt wird vermerkt.</summary>
-    private static async Task MoveNightsAsync(IPluginContext ctx, BookingStore store, Unit unit, Booking b, DateOnly arrival, DateOnly departure, CancellationToken ct)
+    /// <summary>Geändert in Rentlio: Daten, Gäste und Preis (<paramref name="stay"/>) werden übernommen, die Nächte
+    /// ziehen mit, ein Konflikt wird vermerkt.</summary>
+    private static async Task MoveNightsAsync(IPluginContext ctx, BookingStore store, Unit unit, Booking b, DateOnly arrival, DateOnly departure,
+        Dictionary<string, object?> stay, CancellationToken ct)
     {
-        var change = new Dictionary<string, object?> { ["arrival"] = B.Iso(arrival), ["departure"] = B.Iso(departure), ["conflict"] = "", ["updated"] = DateTime.UtcNow };
+        var change = new Dictionary<string, object?>(stay) { ["conflict"] = "", ["updated"] = DateTime.UtcNow };
         await ctx.Data.Table("nights").DeleteWhereAsync(DataQuery.Everything.Eq("booking_id", b.Id), ct);
         try
         {

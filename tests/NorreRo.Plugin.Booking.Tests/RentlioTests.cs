@@ -31,8 +31,8 @@ public class RentlioTests : IDisposable
 
     private Task<(int, JsonNode)> Portal(string path, string body = "{}") => api.HandleAsync("POST", "/_portal/" + path, new Dictionary<string, string>(), null, JsonNode.Parse(body));
 
-    private Task<(int, JsonNode)> Reserve(DateOnly from, int nights, string id = "null")
-        => Portal("reservations", $$"""{"id":{{id}},"unitTypeId":9001,"arrivalDate":"{{B.Iso(from)}}","departureDate":"{{B.Iso(from.AddDays(nights))}}","guestName":"Ana Horvat","guestEmail":"Ana@example.hr","adults":2,"totalPrice":512.5,"salesChannelName":"Booking.com"}""");
+    private Task<(int, JsonNode)> Reserve(DateOnly from, int nights, string id = "null", int adults = 2, decimal total = 512.5m)
+        => Portal("reservations", $$"""{"id":{{id}},"unitTypeId":9001,"arrivalDate":"{{B.Iso(from)}}","departureDate":"{{B.Iso(from.AddDays(nights))}}","guestName":"Ana Horvat","guestEmail":"Ana@example.hr","adults":{{adults}},"totalPrice":{{total}},"salesChannelName":"Booking.com"}""");
 
     private static async Task<Booking> RentlioBookingAsync(Site s) => (await BookingFlow.ListAsync(s.Data)).Single(b => b.Source == "rentlio");
 
@@ -52,17 +52,22 @@ public class RentlioTests : IDisposable
     }
 
     [Fact]
-    public async Task Changed_dates_in_rentlio_move_the_bookings_nights()
+    public async Task A_change_in_rentlio_moves_the_bookings_nights_and_takes_its_party_and_price_also_alone()
     {
         var s = await MappedAsync();
         await Reserve(Site.Sat, 4);
         await s.Host.RunJobAsync("rentlio");
-        await Reserve(Site.Sat.AddDays(7), 3, "70001");
+        await Reserve(Site.Sat.AddDays(7), 3, "70001", adults: 3, total: 800);
         var pull = JsonNode.Parse(Encoding.UTF8.GetString((await s.Post(BookingRentlio.WebhookPath + await BookingRentlio.WebhookTokenAsync(s.Data, false, default))).Body));
         var b = await RentlioBookingAsync(s);
-        Assert.Equal((Site.Sat.AddDays(7), 3), (b.Arrival, await s.NightsOfAsync(b.Id)));
+        Assert.Equal((Site.Sat.AddDays(7), 3, 3, 80000L, 80000L), (b.Arrival, await s.NightsOfAsync(b.Id), b.Adults, b.Total, b.Lines.Single().Amount));
         Assert.True(await s.Store.IsFreeAsync(s.FlatA, Site.Sat, Site.Sat.AddDays(4)));
         Assert.True(pull!["ok"]!.GetValue<bool>());
+        // The price alone, by the job.
+        await Reserve(Site.Sat.AddDays(7), 3, "70001", adults: 3, total: 750);
+        await s.Host.RunJobAsync("rentlio");
+        b = await RentlioBookingAsync(s);
+        Assert.Equal((75000L, 3), (b.Total, await s.NightsOfAsync(b.Id)));
     }
 
     [Fact]
