@@ -69,7 +69,9 @@ public sealed class BookingFederation(IPluginData data)
     public static Dictionary<string, object?> StampLocal(DataRow? row, Dictionary<string, object?> change, DateTime at)
     {
         var stamps = row?.Json("stamps") as JsonObject ?? new JsonObject();
-        foreach (var field in change.Keys.Where(k => k is not ("created" or "updated" or "stamps")))
+        // Ein Feld mit dem Wert, den die Karte schon hat, behält seinen Stempel.
+        foreach (var field in change.Keys.Where(k => k is not ("created" or "updated" or "stamps")
+                     && (row is null || row.Text(k) != Convert.ToString(change[k], CultureInfo.InvariantCulture))))
             stamps[field] = at.ToString("o", CultureInfo.InvariantCulture);
         change["stamps"] = stamps.ToJsonString();
         return change;

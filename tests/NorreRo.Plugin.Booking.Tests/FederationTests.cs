@@ -47,6 +47,20 @@ public class FederationTests : IDisposable
         Assert.Equal(("Gina Neu", "0151 lead"), (atMember.Text("name"), atMember.Text("phone")));
     }
 
+    [Fact]
+    public async Task A_member_that_edits_only_the_note_keeps_the_phone_and_country_other_houses_gave()
+    {
+        var (lead, member) = await PairAsync();
+        await member.Post("/buchung/anfrage", Request(Site.Sat));
+        Task<DataRow?> Card(Site s) => s.Data.Table("guests").FindAsync(DataQuery.Everything.Eq("email", "gina@example.org"));
+        await lead.PostForm("/admin/p/booking/guests/" + (await Card(lead))!.Id, ("name", "Gina Gast"), ("phone", "0151 lead"), ("country", "AT"), ("note", ""));
+        await member.PostForm("/admin/p/booking/guests/" + (await Card(member))!.Id, ("name", "Gina Gast"), ("phone", ""), ("country", ""), ("note", "Allergie"));
+        await member.Host.RunJobAsync("federation");
+        var (atLead, atMember) = ((await Card(lead))!, (await Card(member))!);
+        Assert.Equal(("0151 lead", "AT", "Allergie"), (atLead.Text("phone"), atLead.Text("country"), atLead.Text("note")));
+        Assert.Equal(("0151 lead", "AT"), (atMember.Text("phone"), atMember.Text("country")));
+    }
+
     [Theory]
     [InlineData("wrong", "https://lead.test", "Der API-Schlüssel wird von der Zentrale nicht angenommen.")]
     [InlineData("k-plain", "https://lead.test", "Dem API-Schlüssel fehlt das Recht „Buchungen: Personendaten“.")]
