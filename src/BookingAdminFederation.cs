@@ -238,7 +238,8 @@ public static partial class BookingAdminFederation
                 Ui.Stats(Ui.Stat(T("openRequests"), B.Num(open.Count), tone: open.Count > 0 ? UiTone.Warning : UiTone.Success, href: page + "/bookings"),
                     Ui.Stat(T("arrivalsToday"), B.Num(arrivals.Count)), Ui.Stat(T("departuresToday"), B.Num(departures.Count)), Ui.Stat(T("houses"), B.Num(houses.Count))),
                 List("openAll", open), Ui.Grid(320, List("arrivalsToday", arrivals), List("departuresToday", departures)),
-                Ui.Card(T("housesIn"), Ui.Table([Ui.Column(T("colKey")), Ui.Column(ctx.T("booking.bookings.colHouse")), Ui.Column(T("colLastReport"))], houses, emptyMessage: T("noHouse"))));
+                Ui.Card(T("housesIn"), Ui.Table([Ui.Column(T("colKey")), Ui.Column(ctx.T("booking.bookings.colHouse")), Ui.Column(T("colLastReport"))], houses,
+                    emptyMessage: T("noHouse", (ctx.Site.Origin ?? "").TrimEnd('/')))));
         }
         else
             body = Ui.Card(T("solo"), Ui.Text(T("soloText")), Ui.Button(T("setRole"), R + "_settings"));

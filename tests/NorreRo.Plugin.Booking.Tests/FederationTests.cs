@@ -92,6 +92,7 @@ public class FederationTests : IDisposable
     {
         var (lead, member) = await PairAsync();
         Assert.Contains("Mehrere Häuser verbinden", GuestTests.Html(await (await Site.LoadAsync()).Get("/admin/p/booking/federation")));
+        Assert.Contains("Adresse https://haus.example und Schlüssel", GuestTests.Html(await lead.Get("/admin/p/booking/federation")));
         await member.Post("/buchung/anfrage", Request(Site.Sat));
         var overview = GuestTests.Html(await lead.Get("/admin/p/booking/federation"));
         Assert.Contains("Häuser im Verbund", overview);
