@@ -2,7 +2,8 @@
  * Stand-in for the NorreRo CMS's in-process plug-in runtime (the CMS is not available). PluginHost
  * takes a plug-in's registrations through Configure and answers requests the way the CMS routes them:
  * public routes (methods, posts per minute, antiforgery), admin pages with the section's nav and the
- * settings form, page blocks, jobs and events run on request, and the operations API with its keys.
+ * settings form, page blocks (several on one page, comma-separated keys), jobs and events run on
+ * request, and the operations API with its keys.
  * Mail goes to one file per mail in the outbox folder. Nothing here knows about bookings.
  */
 using System.Globalization;
@@ -245,8 +246,13 @@ public sealed class PluginHost(SiteOptions? options = null) : IPluginBuilder, IA
             result = PluginResult.Json(await RaiseAsync(m.Groups[1].Value, req.Body.Length > 0 ? JsonNode.Parse(req.Body) : null, ct), 200);
         else if ((m = Regex.Match(path, "^/api/plugins/([^/]+)/ops(?:/(.+))?$")).Success)
             result = await OperationAsync(req, m.Groups[1].Value, m.Groups[2].Success ? m.Groups[2].Value : null, ct);
-        else if ((m = Regex.Match(path, "^/blocks/([^/]+)$")).Success && blocks.TryGetValue(m.Groups[1].Value, out var block))
-            result = PluginResult.Page(await block(Context(req, "guest", new BlockContext(req.Query)), ct), m.Groups[1].Value, null, []);
+        else if ((m = Regex.Match(path, "^/blocks/([^/]+)$")).Success && m.Groups[1].Value.Split(',') is var keys && keys.All(blocks.ContainsKey))
+        {
+            // One page holding the blocks in the order given, each with the same field values.
+            var html = new StringBuilder();
+            foreach (var key in keys) html.Append(await blocks[key](Context(req, "guest", new BlockContext(req.Query)), ct));
+            result = PluginResult.Page(html.ToString(), m.Groups[1].Value, null, []);
+        }
         else if (Find(routes, path) is { } route)
             result = RouteCheck(route.Route, req) ?? await Run(route, Context(req, "guest"), ct);
         else
