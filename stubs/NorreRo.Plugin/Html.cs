@@ -2,7 +2,8 @@
  * Stand-in for the NorreRo CMS's admin renderer (the CMS is not available): draws a Ui tree as plain
  * HTML, one case per node kind. Null children are skipped; forms post back to the page they are on
  * (a form with its own Action is a GET filter to that address) and carry the antiforgery token;
- * a submit with a confirm text asks first.
+ * a submit with a confirm text asks first. The stylesheet defines the CMS theme's colour variables
+ * that the plug-in's own styles read.
  */
 using System.Net;
 using System.Text;
@@ -12,7 +13,11 @@ namespace NorreRo.Plugin.Runtime;
 
 internal static class Html
 {
-    private const string Css = "body{font:15px/1.45 system-ui,sans-serif;margin:0;display:flex;color:#1f2937}nav{width:220px;padding:16px;background:#f3f4f6;display:flex;flex-direction:column;gap:4px}"
+    private const string Css = ":root{--line:#e5e7eb;--border-strong:#9ca3af;--surface:#fff;--surface-2:#f3f4f6;--hover:#e5e7eb;--bg:#fff;--accent:#2563eb;"
+        + "--text-2:#4b5563;--text-muted:#6b7280;--muted:#6b7280;--ok:#16a34a;--ok-bg:#dcfce7;--ok-fg:#166534;--ok-line:#86efac;--warn-bg:#fef3c7;"
+        + "--warn-fg:#92400e;--warn-line:#fcd34d;--info-bg:#dbeafe;--info-fg:#1e40af;--info-line:#93c5fd;--err:#dc2626;--err-bg:#fee2e2;--err-fg:#991b1b;"
+        + "--err-line:#fca5a5;--err-text:#b91c1c}"
+        + "body{font:15px/1.45 system-ui,sans-serif;margin:0;display:flex;color:#1f2937}nav{width:220px;padding:16px;background:#f3f4f6;display:flex;flex-direction:column;gap:4px}"
         + "nav small{margin-top:10px;color:#6b7280}main{flex:1;padding:20px 28px;max-width:1200px}.stack,.inline,.grid{display:flex;flex-direction:column;gap:12px}.inline{flex-direction:row;flex-wrap:wrap;align-items:center}"
         + ".grid{display:grid}.columns{display:grid;grid-template-columns:2fr 1fr;gap:16px}.card{border:1px solid #e5e7eb;border-radius:10px;padding:14px 18px}table{border-collapse:collapse;width:100%}"
         + "td,th{border-bottom:1px solid #e5e7eb;padding:6px 8px;text-align:left;vertical-align:top}.right{text-align:right}.badge{border-radius:9px;padding:1px 8px;background:#e5e7eb;font-size:.85em}"
