@@ -2,7 +2,7 @@
  * Stand-in for the NorreRo CMS's PDF renderer (the CMS is not available; a renderer is not rebuilt):
  * PdfDocument collects titles, text lines and table rows, and PdfRenderer writes them as a plain
  * PDF 1.4 in the standard Helvetica fonts (WinAnsi text, uncompressed), page after page, with the
- * header lines on top of each page.
+ * header lines on top of each page. A cell's text wraps onto further lines of its row.
  */
 using System.Globalization;
 using System.Text;
@@ -53,7 +53,17 @@ public sealed class PdfRenderer
             y -= header.Count > 0 ? 10 : 0;
         }
         void Line(double height) { if (y - height < m) NewPage(); y -= height; }
-        string Fit(string s, double width, double size) => s.Length * size * 0.5 <= width ? s : s[..Math.Max(0, (int)(width / (size * 0.5)) - 1)] + "…";
+        // Words fill a line while they fit the width; a longer word is cut into pieces.
+        List<string> Wrap(string s, double width, double size)
+        {
+            var max = Math.Max(1, (int)(width / (size * 0.5)));
+            var lines = new List<string> { "" };
+            foreach (var piece in s.Split(' ').SelectMany(w => w.Chunk(max).Select(c => new string(c)).DefaultIfEmpty("")))
+                if (lines[^1].Length == 0) lines[^1] = piece;
+                else if (lines[^1].Length + 1 + piece.Length <= max) lines[^1] += " " + piece;
+                else lines.Add(piece);
+            return lines;
+        }
         NewPage();
         foreach (var (kind, text, rows) in doc.Items)
         {
@@ -67,14 +77,19 @@ public sealed class PdfRenderer
                 weights = row.Weights ?? weights;
                 if (row.Caption is { } c) { Line(14); Put(m, 10, false, c); }
                 if (row.Cells.Length == 0) continue;
-                Line(14);
                 var w = weights is { } ws && ws.Length == row.Cells.Length ? ws : Enumerable.Repeat(1.0, row.Cells.Length).ToArray();
-                var x = m;
-                for (var i = 0; i < row.Cells.Length; i++)
+                var widths = w.Select(x => (W - 2 * m) * x / w.Sum()).ToArray();
+                var cells = row.Cells.Select((c, i) => Wrap(c.Text.Replace('\n', ' '), widths[i] - 6, 9.5)).ToList();
+                // The row is as high as its longest cell.
+                for (var l = 0; l < cells.Max(c => c.Count); l++)
                 {
-                    var width = (W - 2 * m) * w[i] / w.Sum();
-                    Put(x, 9.5, row.IsHeader, Fit(row.Cells[i].Text.Replace('\n', ' '), width - 6, 9.5));
-                    x += width;
+                    Line(l == 0 ? 14 : 11.5);
+                    var x = m;
+                    for (var i = 0; i < cells.Count; i++)
+                    {
+                        if (l < cells[i].Count) Put(x, 9.5, row.IsHeader, cells[i][l]);
+                        x += widths[i];
+                    }
                 }
             }
         }
