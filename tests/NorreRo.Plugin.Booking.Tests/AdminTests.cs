@@ -172,7 +172,12 @@ public class AdminTests
         var b = (await BookingFlow.ListAsync(s.Data)).Single();
         Assert.Equal(($"Buchung {b.Number} angelegt.", BookingStatus.Confirmed, "admin"), (s.Flash, b.Status, b.Source));
         Assert.Single(s.Mails("Buchungsbestätigung"));
-        Assert.Equal("application/pdf", (await s.Get(res.Header("Location")!.Replace("https://haus.example", "") + "/pdf")).ContentType);
+        // The PDF's text in WinAnsi: the euro sign is the byte 0x80.
+        var pdf = Encoding.Latin1.GetString((await s.Get(res.Header("Location")!.Replace("https://haus.example", "") + "/pdf")).Body).Replace('\u0080', '€');
+        Assert.Contains("(Tom Telefon)", pdf);
+        Assert.Contains(B.Date(b.Arrival), pdf);
+        Assert.Contains(B.Date(b.Departure), pdf);
+        Assert.Contains($"({B.Money(b.Total)})", pdf);
     }
 
     [Fact]
@@ -286,14 +291,12 @@ public class AdminTests
     }
 
     [Fact]
-    public async Task The_settings_page_draws_the_declared_settings_and_saves_them()
+    public async Task The_settings_page_offers_the_declared_settings_and_the_plugin_works_with_their_values()
     {
-        var s = await Site.LoadAsync();
-        var page = Html(await s.Get(A + "_settings"));
+        var page = Html(await (await Site.LoadAsync()).Get(A + "_settings"));
         Assert.Contains("Währung", page);
         Assert.Contains("Rolle dieser Seite", page);
-        await s.PostForm(A + "_settings", ("currency", "CHF"), ("holdHours", "24"), ("mailThanks", ""));
-        Assert.Equal(("CHF", "0"), (s.Host.Options.Settings["currency"], s.Host.Options.Settings["mailThanks"]));
+        var s = await Site.LoadAsync(("currency", "CHF"));
         Assert.Equal("CHF 152", JsonNode.Parse((await s.Get($"/buchung/preis?einheit=apartment-b&anreise={B.Iso(Site.Sat.AddDays(-3))}&abreise={B.Iso(Site.Sat.AddDays(-2))}&lang=en")).Text)!["totalText"]!.ToString()[..7]);
     }
 }

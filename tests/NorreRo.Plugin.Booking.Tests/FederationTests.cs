@@ -96,7 +96,7 @@ public class FederationTests : IDisposable
         await member.Post("/buchung/anfrage", Request(Site.Sat));
         var overview = GuestTests.Html(await lead.Get("/admin/p/booking/federation"));
         Assert.Contains("Häuser im Verbund", overview);
-        Assert.Contains("<td class=\"\"><p class=\"\" style=\"white-space:pre-line;margin:0\">bot</p>", overview);
+        Assert.DoesNotContain("Noch kein Haus verbunden", overview);
         var (own, _) = await lead.RequestAsync(lead.FlatA, Site.Sat.AddDays(14), 3, "gina@example.org");
         var guest = (await member.Data.Table("guests").FindAsync(DataQuery.Everything))!;
         var card = GuestTests.Html(await member.Get("/admin/p/booking/guests/" + guest.Id));

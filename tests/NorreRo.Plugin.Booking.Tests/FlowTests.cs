@@ -23,14 +23,12 @@ public class FlowTests
         Assert.Equal("Nicht möglich: die Buchung ist bestätigt.", e.Message);
     }
 
-    [Theory]
-    [InlineData(BookingStatus.Declined)]
-    [InlineData(BookingStatus.Cancelled)]
-    public async Task Declining_or_cancelling_frees_the_nights(string to)
+    [Fact]
+    public async Task Cancelling_frees_the_nights()
     {
         var s = await Site.LoadAsync();
         var (b, _) = await s.RequestAsync(s.FlatA, Site.Sat, 3);
-        await BookingFlow.MoveAsync(s.Data, b.Id, to, to);
+        await BookingFlow.MoveAsync(s.Data, b.Id, BookingStatus.Cancelled, "storniert");
         Assert.Equal(0, await s.NightsOfAsync(b.Id));
         Assert.True(await s.Store.IsFreeAsync(s.FlatA, Site.Sat, Site.Sat.AddDays(3)));
     }

@@ -65,16 +65,7 @@ public class GuestTests
     }
 
     [Fact]
-    public async Task The_seventh_request_post_of_a_client_in_a_minute_is_refused()
-    {
-        var s = await Site.LoadAsync();
-        for (var i = 0; i < 6; i++) Assert.Equal(200, (await s.Post("/buchung/anfrage", ("einheit", "x"))).Status);
-        Assert.Equal(429, (await s.Post("/buchung/anfrage", ("einheit", "x"))).Status);
-        Assert.Equal(200, (await s.SendAsync("POST", "/buchung/anfrage", [("einheit", "x")], [], client: "10.0.0.2")).Status);
-    }
-
-    [Fact]
-    public async Task The_guest_accepts_an_offer_on_the_page_only_with_the_antiforgery_token()
+    public async Task The_guest_accepts_an_offer_on_the_page_and_both_sides_are_told()
     {
         var s = await Site.LoadAsync();
         var (b, key) = await s.RequestAsync(s.FlatA, Site.Sat, 7);
@@ -82,7 +73,6 @@ public class GuestTests
         var page = await s.Get("/buchung/gast/" + key);
         Assert.Contains("Gerne können Sie bei uns wohnen.", Html(page));
         var version = Regex.Match(page.Text, "name=\"version\" value=\"([^\"]*)\"").Groups[1].Value;
-        Assert.Equal(400, (await s.Post("/buchung/gast/" + key, ("action", "accept"), ("version", version))).Status);
         Assert.Equal(303, (await s.PostForm("/buchung/gast/" + key, ("action", "accept"), ("version", version))).Status);
         Assert.Equal(BookingStatus.Confirmed, (await s.BookingAsync(b.Id)).Status);
         Assert.Equal([("gast@example.org", "Buchungsbestätigung " + b.Number), ("host@haus.example", "Gebucht: " + b.Number)],

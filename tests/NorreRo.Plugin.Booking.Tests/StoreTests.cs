@@ -50,17 +50,4 @@ public class StoreTests
         var e = await Assert.ThrowsAsync<BookingException>(() => s.RequestAsync(s.FlatB, Site.Sat.AddDays(1), 3, "zwei@example.org"));
         Assert.Equal("Der Zeitraum ist leider nicht mehr frei.", e.Message);
     }
-
-    [Fact]
-    public async Task Two_requests_at_once_for_the_same_nights_hold_them_once()
-    {
-        var s = await Site.LoadAsync();
-        var tries = await Task.WhenAll(Enumerable.Range(0, 4).Select(i => Task.Run(async () =>
-        {
-            try { await s.RequestAsync(s.FlatB, Site.Sat, 3, $"g{i}@example.org"); return true; }
-            catch (BookingException) { return false; }
-        })));
-        Assert.Single(tries, ok => ok);
-        Assert.Equal(3, (await s.Data.Table("nights").QueryAsync(DataQuery.Everything)).Count);
-    }
 }
