@@ -28,7 +28,6 @@ public record UiNode(string Kind)
     public IReadOnlyList<UiNode> Below { get; init; } = [];
     public IReadOnlyList<UiColumn> Columns { get; init; } = [];
     public IReadOnlyList<UiOption> Options { get; init; } = [];
-    public IReadOnlyDictionary<string, string> Fields { get; init; } = new Dictionary<string, string>();
 }
 
 /// <summary>A table row; Key names it for search.</summary>

@@ -34,7 +34,7 @@ app.Run(async ctx =>
     var text = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
     var query = ctx.Request.Query.ToDictionary(q => q.Key, q => q.Value.ToString());
     var (status, body) = await api.HandleAsync(ctx.Request.Method, ctx.Request.Path.Value ?? "/", query,
-        ctx.Request.Headers["apiKey"].FirstOrDefault() ?? query.GetValueOrDefault("apikey"), text.Length > 0 ? JsonNode.Parse(text) : null);
+        ctx.Request.Headers["apiKey"].FirstOrDefault(), text.Length > 0 ? JsonNode.Parse(text) : null);
     ctx.Response.StatusCode = status;
     ctx.Response.ContentType = "application/json";
     await ctx.Response.WriteAsync(body.ToJsonString());
