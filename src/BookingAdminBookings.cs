@@ -331,7 +331,7 @@ public static partial class BookingAdminBookings
                 Ui.Card(T("history"), Ui.Table([Ui.Column(T("colWhen")), Ui.Column(T("colWhat"))],
                     b.History.Reverse().Select(h => Ui.Row(BookingMail.Local(ctx.T, h.At), h.Status))))],
                 [Ui.Card(T("guestCard"),
-                    b.GuestId > 0 ? Ui.Link(b.Name, "/admin/p/booking/guests/" + b.GuestId) : Ui.Text(b.Name),
+                    b.GuestId > 0 ? Ui.Link(b.Name, R + "guests/" + b.GuestId) : Ui.Text(b.Name),
                     Ui.Text(b.Email), Ui.Text(b.Phone),
                     b.Message.Length > 0 ? Ui.Text(T("message") + ": " + b.Message, UiTone.Muted) : null),
                 Ui.Card(T("hostNote"), Ui.Form(Ui.TextArea("host_note", T("hostNote"), b.HostNote, rows: 4),
