@@ -134,16 +134,21 @@ public static partial class BookingPublic
 
     /// <summary>The stay a form or query names: the range ("zeitraum" as from..to, else anreise and
     /// abreise), the party and the chosen optional fees ("extras", a comma list of fee ids).</summary>
-    internal static (DateOnly? From, DateOnly? To, int Adults, int Children, long[] Extras) StayOf(Func<string, string> value)
+    internal static (DateOnly? From, DateOnly? To, int Adults, int Children, long[] Extras) StayOf(
+        Func<string, string> value)
     {
         var range = value("zeitraum").Split("..");
+        // A count that does not parse takes its default; one that does is kept within 0..50.
         int Count(string k, int def) => int.TryParse(value(k), out var n) ? Math.Clamp(n, 0, 50) : def;
-        return (B.Day(range.Length == 2 ? range[0] : value("anreise")), B.Day(range.Length == 2 ? range[1] : value("abreise")),
+        return (B.Day(range.Length == 2 ? range[0] : value("anreise")),
+            B.Day(range.Length == 2 ? range[1] : value("abreise")),
             Count("erwachsene", 1), Count("kinder", 0),
-            [.. value("extras").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out var id) ? id : 0).Where(id => id > 0)]);
+            [.. value("extras").Split(',', StringSplitOptions.RemoveEmptyEntries)
+                .Select(x => long.TryParse(x, out var id) ? id : 0).Where(id => id > 0)]);
     }
 
-    /// <summary>Die Anfrage aus dem Formular: geprüft, mit vorgemerkten Nächten und je einer Mail an Gast und Gastgeber.</summary>
+    /// <summary>Die Anfrage aus dem Formular: geprüft, mit vorgemerkten Nächten und je einer Mail an
+    /// Gast und Gastgeber.</summary>
     private static async Task<PluginResult> RequestAsync(IPluginContext ctx, CancellationToken ct)
     {
         var f = ctx.Request;
@@ -152,6 +157,7 @@ public static partial class BookingPublic
         var unit = await store.UnitBySlugAsync(B.Slug(f.F("einheit")), ct);
         var (from, to, adults, children, extras) = StayOf(f.F);
         var (name, email, cur) = (B.Clip(f.F("name"), 120), f.F("email").Trim(), BookingPlugin.Currency(ctx));
+        // The first thing missing or wrong in the form is the problem the guest is shown.
         var problem = unit is not { Active: true } ? t("booking.public.chooseUnit")
             : from is null || to is null ? t("booking.public.datesNeeded")
             : from < B.Today ? t("booking.public.pastArrival")
@@ -161,27 +167,42 @@ public static partial class BookingPublic
         if (problem is null)
             try
             {
-                var (b, key) = await BookingFlow.RequestAsync(ctx.Data, new(unit!, new Stay(from!.Value, to!.Value, adults, children, extras), name, email,
-                    f.F("telefon"), f.F("nachricht"), t("booking.fmt.lang")), BookingPlugin.HoldHours(ctx), cur, ct, tr: t);
+                // The flow checks the stay against the rules and holds the nights for the hold
+                // time; a refusal comes back as a BookingException with its text.
+                var (b, key) = await BookingFlow.RequestAsync(ctx.Data,
+                    new(unit!, new Stay(from!.Value, to!.Value, adults, children, extras), name, email,
+                        f.F("telefon"), f.F("nachricht"), t("booking.fmt.lang")),
+                    BookingPlugin.HoldHours(ctx), cur, ct, tr: t);
+                // Guest and host get their mails from the same values; the guest's outcome is noted.
                 var values = BookingMail.Values(ctx, b, unit, await store.PropertyAsync(unit!.PropertyId, ct), key);
                 var sent = await BookingMail.SendAsync(ctx, BookingMail.RequestGuest, b.Email, values, ct);
                 await BookingMail.SendAsync(ctx, BookingMail.RequestHost, BookingPlugin.NotifyAddress(ctx), values, ct);
                 await BookingFlow.NoteAsync(ctx.Data, b.Id, "Mail an den Gast: " + sent, ct);
-                return Shell(t("booking.public.thanksTitle"), $"<p class=\"bk-kicker\">{B.H(t("booking.public.number", b.Number))}</p><h1>{t("booking.public.thanks")}</h1>"
-                    + $"<p class=\"bk-status\">{B.H(t("booking.public.leadNew", When(ctx, b.HoldUntil)))}</p>" + Bill(b.Lines, b.Total, cur, t)
+                // The thank-you page: number, how long the nights are held, the bill and the link
+                // to the guest's own page.
+                return Shell(t("booking.public.thanksTitle"),
+                    $"<p class=\"bk-kicker\">{B.H(t("booking.public.number", b.Number))}</p><h1>"
+                    + $"{t("booking.public.thanks")}</h1>"
+                    + $"<p class=\"bk-status\">"
+                    + $"{B.H(t("booking.public.leadNew", When(ctx, b.HoldUntil)))}</p>"
+                    + Bill(b.Lines, b.Total, cur, t)
                     + $"<p><a class=\"bk-btn\" href=\"{BookingFlow.GuestPath}{key}\">{t("booking.public.yourRequest")}</a></p>");
             }
             catch (BookingException e) { problem = e.Text(ctx); }
-        return Shell(t("booking.public.notSent"), $"<h1>{t("booking.public.notSent")}</h1><p class=\"bk-alert\">{B.H(problem)}</p>"
-            + $"<p><a class=\"bk-btn bk-btn-ghost\" href=\"{B.H(SafeBack(f.Header("Referer"), ctx))}\">{t("booking.public.backToForm")}</a></p>");
+        // Not sent: the problem and a way back to the page the form was on.
+        return Shell(t("booking.public.notSent"),
+            $"<h1>{t("booking.public.notSent")}</h1><p class=\"bk-alert\">{B.H(problem)}</p>"
+            + $"<p><a class=\"bk-btn bk-btn-ghost\" href=\"{B.H(SafeBack(f.Header("Referer"), ctx))}\">"
+            + $"{t("booking.public.backToForm")}</a></p>");
     }
 
-    /// <summary>Die Seite des Gastes zu seinem Schlüssel: Stand, Rechnung, Zahlung, Check-in und Gästemappe;
-    /// ein POST nimmt das Angebot an (es gilt die Version, die der Gast gesehen hat).</summary>
+    /// <summary>Die Seite des Gastes zu seinem Schlüssel: Stand, Rechnung, Zahlung, Check-in und
+    /// Gästemappe; ein POST nimmt das Angebot an (es gilt die Version, die der Gast gesehen hat).</summary>
     private static async Task<PluginResult> GuestAsync(IPluginContext ctx, CancellationToken ct)
     {
         var key = ctx.Request.R("key");
         var b = await BookingFlow.ByKeyAsync(ctx.Data, key, ct);
+        // A guide key opens the check-in and the guide only, never this page.
         if (b is null || await BookingFlow.IsGuideKeyAsync(ctx.Data, key, ct)) return PluginResult.NotFound();
         Tr t = ctx.T;
         var store = new BookingStore(ctx.Data);
@@ -191,96 +212,166 @@ public static partial class BookingPublic
         var open = b.Status == BookingStatus.Offer && b.OfferUntil > DateTime.UtcNow;
         string? problem = null;
         if (ctx.Request.IsPost && ctx.Request.Action == "accept" && open)
-                try
-                {
-                    var version = ctx.Request.F("version");
-                    b = await BookingFlow.MoveAsync(ctx.Data, b.Id, BookingStatus.Confirmed, "Angebot angenommen (Gast)", ct: ct,
-                        still: x => BookingFlow.OfferVersion(x) == version && x.OfferUntil > DateTime.UtcNow);
-                    var values = BookingMail.Values(ctx, b, unit, house, key);
-                    await BookingMail.SendAsync(ctx, BookingMail.Confirmed, b.Email, values, ct);
-                    await BookingMail.SendAsync(ctx, BookingMail.AcceptedHost, BookingPlugin.NotifyAddress(ctx), values, ct);
-                    return PluginResult.Redirect(BookingFlow.GuestPath + key);
-                }
-                catch (BookingException e) { problem = e.Text(ctx); }
+            try
+            {
+                // Accepted is the offer the guest saw, and only while it is valid; a changed or
+                // expired offer fails with its text.
+                var version = ctx.Request.F("version");
+                b = await BookingFlow.MoveAsync(ctx.Data, b.Id, BookingStatus.Confirmed, "Angebot angenommen (Gast)",
+                    ct: ct, still: x => BookingFlow.OfferVersion(x) == version && x.OfferUntil > DateTime.UtcNow);
+                var values = BookingMail.Values(ctx, b, unit, house, key);
+                await BookingMail.SendAsync(ctx, BookingMail.Confirmed, b.Email, values, ct);
+                await BookingMail.SendAsync(ctx, BookingMail.AcceptedHost, BookingPlugin.NotifyAddress(ctx), values, ct);
+                return PluginResult.Redirect(BookingFlow.GuestPath + key);
+            }
+            catch (BookingException e) { problem = e.Text(ctx); }
+        // Heading and lead follow the status; an offer past its time says it has expired.
         var sb = new StringBuilder($"<p class=\"bk-kicker\">{B.H(t("booking.public.number", b.Number))}</p><h1>")
-            .Append(t(b.Status switch { "offer" => "booking.public.ourOffer", "confirmed" or "cancelled" => "booking.public.yourBooking", _ => "booking.public.yourRequest" })).Append("</h1>")
+            .Append(t(b.Status switch
+            {
+                "offer" => "booking.public.ourOffer",
+                "confirmed" or "cancelled" => "booking.public.yourBooking",
+                _ => "booking.public.yourRequest",
+            })).Append("</h1>")
             .Append(problem is null ? "" : $"<p class=\"bk-alert\">{B.H(problem)}</p>")
             .Append($"<p class=\"bk-status bk-status-{b.Status}\">").Append(B.H(b.Status switch
             {
                 "request" => t("booking.public.leadRequest", When(ctx, b.HoldUntil)),
-                "offer" => open ? t("booking.public.leadOffer", When(ctx, b.OfferUntil)) : t("booking.public.offerExpired"),
+                "offer" => open ? t("booking.public.leadOffer", When(ctx, b.OfferUntil))
+                    : t("booking.public.offerExpired"),
                 _ => t("booking.public.lead" + char.ToUpperInvariant(b.Status[0]) + b.Status[1..]),
-            })).Append("</p><div class=\"bk-card\"><h2>").Append(B.H(unit?.Name + (house is null ? "" : ", " + house.Name))).Append("</h2><dl class=\"bk-facts\">")
-            .Append($"<dt>{t("booking.public.arrival")}</dt><dd>{B.Date(t, b.Arrival)}{(house?.CheckIn is { Length: > 0 } ci ? B.H(t("booking.public.fromTime", ci)) : "")}</dd>")
-            .Append($"<dt>{t("booking.public.departure")}</dt><dd>{B.Date(t, b.Departure)}{(house?.CheckOut is { Length: > 0 } co ? B.H(t("booking.public.untilTime", co)) : "")}</dd>")
-            .Append($"<dt>{t("booking.public.nights")}</dt><dd>{b.Nights}</dd><dt>{t("booking.public.guests")}</dt><dd>{B.H(Persons(t, b.Adults, b.Children))}</dd></dl>")
+            }))
+            // The stay: unit and house, arrival and departure with the house's times, nights,
+            // guests, and the bill.
+            .Append("</p><div class=\"bk-card\"><h2>")
+            .Append(B.H(unit?.Name + (house is null ? "" : ", " + house.Name)))
+            .Append("</h2><dl class=\"bk-facts\">")
+            .Append($"<dt>{t("booking.public.arrival")}</dt><dd>{B.Date(t, b.Arrival)}"
+                + $"{(house?.CheckIn is { Length: > 0 } ci
+                    ? B.H(t("booking.public.fromTime", ci)) : "")}</dd>")
+            .Append($"<dt>{t("booking.public.departure")}</dt><dd>{B.Date(t, b.Departure)}"
+                + $"{(house?.CheckOut is { Length: > 0 } co
+                    ? B.H(t("booking.public.untilTime", co)) : "")}</dd>")
+            .Append($"<dt>{t("booking.public.nights")}</dt><dd>{b.Nights}</dd><dt>"
+                + $"{t("booking.public.guests")}</dt><dd>"
+                + $"{B.H(Persons(t, b.Adults, b.Children))}</dd></dl>")
             .Append(Bill(b.Lines, b.Total, cur, t)).Append("</div>");
+        // A valid offer can be accepted here; the form carries the offer's version.
         if (open)
-            sb.Append($"<form method=\"post\" class=\"bk-accept\">{ctx.Request.Antiforgery}<input type=\"hidden\" name=\"action\" value=\"accept\">")
-              .Append($"<input type=\"hidden\" name=\"version\" value=\"{BookingFlow.OfferVersion(b)}\"><p class=\"bk-muted\">{t("booking.public.acceptNote")}</p>")
-              .Append($"<button class=\"btn bk-btn\" type=\"submit\">{t("booking.public.acceptButton")}</button></form>");
+            sb.Append($"<form method=\"post\" class=\"bk-accept\">{ctx.Request.Antiforgery}"
+                  + $"<input type=\"hidden\" name=\"action\" value=\"accept\">")
+              .Append($"<input type=\"hidden\" name=\"version\" value=\""
+                  + $"{BookingFlow.OfferVersion(b)}\"><p class=\"bk-muted\">"
+                  + $"{t("booking.public.acceptNote")}</p>")
+              .Append($"<button class=\"btn bk-btn\" type=\"submit\">"
+                  + $"{t("booking.public.acceptButton")}</button></form>");
         if (b.Status == BookingStatus.Confirmed)
         {
+            // Payment: deposit and rest (or the whole amount) with their due days, what is paid
+            // and open, the site's payment details with the booking number as reference, the PDF.
             var plan = await BookingPayments.PlanAsync(ctx, b, ct);
             var split = plan.Deposit > 0 && plan.Deposit < plan.Total;
-            sb.Append($"<div class=\"bk-card\"><h2>{t("booking.public.payment")}</h2><dl class=\"bk-facts\">")
-              .Append(split ? $"<dt>{t("booking.public.deposit")}</dt><dd>{B.H(t("booking.public.dueBy", B.Money(t, plan.Deposit, cur), B.Date(t, plan.DepositDue)))}</dd>" : "")
-              .Append($"<dt>{t(split ? "booking.public.rest" : "booking.public.totalAmount")}</dt><dd>{B.H(t("booking.public.dueBy", B.Money(t, split ? plan.Rest : plan.Total, cur), B.Date(t, split ? plan.RestDue : plan.DepositDue)))}</dd>")
-              .Append($"<dt>{t("booking.public.paid")}</dt><dd>{B.H(B.Money(t, plan.Paid, cur))}</dd><dt>{t("booking.public.open")}</dt><dd>{B.H(B.Money(t, plan.Open, cur))}</dd></dl>")
-              .Append(ctx.Settings.Get(BookingPlugin.PaymentInfoKey) is { Length: > 0 } info ? $"<p class=\"bk-pre\">{B.H(info)}</p><p>{B.H(t("booking.public.reference", b.Number))}</p>" : "")
-              .Append($"<p><a class=\"bk-btn bk-btn-ghost\" href=\"{BookingFlow.GuestPath}{key}/pdf\">{t("booking.public.pdf")}</a></p></div>");
+            sb.Append($"<div class=\"bk-card\"><h2>"
+                  + $"{t("booking.public.payment")}</h2><dl class=\"bk-facts\">")
+              .Append(split ? $"<dt>{t("booking.public.deposit")}</dt><dd>"
+                  + $"{B.H(t("booking.public.dueBy", B.Money(t, plan.Deposit, cur),
+                      B.Date(t, plan.DepositDue)))}</dd>" : "")
+              .Append($"<dt>{t(split ? "booking.public.rest" : "booking.public.totalAmount")}</dt><dd>"
+                  + $"{B.H(t("booking.public.dueBy", B.Money(t, split ? plan.Rest : plan.Total, cur),
+                      B.Date(t, split ? plan.RestDue : plan.DepositDue)))}</dd>")
+              .Append($"<dt>{t("booking.public.paid")}</dt><dd>"
+                  + $"{B.H(B.Money(t, plan.Paid, cur))}</dd><dt>"
+                  + $"{t("booking.public.open")}</dt><dd>{B.H(B.Money(t, plan.Open, cur))}</dd></dl>")
+              .Append(ctx.Settings.Get(BookingPlugin.PaymentInfoKey) is { Length: > 0 } info
+                  ? $"<p class=\"bk-pre\">{B.H(info)}</p><p>"
+                    + $"{B.H(t("booking.public.reference", b.Number))}</p>" : "")
+              .Append($"<p><a class=\"bk-btn bk-btn-ghost\" href=\"{BookingFlow.GuestPath}{key}/pdf\">"
+                  + $"{t("booking.public.pdf")}</a></p></div>");
+            // Check-in: done (with the arrival time given) or still to do, and the way to it.
             var row = await ctx.Data.Table("bookings").GetAsync(b.Id, ct);
             var done = row?.Timestamp("checkin_at") is not null;
             sb.Append($"<div class=\"bk-card\"><h2>{t("booking.public.checkinTitle")}</h2><p>")
-              .Append(done ? t("booking.public.checkinDone") + B.H(row!.Text("arrival_time") is { Length: > 0 } at ? " " + t("booking.public.arrivalAt", BookingCheckin.ArrivalText(t, at)) : "") : t("booking.public.checkinPrompt"))
-              .Append($"</p><p><a class=\"bk-btn\" href=\"{BookingFlow.GuestPath}{key}/checkin\">{t(done ? "booking.public.checkinChange" : "booking.public.checkinNow")}</a></p></div>")
+              .Append(done
+                  ? t("booking.public.checkinDone") + B.H(row!.Text("arrival_time") is { Length: > 0 } at
+                      ? " " + t("booking.public.arrivalAt", BookingCheckin.ArrivalText(t, at)) : "")
+                  : t("booking.public.checkinPrompt"))
+              .Append($"</p><p><a class=\"bk-btn\" href=\"{BookingFlow.GuestPath}{key}/checkin\">"
+                  + $"{t(done ? "booking.public.checkinChange" : "booking.public.checkinNow")}</a></p></div>")
               .Append($"<div class=\"bk-card\"><h2>{t("booking.public.yourArrival")}</h2>");
-            foreach (var (label, text) in new[] { ("booking.public.directions", house?.Directions), ("booking.public.houseRules", house?.HouseRules) })
-                if (text is { Length: > 0 }) sb.Append($"<h3>{t(label)}</h3><p class=\"bk-pre\">{B.H(text)}</p>");
-            if (b.Arrival.AddDays(-1) > B.Today) sb.Append($"<p class=\"bk-muted\">{t("booking.public.accessLater")}</p>");
+            // Arrival: directions and house rules always, access and wifi only from the day
+            // before arrival on.
+            foreach (var (label, text) in new[]
+                     { ("booking.public.directions", house?.Directions), ("booking.public.houseRules", house?.HouseRules) })
+                if (text is { Length: > 0 })
+                    sb.Append($"<h3>{t(label)}</h3><p class=\"bk-pre\">{B.H(text)}</p>");
+            if (b.Arrival.AddDays(-1) > B.Today)
+                sb.Append($"<p class=\"bk-muted\">{t("booking.public.accessLater")}</p>");
             else
                 foreach (var (label, text) in new[] { ("booking.public.access", unit?.AccessInfo), ("booking.public.wifi", unit?.Wifi) })
-                    if (text is { Length: > 0 }) sb.Append($"<h3>{t(label)}</h3><p class=\"bk-pre\">{B.H(text)}</p>");
+                    if (text is { Length: > 0 })
+                        sb.Append($"<h3>{t(label)}</h3><p class=\"bk-pre\">{B.H(text)}</p>");
             sb.Append("</div>");
+            // The guide card shows only when a guide module says the booking has a guide.
             if (await BookingGuide.LinkAsync(ctx, b, unit, false, ct) is not null)
-                sb.Append($"<div class=\"bk-card\"><h2>{t("booking.public.guide")}</h2><p>{t("booking.public.guideText")}</p>")
-                  .Append($"<p><a class=\"bk-btn\" href=\"{BookingFlow.GuestPath}{key}/mappe\">{t("booking.public.guideOpen")}</a></p></div>");
+                sb.Append($"<div class=\"bk-card\"><h2>{t("booking.public.guide")}</h2><p>"
+                      + $"{t("booking.public.guideText")}</p>")
+                  .Append($"<p><a class=\"bk-btn\" href=\"{BookingFlow.GuestPath}{key}/mappe\">"
+                      + $"{t("booking.public.guideOpen")}</a></p></div>");
         }
         sb.Append($"<p class=\"bk-muted\">{t("booking.public.linkOnly")}</p>");
         return Shell(t("booking.public.number", b.Number), sb.ToString());
     }
 
-    /// <summary>Der Online-Check-in: je Person die Meldefelder des Profils. Mit dem Schlüssel der Gästemappe
-    /// lässt sich ein erledigter Check-in nicht mehr ändern und nichts an der Gästekarte merken.</summary>
+    /// <summary>Der Online-Check-in: je Person die Meldefelder des Profils. Mit dem Schlüssel der
+    /// Gästemappe lässt sich ein erledigter Check-in nicht mehr ändern und nichts an der Gästekarte
+    /// merken.</summary>
     private static async Task<PluginResult> CheckinAsync(IPluginContext ctx, CancellationToken ct)
     {
         var key = ctx.Request.R("key");
         var b = await BookingFlow.ByKeyAsync(ctx.Data, key, ct);
-        if (b is null || b.Status != BookingStatus.Confirmed || b.Departure < B.Today) return PluginResult.NotFound();
+        // Only a confirmed stay that is not over has a check-in.
+        if (b is null || b.Status != BookingStatus.Confirmed || b.Departure < B.Today)
+            return PluginResult.NotFound();
         Tr t = ctx.T;
         var guide = await BookingFlow.IsGuideKeyAsync(ctx.Data, key, ct);
         var unit = await new BookingStore(ctx.Data).UnitAsync(b.UnitId, ct);
-        var profile = BookingCheckin.ProfileFor(ctx, unit is null ? null : await new BookingStore(ctx.Data).PropertyAsync(unit.PropertyId, ct));
+        // The house's country chooses the profile, i.e. which fields are asked for.
+        var profile = BookingCheckin.ProfileFor(ctx,
+            unit is null ? null : await new BookingStore(ctx.Data).PropertyAsync(unit.PropertyId, ct));
         var row = (await ctx.Data.Table("bookings").GetAsync(b.Id, ct))!;
         var done = row.Timestamp("checkin_at") is not null;
-        var back = guide ? "" : $"<p><a class=\"bk-btn bk-btn-ghost\" href=\"{BookingFlow.GuestPath}{key}\">{t("booking.public.backToBooking")}</a></p>";
-        string Page(string body) => $"<p class=\"bk-kicker\">{B.H(t("booking.public.number", b.Number))}</p><h1>{t("booking.public.checkinTitle")}</h1>{body}{back}";
-        if (guide && done) return Shell(t("booking.public.checkinTitle"), Page($"<p class=\"bk-status bk-status-confirmed\">{t("booking.public.checkinDoneGuide")}</p>"));
+        // The way back to the booking page is offered to the booking's own key only.
+        var back = guide ? ""
+            : $"<p><a class=\"bk-btn bk-btn-ghost\" href=\"{BookingFlow.GuestPath}{key}\">"
+                + $"{t("booking.public.backToBooking")}</a></p>";
+        string Page(string body) => $"<p class=\"bk-kicker\">{B.H(t("booking.public.number", b.Number))}</p><h1>"
+            + $"{t("booking.public.checkinTitle")}</h1>{body}{back}";
+        if (guide && done)
+            return Shell(t("booking.public.checkinTitle"),
+                Page($"<p class=\"bk-status bk-status-confirmed\">{t("booking.public.checkinDoneGuide")}</p>"));
         List<Traveller> prefill;
         string? problem = null;
         if (ctx.Request.IsPost)
         {
+            // One entry per guest, at least one; a missing field sends the form back with what
+            // was typed.
             (prefill, problem) = BookingCheckin.Read(ctx.Request, profile, Math.Max(1, b.Adults + b.Children), t);
             if (problem is null)
             {
-                await BookingCheckin.SaveAsync(ctx.Data, b, prefill, ctx.Request.F("arrival_time"), ctx.Request.F("travel"),
+                await BookingCheckin.SaveAsync(ctx.Data, b, prefill,
+                    ctx.Request.F("arrival_time"), ctx.Request.F("travel"),
                     !guide && B.Checked(ctx.Request.F("remember")), ct, touchCard: !guide);
-                return Shell(t("booking.public.checkinTitle"), Page($"<p class=\"bk-status bk-status-confirmed\">{t("booking.public.checkinThanks")}</p>"));
+                return Shell(t("booking.public.checkinTitle"),
+                    Page($"<p class=\"bk-status bk-status-confirmed\">{t("booking.public.checkinThanks")}</p>"));
             }
         }
-        else prefill = done ? await BookingCheckin.TravellersAsync(ctx.Data, b.Id, ct) : await BookingCheckin.RememberedAsync(ctx.Data, b.GuestId, ct);
-        return Shell(t("booking.public.checkinTitle"), Page($"<p>{t("booking.public.checkinIntro")}</p>" + BookingCheckin.Form(profile, Math.Max(1, b.Adults + b.Children),
-            prefill, row.Text("arrival_time"), row.Text("travel"), ctx.Request.Antiforgery, problem, t, BookingFederation.Role(ctx) != "solo", !guide)));
+        // A check-in already done is shown to be changed; else what the guest card remembers.
+        else prefill = done ? await BookingCheckin.TravellersAsync(ctx.Data, b.Id, ct)
+            : await BookingCheckin.RememberedAsync(ctx.Data, b.GuestId, ct);
+        return Shell(t("booking.public.checkinTitle"), Page($"<p>{t("booking.public.checkinIntro")}</p>"
+            + BookingCheckin.Form(profile, Math.Max(1, b.Adults + b.Children), prefill,
+                row.Text("arrival_time"), row.Text("travel"), ctx.Request.Antiforgery, problem, t,
+                BookingFederation.Role(ctx) != "solo", !guide)));
     }
 
     /// <summary>
