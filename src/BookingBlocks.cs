@@ -327,32 +327,66 @@ var form=document.getElementById('anfrage');if(form)form.scrollIntoView({behavio
         var store = new BookingStore(ctx.Data);
         var units = (await store.UnitsAsync(ct)).Where(u => u.Active).ToList();
         var sb = new StringBuilder(PickerAssets);
-        Head(sb, "bk-request", F(ctx, "heading") is { Length: > 0 } h ? h : ctx.T("booking.block.requestHeading"), F(ctx, "intro"));
-        if (units.Count == 0) return sb.Append($"<p>{ctx.T("booking.block.noUnits")}</p></div></section>").ToString();
+        Head(sb, "bk-request", F(ctx, "heading") is { Length: > 0 } h ? h
+            : ctx.T("booking.block.requestHeading"), F(ctx, "intro"));
+        if (units.Count == 0)
+            return sb.Append($"<p>{ctx.T("booking.block.noUnits")}</p></div></section>").ToString();
+        // A unit fixed in the block is not offered as a choice; otherwise ?einheit= or the first
+        // unit is preselected.
         var fixedUnit = units.FirstOrDefault(u => u.Slug == F(ctx, "unit"));
         var chosen = fixedUnit ?? units.FirstOrDefault(u => u.Slug == Q(ctx, "einheit")) ?? units[0];
+        // Script reads each unit's house and id from this map to show only the optional fees that
+        // belong to the chosen unit.
         var map = new JsonObject();
         foreach (var u in units) map[u.Slug] = new JsonArray(u.PropertyId, u.Id);
-        sb.Append("<script type=\"application/json\" class=\"bk-units-json\">").Append(map.ToJsonString()).Append("</script>")
-          .Append($"<form id=\"anfrage\" class=\"bk-form\" method=\"post\" action=\"{BookingPublic.RequestPath}\" data-price=\"{BookingPlugin.PricePath}\" data-busy=\"{BusyPath}\"")
-          .Append($" data-t-taken=\"{B.H(ctx.T("booking.block.takenNote"))}\" data-t-total=\"{B.H(ctx.T("booking.public.total"))}\"")
-          .Append($" data-t-night=\"{B.H(ctx.T("booking.block.night"))}\" data-t-nights=\"{B.H(ctx.T("booking.block.nights"))}\"><div class=\"bk-row bk-row-stay\">")
-          .Append(fixedUnit is not null ? $"<input type=\"hidden\" name=\"einheit\" value=\"{B.H(fixedUnit.Slug)}\">"
-              : FormField(ctx.T("booking.block.unit"), "<select name=\"einheit\">" + string.Concat(units.Select(u =>
-                  $"<option value=\"{B.H(u.Slug)}\"{(u == chosen ? " selected" : "")}>{B.H(u.Name)} {B.H(ctx.T("booking.block.upTo", u.GuestsMax))}</option>")) + "</select>"));
-        Picker(sb, "zeitraum", ctx.T("booking.block.dates"), chosen.Slug, Q(ctx, "anreise") is { Length: > 0 } a ? a + ".." + Q(ctx, "abreise") : "", ctx.T("booking.block.pickDates"));
-        string Number(string name, string value, int min) => $"<input type=\"number\" name=\"{name}\" value=\"{value}\" min=\"{min}\" max=\"20\">";
-        sb.Append(FormField(ctx.T("booking.block.adults"), Number("erwachsene", "2", 1))).Append(FormField(ctx.T("booking.block.children"), Number("kinder", "0", 0))).Append("</div>");
-        foreach (var fee in (await Task.WhenAll(units.Select(u => u.PropertyId).Distinct().Select(p => store.FeesAsync(p, ct)))).SelectMany(f => f).Where(f => f.Optional))
-            sb.Append($"<label class=\"bk-check\" data-house=\"{fee.PropertyId}\" data-unit=\"{fee.UnitId}\"><input type=\"checkbox\" name=\"extras\" value=\"{fee.Id}\" data-fee=\"{fee.Id}\"> ")
-              .Append($"<span>{B.H(fee.Name)} ({B.H(B.Money(ctx.T, fee.Amount, BookingPlugin.Currency(ctx)))} {B.H(FeePer.Label(ctx.T, fee.Per))})</span></label>");
-        string Text(string name, string type, string label, bool required) => FormField(label, $"<input type=\"{type}\" name=\"{name}\"{(required ? " required" : "")}>");
-        sb.Append("<div class=\"bk-row\">").Append(Text("name", "text", ctx.T("booking.block.name"), true)).Append(Text("email", "email", ctx.T("booking.block.email"), true))
+        // The form carries the addresses of the price and busy routes and the texts Script writes
+        // into the price box.
+        sb.Append("<script type=\"application/json\" class=\"bk-units-json\">")
+          .Append(map.ToJsonString()).Append("</script>")
+          .Append($"<form id=\"anfrage\" class=\"bk-form\" method=\"post\" action=\"{BookingPublic.RequestPath}\""
+              + $" data-price=\"{BookingPlugin.PricePath}\" data-busy=\"{BusyPath}\"")
+          .Append($" data-t-taken=\"{B.H(ctx.T("booking.block.takenNote"))}\" data-t-total=\""
+              + $"{B.H(ctx.T("booking.public.total"))}\"")
+          .Append($" data-t-night=\"{B.H(ctx.T("booking.block.night"))}\" data-t-nights=\""
+              + $"{B.H(ctx.T("booking.block.nights"))}\"><div class=\"bk-row bk-row-stay\">")
+          .Append(fixedUnit is not null
+              ? $"<input type=\"hidden\" name=\"einheit\" value=\"{B.H(fixedUnit.Slug)}\">"
+              : FormField(ctx.T("booking.block.unit"), "<select name=\"einheit\">"
+                  + string.Concat(units.Select(u =>
+                      $"<option value=\"{B.H(u.Slug)}\"{(u == chosen ? " selected" : "")}>"
+                      + $"{B.H(u.Name)} {B.H(ctx.T("booking.block.upTo", u.GuestsMax))}</option>"))
+                  + "</select>"));
+        // Dates asked for by ?anreise= and ?abreise= fill the picker.
+        Picker(sb, "zeitraum", ctx.T("booking.block.dates"), chosen.Slug,
+            Q(ctx, "anreise") is { Length: > 0 } a ? a + ".." + Q(ctx, "abreise") : "",
+            ctx.T("booking.block.pickDates"));
+        string Number(string name, string value, int min)
+            => $"<input type=\"number\" name=\"{name}\" value=\"{value}\" min=\"{min}\" max=\"20\">";
+        sb.Append(FormField(ctx.T("booking.block.adults"), Number("erwachsene", "2", 1)))
+          .Append(FormField(ctx.T("booking.block.children"), Number("kinder", "0", 0))).Append("</div>");
+        // One box per optional fee of the houses offered, marked with its house and unit for Script.
+        foreach (var fee in (await Task.WhenAll(units.Select(u => u.PropertyId).Distinct()
+                     .Select(p => store.FeesAsync(p, ct)))).SelectMany(f => f).Where(f => f.Optional))
+            sb.Append($"<label class=\"bk-check\" data-house=\"{fee.PropertyId}\" data-unit=\""
+                  + $"{fee.UnitId}\"><input type=\"checkbox\" name=\"extras\" value=\""
+                  + $"{fee.Id}\" data-fee=\"{fee.Id}\"> ")
+              .Append($"<span>{B.H(fee.Name)} ({B.H(B.Money(ctx.T, fee.Amount, BookingPlugin.Currency(ctx)))} "
+                  + $"{B.H(FeePer.Label(ctx.T, fee.Per))})</span></label>");
+        string Text(string name, string type, string label, bool required)
+            => FormField(label, $"<input type=\"{type}\" name=\"{name}\"{(required ? " required" : "")}>");
+        // Contact, message and consent; the submit button stays disabled until the price says the
+        // stay can be requested.
+        sb.Append("<div class=\"bk-row\">").Append(Text("name", "text", ctx.T("booking.block.name"), true))
+          .Append(Text("email", "email", ctx.T("booking.block.email"), true))
           .Append(Text("telefon", "tel", ctx.T("booking.block.phone"), false)).Append("</div>")
-          .Append(FormField(ctx.T("booking.block.message"), "<textarea name=\"nachricht\" rows=\"3\"></textarea>"))
-          .Append($"<label class=\"bk-check\"><input type=\"checkbox\" name=\"consent\" value=\"1\" required> <span>{ctx.T("booking.block.consent")} ")
-          .Append($"(<a href=\"{B.H(ctx.Settings.Get(BookingPlugin.PrivacyKey) ?? "/datenschutz")}\">{ctx.T("booking.block.privacy")}</a>)</span></label>")
-          .Append($"<div class=\"bk-price\"></div><p><button class=\"btn bk-btn\" type=\"submit\" disabled>{ctx.T("booking.block.submit")}</button></p></form>")
+          .Append(FormField(ctx.T("booking.block.message"),
+              "<textarea name=\"nachricht\" rows=\"3\"></textarea>"))
+          .Append($"<label class=\"bk-check\"><input type=\"checkbox\" name=\"consent\" value=\"1\" required> <span>"
+              + $"{ctx.T("booking.block.consent")} ")
+          .Append($"(<a href=\"{B.H(ctx.Settings.Get(BookingPlugin.PrivacyKey) ?? "/datenschutz")}\">"
+              + $"{ctx.T("booking.block.privacy")}</a>)</span></label>")
+          .Append($"<div class=\"bk-price\"></div><p><button class=\"btn bk-btn\" type=\"submit\" disabled>"
+              + $"{ctx.T("booking.block.submit")}</button></p></form>")
           .Append("<script>").Append(Script).Append("</script></div></section>");
         return sb.ToString();
     }
@@ -363,29 +397,50 @@ var form=document.getElementById('anfrage');if(form)form.scrollIntoView({behavio
     {
         var store = new BookingStore(ctx.Data);
         var units = await store.UnitsAsync(ct);
-        var unit = units.FirstOrDefault(u => u.Active && u.Slug == (F(ctx, "unit") is { Length: > 0 } s ? s : Q(ctx, "einheit"))) ?? units.FirstOrDefault(u => u.Active);
+        // The block's unit, else the one asked for by ?einheit=, else the first active unit.
+        var unit = units.FirstOrDefault(u => u.Active
+                && u.Slug == (F(ctx, "unit") is { Length: > 0 } s ? s : Q(ctx, "einheit")))
+            ?? units.FirstOrDefault(u => u.Active);
         var sb = new StringBuilder();
-        Head(sb, "bk-calendar", F(ctx, "heading") is { Length: > 0 } h ? h : unit is null ? ctx.T("booking.block.occupancy") : ctx.T("booking.block.occupancyOf", unit.Name), "");
-        if (unit is null) return sb.Append($"<p>{ctx.T("booking.block.noUnits")}</p></div></section>").ToString();
+        Head(sb, "bk-calendar", F(ctx, "heading") is { Length: > 0 } h ? h
+            : unit is null ? ctx.T("booking.block.occupancy")
+            : ctx.T("booking.block.occupancyOf", unit.Name), "");
+        if (unit is null)
+            return sb.Append($"<p>{ctx.T("booking.block.noUnits")}</p></div></section>").ToString();
+        // The block shows 2, 3, 6 or 12 months; anything else gives 12.
         var months = int.TryParse(F(ctx, "months"), out var m) && m is 2 or 3 or 6 or 12 ? m : 12;
         var (today, first) = (B.Today, new DateOnly(B.Today.Year, B.Today.Month, 1));
         var taken = await store.TakenDaysAsync(unit, units, first, first.AddMonths(months), ct);
-        sb.Append($"<div class=\"bk-cal-wrap\"><div class=\"bk-cal-nav\" hidden><button type=\"button\" class=\"bk-cal-prev\" aria-label=\"{ctx.T("booking.block.prevMonth")}\">‹</button>")
-          .Append($"<button type=\"button\" class=\"bk-cal-next\" aria-label=\"{ctx.T("booking.block.nextMonth")}\">›</button></div><div class=\"bk-cal\" data-unit=\"{B.H(unit.Slug)}\">");
+        // CalendarScript pages through the months with these buttons and shows one or two at once.
+        sb.Append($"<div class=\"bk-cal-wrap\"><div class=\"bk-cal-nav\" hidden><button type=\"button\" class=\"bk-cal-prev\" aria-label=\""
+              + $"{ctx.T("booking.block.prevMonth")}\">‹</button>")
+          .Append($"<button type=\"button\" class=\"bk-cal-next\" aria-label=\""
+              + $"{ctx.T("booking.block.nextMonth")}\">›</button></div><div class=\"bk-cal\" data-unit=\""
+              + $"{B.H(unit.Slug)}\">");
         for (var month = first; month < first.AddMonths(months); month = month.AddMonths(1))
         {
+            // Weeks start on Monday; the days before the 1st are empty cells.
             sb.Append($"<div class=\"bk-month\"><h3>{B.H(B.Month(ctx.T, month))}</h3><table><thead><tr>")
               .Append(string.Concat(Enumerable.Range(1, 7).Select(d => $"<th>{B.H(B.DayName(ctx.T, d))}</th>")))
-              .Append("</tr></thead><tbody><tr>").Append(string.Concat(Enumerable.Repeat("<td class=\"bk-empty\"></td>", B.IsoDay(month.DayOfWeek) - 1)));
+              .Append("</tr></thead><tbody><tr>")
+              .Append(string.Concat(Enumerable.Repeat("<td class=\"bk-empty\"></td>",
+                  B.IsoDay(month.DayOfWeek) - 1)));
             for (var day = month; day.Month == month.Month; day = day.AddDays(1))
             {
                 if (day > month && B.IsoDay(day.DayOfWeek) == 1) sb.Append("</tr><tr>");
-                sb.Append(day < today ? "<td class=\"bk-past\">" : $"<td class=\"{(taken.Contains(day) ? "bk-taken" : "bk-free")}\" data-day=\"{B.Iso(day)}\">").Append(day.Day).Append("</td>");
+                // Past days cannot be chosen; the others carry their day for CalendarScript.
+                sb.Append(day < today ? "<td class=\"bk-past\">"
+                        : $"<td class=\"{(taken.Contains(day) ? "bk-taken" : "bk-free")}\" data-day=\""
+                            + $"{B.Iso(day)}\">")
+                  .Append(day.Day).Append("</td>");
             }
             sb.Append("</tr></tbody></table></div>");
         }
-        return sb.Append($"</div></div><div class=\"bk-legend\"><span><i class=\"bk-lg-free\"></i>{ctx.T("booking.block.free")}</span>")
-          .Append($"<span><i class=\"bk-lg-taken\"></i>{ctx.T("booking.block.taken")}</span></div><p class=\"bk-muted\">{ctx.T("booking.block.legend")}</p>")
+        return sb.Append($"</div></div><div class=\"bk-legend\"><span><i class=\"bk-lg-free\"></i>"
+              + $"{ctx.T("booking.block.free")}</span>")
+          .Append($"<span><i class=\"bk-lg-taken\"></i>"
+              + $"{ctx.T("booking.block.taken")}</span></div><p class=\"bk-muted\">"
+              + $"{ctx.T("booking.block.legend")}</p>")
           .Append("<script>").Append(CalendarScript).Append("</script></div></section>").ToString();
     }
 
@@ -398,20 +453,42 @@ var form=document.getElementById('anfrage');if(form)form.scrollIntoView({behavio
         var rates = await store.RatesAsync(units.Select(u => u.Id), ct);
         var link = F(ctx, "link") is { Length: > 0 } l ? l : "#anfrage";
         var sb = new StringBuilder();
-        Head(sb, "bk-units-block", F(ctx, "heading") is { Length: > 0 } h ? h : ctx.T("booking.block.unitsHeading"), F(ctx, "intro"));
-        if (units.Count == 0) return sb.Append($"<p>{ctx.T("booking.block.noUnits")}</p></div></section>").ToString();
+        Head(sb, "bk-units-block", F(ctx, "heading") is { Length: > 0 } h ? h
+            : ctx.T("booking.block.unitsHeading"), F(ctx, "intro"));
+        if (units.Count == 0)
+            return sb.Append($"<p>{ctx.T("booking.block.noUnits")}</p></div></section>").ToString();
         sb.Append("<div class=\"bk-units\">");
         foreach (var u in units)
         {
-            var from = rates.Where(r => r.UnitId == u.Id && r.Price > 0).Select(r => r.Price).Append(u.BasePrice).Where(p => p > 0).DefaultIfEmpty().Min();
-            var href = link.StartsWith('#') ? "?einheit=" + Uri.EscapeDataString(u.Slug) + link : link + (link.Contains('?') ? "&" : "?") + "einheit=" + Uri.EscapeDataString(u.Slug);
-            sb.Append("<article class=\"bk-unit\">").Append(u.Image.Length > 0 ? $"<img src=\"{B.H(u.Image)}\" alt=\"\" loading=\"lazy\">" : "")
+            // "From" is the lowest nightly price of the unit's rates and its base price, left out
+            // when there is none.
+            var from = rates.Where(r => r.UnitId == u.Id && r.Price > 0).Select(r => r.Price)
+                .Append(u.BasePrice).Where(p => p > 0).DefaultIfEmpty().Min();
+            // The button adds ?einheit= to the link: before an anchor on this page, else to the
+            // link's own query.
+            var href = link.StartsWith('#') ? "?einheit=" + Uri.EscapeDataString(u.Slug) + link
+                : link + (link.Contains('?') ? "&" : "?") + "einheit=" + Uri.EscapeDataString(u.Slug);
+            sb.Append("<article class=\"bk-unit\">")
+              .Append(u.Image.Length > 0 ? $"<img src=\"{B.H(u.Image)}\" alt=\"\" loading=\"lazy\">" : "")
               .Append($"<div class=\"bk-unit-body\"><h3>{B.H(u.Name)}</h3>")
-              .Append(u.Description.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault() is { } line ? $"<p>{B.H(line)}</p>" : "")
-              .Append($"<p class=\"bk-muted\">{B.H(u.GuestsMax > u.GuestsStd ? ctx.T("booking.block.personsRange", u.GuestsStd, u.GuestsMax) : ctx.T("booking.block.persons", u.GuestsMax))}")
-              .Append(u.Bedrooms > 0 ? " · " + B.H(u.Bedrooms == 1 ? ctx.T("booking.block.bedroom") : ctx.T("booking.block.bedrooms", u.Bedrooms)) : "").Append("</p>")
-              .Append(from > 0 ? $"<p class=\"bk-from\">{B.H(ctx.T("booking.block.fromPerNight", B.Money(ctx.T, from, BookingPlugin.Currency(ctx))))}</p>" : "")
-              .Append($"<a class=\"btn bk-btn\" href=\"{B.H(href)}\">{B.H(F(ctx, "button") is { Length: > 0 } b ? b : ctx.T("booking.block.enquire"))}</a></div></article>");
+              // The first non-empty line of the description is its teaser.
+              .Append(u.Description.Split('\n',
+                      StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                  .FirstOrDefault() is { } line ? $"<p>{B.H(line)}</p>" : "")
+              .Append($"<p class=\"bk-muted\">{B.H(u.GuestsMax > u.GuestsStd
+                  ? ctx.T("booking.block.personsRange", u.GuestsStd, u.GuestsMax)
+                  : ctx.T("booking.block.persons", u.GuestsMax))}")
+              .Append(u.Bedrooms > 0
+                  ? " · " + B.H(u.Bedrooms == 1 ? ctx.T("booking.block.bedroom")
+                      : ctx.T("booking.block.bedrooms", u.Bedrooms)) : "")
+              .Append("</p>")
+              .Append(from > 0
+                  ? $"<p class=\"bk-from\">{B.H(ctx.T("booking.block.fromPerNight",
+                      B.Money(ctx.T, from, BookingPlugin.Currency(ctx))))}</p>"
+                  : "")
+              .Append($"<a class=\"btn bk-btn\" href=\"{B.H(href)}\">"
+                  + $"{B.H(F(ctx, "button") is { Length: > 0 } b ? b
+                      : ctx.T("booking.block.enquire"))}</a></div></article>");
         }
         return sb.Append("</div></div></section>").ToString();
     }
