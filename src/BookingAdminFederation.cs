@@ -204,41 +204,64 @@ public static partial class BookingAdminFederation
         string T(string key, params object[] args) => ctx.T("booking.fed." + key, args);
         string Shown(string packed) => BookingStrings.Shown(ctx.T, packed);
         var role = BookingFederation.Role(ctx);
+        // A member's two buttons: probe the lead, or sync now; both report back as a flash.
         if (role == "member" && ctx.Request.IsPost)
         {
             if (ctx.Request.Action == "probe")
                 return await BookingFederation.ProbeAsync(ctx, ct) is { } failed
-                    ? PluginResult.Redirect(page, T("noConnection", Shown(failed)), true) : PluginResult.Redirect(page, T("connected"));
+                    ? PluginResult.Redirect(page, T("noConnection", Shown(failed)), true)
+                    : PluginResult.Redirect(page, T("connected"));
             var (guests, stays, taken, error) = await BookingFederation.SyncAsync(ctx, ct);
-            return error.Length > 0 ? PluginResult.Redirect(page, T("syncFailed", Shown(error)), true) : PluginResult.Redirect(page, T("synced", guests, stays, taken));
+            return error.Length > 0 ? PluginResult.Redirect(page, T("syncFailed", Shown(error)), true)
+                : PluginResult.Redirect(page, T("synced", guests, stays, taken));
         }
         UiNode body;
         if (role == "member")
         {
+            // The member's card: the lead's address, the last good sync, what waits to be sent
+            // and, while syncing fails, why.
             var (at, failures, error) = await BookingFederation.StateAsync(ctx.Data, ct);
             var (guests, stays) = await BookingFederation.WaitingAsync(ctx.Data, ct);
             body = Ui.Card(T("memberCard"),
-                Ui.Text(T("central") + ": " + (ctx.Settings.Get(BookingFederation.UrlKey) is { Length: > 0 } url ? url : T("notSet"))),
+                Ui.Text(T("central") + ": "
+                    + (ctx.Settings.Get(BookingFederation.UrlKey) is { Length: > 0 } url ? url : T("notSet"))),
                 Ui.Text(T("lastSynced") + ": " + When(ctx, at ?? DateTime.MinValue)),
-                Ui.Text(T("waiting") + ": " + (guests.Count == 1 ? T("oneGuest") : T("guests", guests.Count)) + ", " + (stays.Count == 1 ? T("oneBooking") : T("bookings", stays.Count))),
+                Ui.Text(T("waiting") + ": " + (guests.Count == 1 ? T("oneGuest") : T("guests", guests.Count))
+                    + ", " + (stays.Count == 1 ? T("oneBooking") : T("bookings", stays.Count))),
                 failures > 0 ? Ui.Text(T("lastFailed", Shown(error)), UiTone.Danger) : null,
-                Ui.Form(Ui.FormActions(Ui.Submit(T("syncNow"), UiButtonKind.Primary, "action", "sync"), Ui.Submit(T("probe"), UiButtonKind.Secondary, "action", "probe"))),
+                Ui.Form(Ui.FormActions(Ui.Submit(T("syncNow"), UiButtonKind.Primary, "action", "sync"),
+                    Ui.Submit(T("probe"), UiButtonKind.Secondary, "action", "probe"))),
                 Ui.Link(T("settings"), R + "_settings"));
         }
         else if (role == "lead")
         {
             var all = await EntriesAsync(ctx, ct);
             var today = B.Today;
-            var houses = (await ctx.Data.Table("remote_stays").QueryAsync(DataQuery.Everything, ct)).GroupBy(r => r.Text("site"))
-                .Select(g => Ui.Row(g.Key, g.First().Text("site_name"), When(ctx, g.Max(r => r.Timestamp("updated")) ?? DateTime.MinValue))).ToList();
-            UiNode List(string key, IEnumerable<Entry> list) => Ui.Card(T(key), Ui.Table(Columns(ctx), list.Select(e => Row(ctx, e)), emptyMessage: T("nobody")));
-            var (open, arrivals, departures) = (all.Where(IsOpen).ToList(), all.Where(e => e.Status == "confirmed" && e.Arrival == today).ToList(),
+            // One row per reporting house (its key), with its name and its latest report.
+            var houses = (await ctx.Data.Table("remote_stays").QueryAsync(DataQuery.Everything, ct))
+                .GroupBy(r => r.Text("site"))
+                .Select(g => Ui.Row(g.Key, g.First().Text("site_name"),
+                    When(ctx, g.Max(r => r.Timestamp("updated")) ?? DateTime.MinValue))).ToList();
+            UiNode List(string key, IEnumerable<Entry> list)
+                => Ui.Card(T(key), Ui.Table(Columns(ctx), list.Select(e => Row(ctx, e)),
+                    emptyMessage: T("nobody")));
+            // Today's traffic of all houses: open requests, arrivals and departures.
+            var (open, arrivals, departures) = (all.Where(IsOpen).ToList(),
+                all.Where(e => e.Status == "confirmed" && e.Arrival == today).ToList(),
                 all.Where(e => e.Status == "confirmed" && e.Departure == today).ToList());
             body = Ui.Stack(Tabs(ctx, "overview"),
-                Ui.Stats(Ui.Stat(T("openRequests"), B.Num(open.Count), tone: open.Count > 0 ? UiTone.Warning : UiTone.Success, href: page + "/bookings"),
-                    Ui.Stat(T("arrivalsToday"), B.Num(arrivals.Count)), Ui.Stat(T("departuresToday"), B.Num(departures.Count)), Ui.Stat(T("houses"), B.Num(houses.Count))),
-                List("openAll", open), Ui.Grid(320, List("arrivalsToday", arrivals), List("departuresToday", departures)),
-                Ui.Card(T("housesIn"), Ui.Table([Ui.Column(T("colKey")), Ui.Column(ctx.T("booking.bookings.colHouse")), Ui.Column(T("colLastReport"))], houses,
+                Ui.Stats(
+                    Ui.Stat(T("openRequests"), B.Num(open.Count),
+                        tone: open.Count > 0 ? UiTone.Warning : UiTone.Success, href: page + "/bookings"),
+                    Ui.Stat(T("arrivalsToday"), B.Num(arrivals.Count)),
+                    Ui.Stat(T("departuresToday"), B.Num(departures.Count)),
+                    Ui.Stat(T("houses"), B.Num(houses.Count))),
+                List("openAll", open),
+                Ui.Grid(320, List("arrivalsToday", arrivals), List("departuresToday", departures)),
+                // Without a house yet, the table says how a member connects: this site's address.
+                Ui.Card(T("housesIn"), Ui.Table(
+                    [Ui.Column(T("colKey")), Ui.Column(ctx.T("booking.bookings.colHouse")), Ui.Column(T("colLastReport"))],
+                    houses,
                     emptyMessage: T("noHouse", (ctx.Site.Origin ?? "").TrimEnd('/')))));
         }
         else
@@ -247,32 +270,43 @@ public static partial class BookingAdminFederation
     }
 
     /// <summary>„In anderen Häusern“: die Aufenthalte des Gastes in den anderen Häusern – bei der
-    /// Zentrale aus ihren Meldungen, bei einem Haus durch Nachfrage bei der Zentrale. Ohne Verbund null.</summary>
+    /// Zentrale aus ihren Meldungen, bei einem Haus durch Nachfrage bei der Zentrale. Ohne Verbund
+    /// null.</summary>
     internal static async Task<UiNode?> GuestCardAsync(IPluginContext ctx, string email, CancellationToken ct)
     {
         string T(string key, params object[] args) => ctx.T("booking.fed." + key, args);
         var role = BookingFederation.Role(ctx);
         if (role == "solo" || email.Length == 0) return null;
-        var stays = new List<(string House, string Number, string Unit, string Arrival, string Departure, string Status)>();
+        var stays = new List<(string House, string Number, string Unit, string Arrival, string Departure,
+            string Status)>();
         if (role == "lead") stays = await BookingFederation.StaysAsync(ctx, email, null, ct);
         else
         {
+            // A member asks the lead; an unreachable lead is said on the card, the page still shows.
             try
             {
                 var o = await BookingFederation.AskGuestAsync(ctx, email, ct);
-                foreach (var s in (o["stays"] as System.Text.Json.Nodes.JsonArray ?? []).OfType<System.Text.Json.Nodes.JsonObject>())
-                    stays.Add((s["house"]!.ToString(), s["number"]!.ToString(), s["unit"]!.ToString(), s["arrival"]!.ToString(), s["departure"]!.ToString(), s["status"]!.ToString()));
-                if (stays.Count == 0 && o["known"]?.GetValue<bool>() != true) return Ui.Card(T("otherHouses"), Ui.Empty(T("unknownThere")));
+                foreach (var s in (o["stays"] as System.Text.Json.Nodes.JsonArray ?? [])
+                             .OfType<System.Text.Json.Nodes.JsonObject>())
+                    stays.Add((s["house"]!.ToString(), s["number"]!.ToString(), s["unit"]!.ToString(),
+                        s["arrival"]!.ToString(), s["departure"]!.ToString(), s["status"]!.ToString()));
+                // A guest the lead has never heard of gets its own short note.
+                if (stays.Count == 0 && o["known"]?.GetValue<bool>() != true)
+                    return Ui.Card(T("otherHouses"), Ui.Empty(T("unknownThere")));
             }
             catch (HttpRequestException e)
             {
-                return Ui.Card(T("otherHouses"), Ui.Text(T("unreachable", BookingStrings.Shown(ctx.T, e.Message)), UiTone.Warning));
+                return Ui.Card(T("otherHouses"),
+                    Ui.Text(T("unreachable", BookingStrings.Shown(ctx.T, e.Message)), UiTone.Warning));
             }
         }
         return Ui.Card(T("otherHouses"), Ui.Table(
-            [Ui.Column(ctx.T("booking.bookings.colHouse")), Ui.Column(ctx.T("booking.bookings.colNumber")), Ui.Column(ctx.T("booking.bookings.colUnit")),
-             Ui.Column(ctx.T("booking.bookings.colPeriod")), Ui.Column(ctx.T("booking.bookings.colStatus"))],
-            stays.Select(s => Ui.Row(s.House, s.Number, s.Unit, B.Date(new Tr(ctx.T), s.Arrival) + " – " + B.Date(new Tr(ctx.T), s.Departure), StatusBadge(ctx, s.Status))),
+            [Ui.Column(ctx.T("booking.bookings.colHouse")), Ui.Column(ctx.T("booking.bookings.colNumber")),
+             Ui.Column(ctx.T("booking.bookings.colUnit")), Ui.Column(ctx.T("booking.bookings.colPeriod")),
+             Ui.Column(ctx.T("booking.bookings.colStatus"))],
+            stays.Select(s => Ui.Row(s.House, s.Number, s.Unit,
+                B.Date(new Tr(ctx.T), s.Arrival) + " – " + B.Date(new Tr(ctx.T), s.Departure),
+                StatusBadge(ctx, s.Status))),
             emptyMessage: T("noOtherStays")));
     }
 
