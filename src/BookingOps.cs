@@ -656,13 +656,18 @@ internal static partial class BookingOps
             var store = new BookingStore(ctx.Data);
             var unit = UnitOf(await store.UnitsAsync(ct), KeyOf(o, "unit"));
             var (from, to) = (B.Day(Day(o, "arrival"))!.Value, B.Day(Day(o, "departure"))!.Value);
-            var extras = (o["extras"] as JsonArray ?? []).Select(x => long.TryParse(x?.ToString(), out var id) ? id : 0).Where(x => x > 0).ToList();
+            // Die gewählten Zusatzleistungen als Liste von Gebühren-Ids; was keine Id ist, fällt weg.
+            var extras = (o["extras"] as JsonArray ?? []).Select(x => long.TryParse(x?.ToString(), out var id) ? id : 0)
+                .Where(x => x > 0).ToList();
             var cur = BookingPlugin.Currency(ctx);
-            var q = await store.QuoteAsync(unit.Id, new Stay(from, to, IntIn(o, "adults", 0, 50) ?? 2, IntIn(o, "children", 0, 50) ?? 0, extras), cur, ct)
+            // Der Preis wie für den Gast: die Regeln der Saison stehen als Probleme im Angebot.
+            var q = await store.QuoteAsync(unit.Id,
+                    new Stay(from, to, IntIn(o, "adults", 0, 50) ?? 2, IntIn(o, "children", 0, 50) ?? 0, extras), cur, ct)
                 ?? throw new Refused($"„{unit.Name}“ ist nicht buchbar (inaktiv).");
             // Frei heißt: keine Nacht im Fenster samt Pufferzeit belegt, wie beim Anfragen.
             var free = to > from && await store.IsFreeAsync(unit, from, to, ct);
-            return Answer("applied", $"{unit.Name}, {B.Date(from)} – {B.Date(to)}: {B.Money(q.Total, cur)}, {(free ? "frei" : "belegt")}"
+            return Answer("applied",
+                $"{unit.Name}, {B.Date(from)} – {B.Date(to)}: {B.Money(q.Total, cur)}, {(free ? "frei" : "belegt")}"
                     + (q.Ok ? "." : " – " + string.Join(" ", q.Problems)),
                 new JsonObject
                 {
@@ -693,22 +698,32 @@ internal static partial class BookingOps
             try
             {
                 string sent;
+                // Das Angebot geht mit einem neuen Schlüssel für den Link an den Gast.
                 if (to == "offer")
                 {
-                    b = await BookingFlow.OfferAsync(ctx.Data, b, Whole(o, "adjust_cents") ?? 0, Text(o, "adjust_text", 120) ?? "",
-                        IntIn(o, "valid_days", 1, 30) ?? BookingPlugin.OfferDays(ctx), ct);
-                    sent = await BookingAdminBookings.SendAsync(ctx, store, b, BookingMail.Offer, await BookingFlow.NewKeyAsync(ctx.Data, b.Id, ct), null, ct);
+                    b = await BookingFlow.OfferAsync(ctx.Data, b, Whole(o, "adjust_cents") ?? 0,
+                        Text(o, "adjust_text", 120) ?? "", IntIn(o, "valid_days", 1, 30) ?? BookingPlugin.OfferDays(ctx), ct);
+                    sent = await BookingAdminBookings.SendAsync(ctx, store, b, BookingMail.Offer,
+                        await BookingFlow.NewKeyAsync(ctx.Data, b.Id, ct), null, ct);
                 }
+                // Bestätigen, Ablehnen, Stornieren: die Mail nur mit notify; nur die Bestätigung
+                // bekommt einen neuen Schlüssel, Absage und Storno den Grund.
                 else
                 {
                     b = await BookingFlow.MoveAsync(ctx.Data, b.Id, to, BookingStatus.Label(to) + " über eine Operation", ct: ct);
                     sent = Flag(o, "notify") != true ? ""
-                        : await BookingAdminBookings.SendAsync(ctx, store, b, to switch { "confirmed" => BookingMail.Confirmed, "declined" => BookingMail.Declined, _ => BookingMail.Cancelled },
-                            to == "confirmed" ? await BookingFlow.NewKeyAsync(ctx.Data, b.Id, ct) : null, Text(o, "reason", 2000), ct);
+                        : await BookingAdminBookings.SendAsync(ctx, store, b,
+                            to switch
+                            {
+                                "confirmed" => BookingMail.Confirmed, "declined" => BookingMail.Declined, _ => BookingMail.Cancelled,
+                            },
+                            to == "confirmed" ? await BookingFlow.NewKeyAsync(ctx.Data, b.Id, ct) : null,
+                            Text(o, "reason", 2000), ct);
                 }
                 if (sent.Length > 0) await BookingFlow.NoteAsync(ctx.Data, b.Id, "Mail an den Gast: " + sent, ct);
                 ctx.Log($"Buchung {b.Number} → {to} über eine Operation");
-                return Answer("applied", $"{b.Number}: {BookingStatus.Label(b.Status)}" + (sent.Length > 0 ? $", Mail {sent}." : "."),
+                return Answer("applied",
+                    $"{b.Number}: {BookingStatus.Label(b.Status)}" + (sent.Length > 0 ? $", Mail {sent}." : "."),
                     new JsonObject { ["id"] = b.Id, ["number"] = b.Number, ["status"] = b.Status, ["total_cents"] = b.Total });
             }
             catch (BookingException e) { throw new Refused(e.Message); }
@@ -1700,14 +1715,19 @@ internal static partial class BookingOps
     private static async Task<System.Text.Json.Nodes.JsonNode> ChannelListAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
     {
         var units = (await new BookingStore(ctx.Data).UnitsAsync(ct)).ToDictionary(u => u.Id);
+        // Je Portal-Kalender: Einheit, Name, nur der Host der Adresse (sie trägt oft ein Token),
+        // wann zuletzt gelesen und geändert, der Fehler und die Konflikte als deutscher Text.
         var feeds = new JsonArray([.. (await BookingIcal.FeedsAsync(ctx.Data, ct)).Select(f => (JsonNode)new JsonObject
         {
-            ["id"] = f.Id, ["unit"] = f.UnitId, ["unit_name"] = units.GetValueOrDefault(f.UnitId)?.Name ?? "", ["name"] = f.Name,
-            ["host"] = Host(f.Url), ["last_read"] = Stamp(f.LastOk), ["last_change"] = Stamp(f.LastChange),
+            ["id"] = f.Id, ["unit"] = f.UnitId, ["unit_name"] = units.GetValueOrDefault(f.UnitId)?.Name ?? "",
+            ["name"] = f.Name, ["host"] = Host(f.Url), ["last_read"] = Stamp(f.LastOk), ["last_change"] = Stamp(f.LastChange),
             ["error"] = f.LastError.Length > 0 ? German(f.LastError) : null, ["events"] = f.Events,
-            ["conflicts"] = new JsonArray([.. f.Conflicts.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(c => (JsonNode)German(c))]),
+            ["conflicts"] = new JsonArray([.. f.Conflicts.Split('\n', StringSplitOptions.RemoveEmptyEntries)
+                .Select(c => (JsonNode)German(c))]),
             ["empty_kept"] = f.EmptySince is not null,
         })]);
+        // Rentlio: verbunden, der letzte Abgleich (ein Fehler, wenn er nicht „OK“ war) und je
+        // zugeordneter Einheit ihr Unit-Type und der Stand des Schließens.
         var (last, result) = await new BookingRentlio(ctx.Data).TaskRunAsync("pull", ct);
         var connected = BookingRentlio.Connected(ctx);
         var rentlio = new JsonObject
@@ -1716,8 +1736,9 @@ internal static partial class BookingOps
             ["error"] = last is not null && !result.StartsWith("OK", StringComparison.Ordinal) ? German(result) : null,
             ["map"] = new JsonArray([.. (await BookingRentlio.MapAsync(ctx.Data, ct)).Select(m => (JsonNode)new JsonObject
             {
-                ["unit"] = m.UnitId, ["unit_name"] = units.GetValueOrDefault(m.UnitId)?.Name ?? "", ["type"] = m.TypeId, ["type_name"] = m.TypeName,
-                ["property_name"] = m.PropertyName, ["closed_days"] = m.Closed.Count, ["pushed_at"] = Stamp(m.PushedAt),
+                ["unit"] = m.UnitId, ["unit_name"] = units.GetValueOrDefault(m.UnitId)?.Name ?? "",
+                ["type"] = m.TypeId, ["type_name"] = m.TypeName, ["property_name"] = m.PropertyName,
+                ["closed_days"] = m.Closed.Count, ["pushed_at"] = Stamp(m.PushedAt),
                 ["push_error"] = m.PushError.Length > 0 ? German(m.PushError) : null,
             })]),
         };
