@@ -52,7 +52,7 @@ public class FederationTests : IDisposable
     {
         var (lead, member) = await PairAsync();
         await member.Post("/buchung/anfrage", Request(Site.Sat));
-        Task<DataRow?> Card(Site s) => s.Data.Table("guests").FindAsync(DataQuery.Everything.Eq("email", "gina@example.org"));
+        Task<DataRow> Card(Site s) => s.Data.Table("guests").FindAsync(DataQuery.Everything.Eq("email", "gina@example.org"));
         await lead.PostForm("/admin/p/booking/guests/" + (await Card(lead))!.Id, ("name", "Gina Gast"), ("phone", "0151 lead"), ("country", "AT"), ("note", ""));
         await member.PostForm("/admin/p/booking/guests/" + (await Card(member))!.Id, ("name", "Gina Gast"), ("phone", ""), ("country", ""), ("note", "Allergie"));
         await member.Host.RunJobAsync("federation");
