@@ -443,10 +443,11 @@ public static partial class BookingAdmin
         var u = isNew ? null : all.FirstOrDefault(x => x.Id == Id(ctx));
         if (!isNew && u is null) return PluginResult.NotFound();
 
-        // A unit qualifies as a part only if it has no parts itself. This keeps composites one
-        // level deep, so A containing B containing C, or A containing itself through B, can never
-        // be saved.
+        // A unit qualifies as a part only if it has no parts itself, and a unit that is already a
+        // part of another takes no parts. This keeps composites one level deep, so A containing B
+        // containing C, or A containing itself through B, can never be saved.
         bool WithoutSubUnits(Unit o) => o.Contains.Count == 0;
+        var isPart = u is not null && all.Any(o => o.Contains.Contains(u.Id));
 
         if (ctx.Request.IsPost)
         {
@@ -519,7 +520,7 @@ public static partial class BookingAdmin
 
             // „Besteht aus": nur Einheiten desselben Objekts ohne eigene Teile,
             // keine Verweise auf sich. Gewählt wird per Checkbox.
-            var sub = all.Where(o => o.Id != u?.Id && o.PropertyId == house.Id && WithoutSubUnits(o)
+            var sub = all.Where(o => !isPart && o.Id != u?.Id && o.PropertyId == house.Id && WithoutSubUnits(o)
                                      && B.Checked(ctx.Request.F("contains_" + o.Id)))
                 .Select(o => B.Num(o.Id)).ToList();
             // Neue Teile nur, solange die Einheit selbst keine kommenden Nächte hat —
@@ -564,7 +565,7 @@ public static partial class BookingAdmin
         // property no longer match the save filter and are dropped.
         var cur = Cur(ctx);
         var houseId = u?.PropertyId ?? houses[0].Id;
-        var choices = all.Where(o => o.Id != u?.Id && o.PropertyId == houseId && WithoutSubUnits(o)).ToList();
+        var choices = all.Where(o => !isPart && o.Id != u?.Id && o.PropertyId == houseId && WithoutSubUnits(o)).ToList();
         // The block list and the block form appear only for a saved unit, because both post back
         // to units/{id}.
         var below = u is null ? null : Ui.Card(ctx.T("booking.admin.blocks"),

@@ -47,6 +47,9 @@ public class AdminTests
         Assert.Equal([s.FlatA.Id], studio.Contains);
         Assert.Equal((8050L, "studio"), (studio.BasePrice, studio.Slug));
         Assert.Contains("Studio", Html(await s.Get(A + "units")));
+        await s.PostForm(A + "units/" + s.FlatB.Id, ("name", s.FlatB.Name), ("property_id", B.Num(s.House)), ("active", "true"),
+            ("contains_" + s.FlatA.Id, "true"));
+        Assert.Empty((await s.Store.UnitAsync(s.FlatB.Id))!.Contains);
         await s.RequestAsync(s.FlatB, Site.Sat, 3);
         await s.PostForm(A + "units/" + s.FlatB.Id, ("action", "delete"));
         Assert.StartsWith("!Die Einheit hat noch belegte Nächte", s.Flash);
