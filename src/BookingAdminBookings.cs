@@ -51,7 +51,7 @@ public static partial class BookingAdminBookings
         // An unset "paymentInfo" setting becomes an empty string; the document title is the
         // localized booking title filled with the booking number.
         return BookingPrint.Result(
-            BookingPrint.Confirmation(lh, b, unit!, house, plan,
+            BookingPrint.Confirmation(lh, b, unit, house, plan,
                 ctx.Settings.Get("paymentInfo") ?? "", BookingPlugin.Currency(ctx)),
             ctx.T("booking.bookings.title", b.Number));
     }
