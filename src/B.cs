@@ -56,9 +56,9 @@ public static class B
         // The typographic minus becomes an ASCII hyphen first so the filter below keeps it.
         var cents = (s ?? "").Replace('−', '-');
         // Everything but ASCII digits, comma, dot and hyphen is dropped, so "€ 1.200,50" becomes
-        // "1.200,50"; text with none of these yields null.
+        // "1.200,50"; text without a digit, such as "-" or ".", yields null.
         cents = new string(cents.Where(c => char.IsAsciiDigit(c) || c is ',' or '-' or '.').ToArray());
-        if (cents.Length == 0)
+        if (!cents.Any(char.IsAsciiDigit))
         {
             return null;
         }
