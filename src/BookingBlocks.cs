@@ -47,7 +47,7 @@ var timer;function price(){clearTimeout(timer);timer=setTimeout(run,250)}
 var pk=f.querySelector('.mat-dp');
 function dates(){var z=f.elements.zeitraum&&f.elements.zeitraum.value.split('..');if(z&&z.length==2)return z;return[f.elements.anreise?f.elements.anreise.value:'',f.elements.abreise?f.elements.abreise.value:'']}
 function busy(){if(pk)pk.setAttribute('data-dp-busy-url',f.dataset.busy+'?einheit='+encodeURIComponent(unit()))}
-function run(){var z=dates(),a=z[0],d=z[1];box.textContent='';if(!a||!d)return;
+function run(){var z=dates(),a=z[0],d=z[1];box.textContent='';f.querySelector('button[type=submit]').disabled=true;if(!a||!d)return;
 var ex=[].map.call(f.querySelectorAll('[data-fee]:checked'),function(c){return c.dataset.fee}).join(',');
 var q='?einheit='+encodeURIComponent(unit())+'&anreise='+a+'&abreise='+d+'&erwachsene='+(f.elements.erwachsene.value||1)+'&kinder='+(f.elements.kinder.value||0)+'&extras='+ex;
 fetch(f.dataset.price+q,{headers:{Accept:'application/json'}}).then(function(r){return r.json()}).then(function(j){box.textContent='';
