@@ -607,11 +607,12 @@ public sealed class BookingStore
                 var needed = await NightsIn(tx, units, from, to, ct);
                 // Any hit aborts the transaction with booking.err.taken. The message carries up to
                 // five distinct dates formatted by B.Date, plus an ellipsis when more than five
-                // night rows collided.
+                // dates collided.
                 if (needed.Count > 0)
                 {
-                    var nope = needed.Select(n => n.Day).Distinct().OrderBy(x => x).Take(5).Select(B.Date);
-                    throw new UnavailableException("booking.err.taken", string.Join(", ", nope) + (needed.Count > 5 ? " …" : ""));
+                    var days = needed.Select(n => n.Day).Distinct().OrderBy(x => x).ToList();
+                    var nope = days.Take(5).Select(B.Date);
+                    throw new UnavailableException("booking.err.taken", string.Join(", ", nope) + (days.Count > 5 ? " …" : ""));
                 }
 
                 // The callback gets the transaction handle. The booking or block row it inserts is
