@@ -191,7 +191,7 @@ public static class Pricing
             if (stay.Children > 0)
                 who = who + ", " + (stay.Children == 1
                     ? t("booking.price.child") : t("booking.price.children", stay.Children))
-                    + (!f.TouristTax || f.Children == "full" ? ""
+                    + (!f.TouristTax || f.Children is not ("half" or "free") ? ""
                         : " " + (f.Children == "half" ? t("booking.price.childHalf") : t("booking.price.childFree")));
             parts.Add(who);
         }
