@@ -162,17 +162,18 @@ public static partial class BookingAdminMore
                 BookingAdmin.NotOnPhone(Ui.Column(ctx.T("booking.admin.colTurnover"), true))],
                 guests.Select(g =>
                 {
-                    // The stays column counts only confirmed bookings, but last arrival and
-                    // turnover use every booking of the guest whatever its status; a guest with
-                    // one confirmed stay and one later request shows 1 stay, the request's arrival
-                    // as last arrival and both totals summed.
-                    var mine = bookings.Where(b => b.GuestId == g.Id).ToList();
+                    // Stays, last arrival and turnover count only confirmed bookings; a guest with
+                    // one confirmed stay and one later request shows 1 stay, its arrival and its
+                    // total.
+                    var mine = bookings.Where(b => b.GuestId == g.Id && b.Status == "confirmed")
+                        .ToList();
                     // Contact shows the phone when it is non-empty, otherwise the email; a guest
-                    // without bookings shows a dash, because Max would throw on an empty list.
+                    // without confirmed bookings shows a dash, because Max would throw on an empty
+                    // list.
                     return Ui.TableRow(
                         Ui.Link(g.Name, R + "guests/" + g.Id, icon: "ti-user"),
                         Ui.Text(g.Phone.Length > 0 ? g.Phone : g.Email),
-                        Ui.Text(mine.Count(b => b.Status == "confirmed").ToString()),
+                        Ui.Text(mine.Count.ToString()),
                         BookingAdmin.NotOnPhone(Ui.Text(mine.Count == 0 ? "—" : mine.Max(b => b.Arrival).ToString("dd.MM.yyyy"))),
                         BookingAdmin.NotOnPhone(Ui.Text(ctx.Format(cur, mine.Sum(b => b.Total)))));
                 }), ctx.T("booking.admin.guestSearch"), 0, ctx.T("booking.admin.noGuests"))
