@@ -354,10 +354,17 @@ public static class BookingFlow
 
     public static async Task NoteAsync(IPluginData data, long id, string text, CancellationToken ct = default)
     {
-        Booking? b = await GetAsync(data, id, ct);
-        // A missing booking is ignored without error; the status is left alone.
-        if (b is null) return;
-        await data.Table("bookings").UpdateAsync(id, new Dictionary<string, object?> { ["history"] = AddHistory(b, text) }, ct);
+        // Read and write under the meta "__lock" row, as in MoveAsync, so a status change that
+        // commits meanwhile keeps its history entry.
+        await data.InTransactionAsync(async tx =>
+        {
+            await tx.Table("meta").UpdateWhereAsync(DataQuery.Everything.Eq("name", "__lock"),
+                new Dictionary<string, object?> { ["value"] = "" }, ct);
+            Booking? b = await GetAsync(tx, id, ct);
+            // A missing booking is ignored without error; the status is left alone.
+            if (b is null) return;
+            await tx.Table("bookings").UpdateAsync(id, new Dictionary<string, object?> { ["history"] = AddHistory(b, text) }, ct);
+        }, ct);
     }
 
     /// <summary>Neues Angebot schicken: die Korrekturzeile wird ersetzt, der
