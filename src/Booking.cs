@@ -79,7 +79,7 @@ public static class BookingStatus
     /// "booking.status.offer". Unknown text is returned unchanged rather than translated.
     /// </summary>
     public static string Label(Tr t, string s)
-        => Known(s) ? t("booking.status." + s, Array.Empty<object>()) : s;
+        => Known(s) ? t("booking.status." + s) : s;
 
     /// <summary>The tone a status badge carries.</summary>
     public static UiTone Tone(string s) => s switch
@@ -114,7 +114,7 @@ public sealed class BookingException : Exception
 
     /// <summary>The same notice in the host's language - otherwise the packed German Message.</summary>
     public string Text(IPluginContext ctx)
-        => BookingStrings.Has(key) ? BookingStrings.Shown(new Tr(ctx.T), BookingStrings.Pack(key, args)) : Message;
+        => BookingStrings.Has(key) ? BookingStrings.Shown(ctx.T, BookingStrings.Pack(key, args)) : Message;
 
     /// <summary>The notice in its lossless packed form.</summary>
     public string Packed => BookingStrings.Has(key) ? BookingStrings.Pack(key, args) : Message;

@@ -42,7 +42,7 @@ public static partial class BookingAdminFederation
     /// a date.
     /// </summary>
     private static string When(IPluginContext ctx, DateTime d) =>
-        d == DateTime.MinValue ? ctx.T("booking.fed.never") : BookingMail.Local(new Tr(ctx.T), d);
+        d == DateTime.MinValue ? ctx.T("booking.fed.never") : BookingMail.Local(ctx.T, d);
 
     /// <summary>
     /// Alle Verbund-Zeilen in einer Form: die <c>bookings</c>-Zeilen <b>und</b> die
@@ -116,11 +116,11 @@ public static partial class BookingAdminFederation
     /// </summary>
     private static string Period(IPluginContext ctx, Entry e) =>
         e.Arrival is { } a && e.Departure is { } d
-            ? $"{B.Date(new Tr(ctx.T), a)} – {B.Date(new Tr(ctx.T), d)} ({d.DayNumber - a.DayNumber})"
+            ? $"{B.Date(ctx.T, a)} – {B.Date(ctx.T, d)} ({d.DayNumber - a.DayNumber})"
             : "–";
 
     private static UiNode StatusBadge(IPluginContext ctx, string s) =>
-        Ui.Badge(BookingStatus.Label(new Tr(ctx.T), s), BookingStatus.Tone(s));
+        Ui.Badge(BookingStatus.Label(ctx.T, s), BookingStatus.Tone(s));
 
     /// <summary>
     /// The seven columns must stay in the same order as the cells built per row in AllAsync.
@@ -194,7 +194,7 @@ public static partial class BookingAdminFederation
         e.Guest,
         e.Unit,
         Period(ctx, e),
-        B.Money(new Tr(ctx.T), e.Total, e.Currency),
+        B.Money(ctx.T, e.Total, e.Currency),
         StatusBadge(ctx, e.Status));
 
     /// <summary>Die Verbund-Seite, je nach Rolle: für sich, Haus im Verbund oder Zentrale.</summary>
@@ -305,7 +305,7 @@ public static partial class BookingAdminFederation
              Ui.Column(ctx.T("booking.bookings.colUnit")), Ui.Column(ctx.T("booking.bookings.colPeriod")),
              Ui.Column(ctx.T("booking.bookings.colStatus"))],
             stays.Select(s => Ui.Row(s.House, s.Number, s.Unit,
-                B.Date(new Tr(ctx.T), s.Arrival) + " – " + B.Date(new Tr(ctx.T), s.Departure),
+                B.Date(ctx.T, s.Arrival) + " – " + B.Date(ctx.T, s.Departure),
                 StatusBadge(ctx, s.Status))),
             emptyMessage: T("noOtherStays")));
     }

@@ -192,10 +192,10 @@ public static class BookingCleaning
                 // Label of the stay that is ending: the booking number for bookings, the block's
                 // Reason for feed blocks, otherwise a generic stay label.
                 string? name(string owner) => owner[0] == 'b' && bookings.TryGetValue(long.Parse(owner[1..], CultureInfo.InvariantCulture), out Booking? b)
-                    ? all.Invoke("booking.clean.booking", b.Number)
+                    ? all("booking.clean.booking", b.Number)
                     : owner[0] == 'f' && blocks.TryGetValue(long.Parse(owner[1..], CultureInfo.InvariantCulture), out Block? bl)
                         ? bl.Reason
-                        : all.Invoke("booking.clean.stay");
+                        : all("booking.clean.stay");
 
                 // The stored row is matched on flat id and the day's text form, the same key
                 // SetAsync writes. If there is no row, the assignee and note are empty and done is

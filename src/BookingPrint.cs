@@ -105,48 +105,48 @@ public static class BookingPrint
         Property? house, PaymentPlan plan, string paymentInfo, string currency)
     {
         Tr t = lh.T;
-        var doc = new PrintLayout(lh, t.Invoke("booking.print.title", b.Number));
-        doc.Kicker(t.Invoke("booking.print.kicker", b.Number));
-        doc.Title(unit?.Name ?? t.Invoke("booking.print.accommodation"));
+        var doc = new PrintLayout(lh, t("booking.print.title", b.Number));
+        doc.Kicker(t("booking.print.kicker", b.Number));
+        doc.Title(unit?.Name ?? t("booking.print.accommodation"));
         // Multi-line addresses are flattened to one line with commas, and check-in or check-out
         // times are appended only when the house sets them.
-        doc.Facts((t.Invoke("booking.print.guest"), b.Name),
-            (t.Invoke("booking.print.accommodation"), unit?.Name + (house is null ? "" : ", " + house.Name)),
-            (t.Invoke("booking.print.address"), house?.Address.Replace("\n", ", ") ?? ""),
-            (t.Invoke("booking.print.arrival"), B.Weekday(t, b.Arrival) + " " + B.Date(t, b.Arrival) + (string.IsNullOrEmpty(house?.CheckIn) ? "" : ", " + t.Invoke("booking.print.from", house!.CheckIn!))),
-            (t.Invoke("booking.print.departure"), B.Weekday(t, b.Departure) + " " + B.Date(t, b.Departure) + (string.IsNullOrEmpty(house?.CheckOut) ? "" : ", " + t.Invoke("booking.print.until", house!.CheckOut!))),
-            (t.Invoke("booking.print.nights"), B.Num(b.Nights)),
-            (t.Invoke("booking.print.guests"), BookingMail.Persons(t, b.Adults, b.Children)),
-            (t.Invoke("booking.print.status"), BookingStatus.Label(t, b.Status)));
-        doc.Heading(t.Invoke("booking.print.price"));
+        doc.Facts((t("booking.print.guest"), b.Name),
+            (t("booking.print.accommodation"), unit?.Name + (house is null ? "" : ", " + house.Name)),
+            (t("booking.print.address"), house?.Address.Replace("\n", ", ") ?? ""),
+            (t("booking.print.arrival"), B.Weekday(t, b.Arrival) + " " + B.Date(t, b.Arrival) + (string.IsNullOrEmpty(house?.CheckIn) ? "" : ", " + t("booking.print.from", house!.CheckIn!))),
+            (t("booking.print.departure"), B.Weekday(t, b.Departure) + " " + B.Date(t, b.Departure) + (string.IsNullOrEmpty(house?.CheckOut) ? "" : ", " + t("booking.print.until", house!.CheckOut!))),
+            (t("booking.print.nights"), B.Num(b.Nights)),
+            (t("booking.print.guests"), BookingMail.Persons(t, b.Adults, b.Children)),
+            (t("booking.print.status"), BookingStatus.Label(t, b.Status)));
+        doc.Heading(t("booking.print.price"));
         // The column widths add up to 1; each stored line contributes its text, its detail string
         // and its amount, and the total row comes last.
-        doc.Table([t.Invoke("booking.print.item"), t.Invoke("booking.print.calc"), t.Invoke("booking.print.amount")],
+        doc.Table([t("booking.print.item"), t("booking.print.calc"), t("booking.print.amount")],
             [0.36, 0.44, 0.20], b.Lines.Select(l => new string[] { l.Text, l.Detail, B.Money(t, l.Amount, currency) })
-                .Append(new string[] { t.Invoke("booking.print.total"), "", B.Money(t, b.Total, currency) }).ToList());
+                .Append(new string[] { t("booking.print.total"), "", B.Money(t, b.Total, currency) }).ToList());
         if (b.Status == "confirmed")
         {
             // Nach der Bestätigung gehört zur Buchung die Zahlung: Anzahlung, die Restzahlung und was davon schon eingegangen ist.
-            doc.Heading(t.Invoke("booking.print.payment"));
+            doc.Heading(t("booking.print.payment"));
             var last = new List<string[]>();
             // Deposit and rest appear as two rows only when the deposit lies strictly between 0
             // and the total: with total 1000 and deposit 300 the rows are 300 and 700 due at
             // RestDue, while a deposit of 0 or at least 1000 gives one full-amount row of 1000 due
             // at DepositDue.
             if (plan.Deposit > 0 && plan.Deposit < b.Total)
-                last.Add([t.Invoke("booking.print.deposit"), t.Invoke("booking.print.due", B.Date(t, plan.DepositDue)), B.Money(t, plan.Deposit, currency)]);
-            last.Add([plan.Deposit > 0 && plan.Deposit < b.Total ? t.Invoke("booking.print.rest") : t.Invoke("booking.print.fullAmount"),
-                t.Invoke("booking.print.due", B.Date(t, plan.Deposit > 0 && plan.Deposit < b.Total ? plan.RestDue : plan.DepositDue)),
+                last.Add([t("booking.print.deposit"), t("booking.print.due", B.Date(t, plan.DepositDue)), B.Money(t, plan.Deposit, currency)]);
+            last.Add([plan.Deposit > 0 && plan.Deposit < b.Total ? t("booking.print.rest") : t("booking.print.fullAmount"),
+                t("booking.print.due", B.Date(t, plan.Deposit > 0 && plan.Deposit < b.Total ? plan.RestDue : plan.DepositDue)),
                 B.Money(t, b.Total - (plan.Deposit < b.Total ? plan.Deposit : 0), currency)]);
             if (plan.Paid > 0)
-                last.Add([t.Invoke("booking.print.paid"), "", B.Money(t, plan.Paid, currency)]);
+                last.Add([t("booking.print.paid"), "", B.Money(t, plan.Paid, currency)]);
             // The open amount never goes below zero: a total of 1000 with 1200 paid shows 0.
-            last.Add([t.Invoke("booking.print.open"), "", B.Money(t, Math.Max(0, b.Total - plan.Paid), currency)]);
+            last.Add([t("booking.print.open"), "", B.Money(t, Math.Max(0, b.Total - plan.Paid), currency)]);
             // Uses the same widths as the price table, so the columns of both tables line up.
-            doc.Table(["", "", t.Invoke("booking.print.amount")], [0.36, 0.44, 0.20], last);
+            doc.Table(["", "", t("booking.print.amount")], [0.36, 0.44, 0.20], last);
             // Payment instructions print only when not blank, followed by a reference line that
             // carries the booking number.
-            if (paymentInfo.Trim().Length > 0) doc.Body(paymentInfo.Trim() + "\n" + t.Invoke("booking.print.reference", b.Number));
+            if (paymentInfo.Trim().Length > 0) doc.Body(paymentInfo.Trim() + "\n" + t("booking.print.reference", b.Number));
         }
         return doc.ToBytes();
     }
