@@ -44,7 +44,7 @@ public static class BookingPrint
     /// Akzent, dazu die Sprache der Texte.
     /// </summary>
     internal sealed record Letterhead(
-        string Club,
+        string Name,
         IReadOnlyList<string> Head,
         IReadOnlyList<string> Foot,
         (double R, double G, double B) Accent,
