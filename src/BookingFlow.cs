@@ -196,7 +196,7 @@ public static class BookingFlow
         Quote q = await store.QuoteAsync(input.Unit.Id, input.Stay, currency, ct, tr)
             ?? throw new BookingException("booking.err.notBookable");
         // Mehr als 90 Nächte werden nie angenommen; die übrigen Regeln nur mit enforceRules.
-        if (input.Stay.Nights <= 0 || input.Stay.Nights > 90 || (enforceRules && !q.Ok))
+        if (input.Stay.Nights <= 0 || input.Stay.Nights > Pricing.MaxNights || (enforceRules && !q.Ok))
             throw new BookingException(string.Join(" ", q.Problems));
         string key = NewKey(), email = B.Clip(input.Email, 200).ToLowerInvariant();
         // Anfragen über die Website deckeln die offenen Anfragen je Adresse;
