@@ -581,11 +581,11 @@ public static partial class BookingAdmin
                 (await store.BlocksAsync(u.Id, ct)).Select(x => Ui.Row(
                     B.Iso(x.From),
                     B.Iso(x.To),
-                    B.Num((int)x.To.DayNumber - x.From.DayNumber),
+                    B.Num(x.To.DayNumber - x.From.DayNumber),
                     x.Source == "manual" || x.Reason.Length > 0 ? x.Reason
                         : ctx.T("booking.admin.src" + x.Source),
                     x.Source == "manual"
-                        ? (object)Ui.Form(Ui.Hidden("id", B.Num(x.Id)),
+                        ? Ui.Form(Ui.Hidden("id", B.Num(x.Id)),
                                   Ui.Submit(ctx.T("booking.admin.remove"), UiButtonKind.Ghost, "action", "unblock", ctx.T("booking.admin.confirmRemoveBlock")))
                         : ""
                 )),

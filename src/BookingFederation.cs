@@ -146,7 +146,7 @@ public sealed class BookingFederation(IPluginData data)
         var report = new JsonObject
         {
             ["site_name"] = ctx.Site.Name, ["origin"] = (ctx.Site.Origin ?? "").TrimEnd('/'),
-            ["stays"] = new JsonArray([.. stays.Select(r => (JsonNode)new JsonObject
+            ["stays"] = new JsonArray([.. stays.Select(r => new JsonObject
             {
                 ["ref"] = B.Num(r.Id), ["number"] = r.Text("number"), ["email"] = r.Text("email"),
                 ["name"] = r.Text("name"), ["phone"] = r.Text("phone"), ["message"] = r.Text("message"),

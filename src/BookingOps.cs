@@ -382,7 +382,7 @@ internal static partial class BookingOps
     /// back to an existing value or a default.
     /// </summary>
     private static long? Cents(System.Text.Json.Nodes.JsonObject o, string key)
-        => Whole(o, key) is not { } w ? (long?)null : w >= 0 ? w : throw new Refused(key + " darf nicht negativ sein (ganze Cent).");
+        => Whole(o, key) is not { } w ? null : w >= 0 ? w : throw new Refused(key + " darf nicht negativ sein (ganze Cent).");
 
     /// <summary>
     /// Carriage returns are stripped before B.Clip sees the text. A missing key stays null, so the
@@ -674,7 +674,7 @@ internal static partial class BookingOps
                     ["unit"] = unit.Id, ["free"] = free, ["ok"] = q.Ok && free, ["nights"] = to.DayNumber - from.DayNumber,
                     ["total_cents"] = q.Total, ["currency"] = cur,
                     ["problems"] = new JsonArray([.. q.Problems.Select(p => (JsonNode)p)]),
-                    ["lines"] = new JsonArray([.. q.Lines.Select(l => (JsonNode)new JsonObject
+                    ["lines"] = new JsonArray([.. q.Lines.Select(l => new JsonObject
                     {
                         ["kind"] = l.Kind, ["text"] = l.Text, ["quantity"] = l.Quantity,
                         ["unit_cents"] = l.Unit, ["amount_cents"] = l.Amount, ["detail"] = l.Detail,
@@ -1717,7 +1717,7 @@ internal static partial class BookingOps
         var units = (await new BookingStore(ctx.Data).UnitsAsync(ct)).ToDictionary(u => u.Id);
         // Je Portal-Kalender: Einheit, Name, nur der Host der Adresse (sie trägt oft ein Token),
         // wann zuletzt gelesen und geändert, der Fehler und die Konflikte als deutscher Text.
-        var feeds = new JsonArray([.. (await BookingIcal.FeedsAsync(ctx.Data, ct)).Select(f => (JsonNode)new JsonObject
+        var feeds = new JsonArray([.. (await BookingIcal.FeedsAsync(ctx.Data, ct)).Select(f => new JsonObject
         {
             ["id"] = f.Id, ["unit"] = f.UnitId, ["unit_name"] = units.GetValueOrDefault(f.UnitId)?.Name ?? "",
             ["name"] = f.Name, ["host"] = Host(f.Url), ["last_read"] = Stamp(f.LastOk), ["last_change"] = Stamp(f.LastChange),
@@ -1734,7 +1734,7 @@ internal static partial class BookingOps
         {
             ["connected"] = connected, ["last_sync"] = Stamp(last),
             ["error"] = last is not null && !result.StartsWith("OK", StringComparison.Ordinal) ? German(result) : null,
-            ["map"] = new JsonArray([.. (await BookingRentlio.MapAsync(ctx.Data, ct)).Select(m => (JsonNode)new JsonObject
+            ["map"] = new JsonArray([.. (await BookingRentlio.MapAsync(ctx.Data, ct)).Select(m => new JsonObject
             {
                 ["unit"] = m.UnitId, ["unit_name"] = units.GetValueOrDefault(m.UnitId)?.Name ?? "",
                 ["type"] = m.TypeId, ["type_name"] = m.TypeName, ["property_name"] = m.PropertyName,

@@ -267,7 +267,7 @@ public sealed partial class BookingPlugin : IPlugin
         {
             ["ok"] = problems.Count == 0 && available, ["available"] = available,
             ["problems"] = new JsonArray([.. problems.Select(p => (JsonNode)p)]),
-            ["lines"] = new JsonArray([.. q.Lines.Select(l => (JsonNode)new JsonObject { ["text"] = l.Text, ["detail"] = l.Detail, ["amountText"] = B.Money(t, l.Amount, cur) })]),
+            ["lines"] = new JsonArray([.. q.Lines.Select(l => new JsonObject { ["text"] = l.Text, ["detail"] = l.Detail, ["amountText"] = B.Money(t, l.Amount, cur) })]),
             ["nights"] = Math.Max(0, d.DayNumber - a.DayNumber), ["totalText"] = B.Money(t, q.Total, cur),
         }, 200);
     }

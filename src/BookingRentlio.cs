@@ -362,8 +362,8 @@ public sealed class BookingRentlio(IPluginData data)
         IEnumerable<DateOnly> open, CancellationToken ct)
     {
         var days = new JsonArray([
-            .. close.Select(d => (JsonNode)new JsonObject { ["date"] = B.Iso(d), ["availability"] = 0 }),
-            .. open.Select(d => (JsonNode)new JsonObject { ["date"] = B.Iso(d), ["availability"] = 1 })]);
+            .. close.Select(d => new JsonObject { ["date"] = B.Iso(d), ["availability"] = 0 }),
+            .. open.Select(d => new JsonObject { ["date"] = B.Iso(d), ["availability"] = 1 })]);
         if (days.Count > 0)
             await CallAsync(ctx, HttpMethod.Post, $"/unit-types/{typeId}/availrates",
                 new JsonObject { ["days"] = days }, ct);
