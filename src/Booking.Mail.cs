@@ -251,29 +251,29 @@ public static class BookingMail
     /// <summary>
     /// Empty for null; otherwise the Bare text followed by " Uhr".
     /// </summary>
-    public static string Local(System.DateTime? utc)
+    public static string Local(DateTime? utc)
         => utc is { } d ? Bare(d) + " Uhr" : "";
 
     /// <summary>
     /// Same as the overload above, except the Bare text goes into t under booking.mail.time instead
     /// of getting a fixed suffix.
     /// </summary>
-    public static string Local(Tr t, System.DateTime? utc)
+    public static string Local(Tr t, DateTime? utc)
         => utc is { } d ? t("booking.mail.time", Bare(d)) : "";
 
     /// <summary>
     /// Formats the result of B.Local with a fixed day-month-year pattern and invariant culture, so
     /// the text does not depend on the server's culture.
     /// </summary>
-    static string Bare(System.DateTime utc)
+    static string Bare(DateTime utc)
         => B.Local(utc).ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Ein leerer oder keiner Adresse ähnlicher Empfänger überspringt still; sonst geht
     /// die Mail über den Registry einmal raus. Zurück kommt ein kurzer Stand als Text.
     /// </summary>
-    public static async System.Threading.Tasks.Task<string> SendAsync(IPluginContext ctx, string template, string to,
-        Dictionary<string, string> values, System.Threading.CancellationToken ct)
+    public static async Task<string> SendAsync(IPluginContext ctx, string template, string to,
+        Dictionary<string, string> values, CancellationToken ct)
     {
         // Anything without an '@' counts as no address and nothing is sent; beyond that the
         // address is not checked here.
@@ -285,7 +285,7 @@ public static class BookingMail
             // A failed result without an error text is reported as mail not being set up.
             return res.Ok ? "verschickt an " + to : "nicht verschickt (" + (res.Error ?? "Mail nicht eingerichtet") + ")";
         }
-        catch (System.Exception ex) when (ex is not System.OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Any other exception becomes a status text, so a mail that fails does not abort the
             // caller; the filter excludes cancellation, which still propagates.

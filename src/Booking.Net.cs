@@ -34,7 +34,7 @@ public static class BookingNet
         => new()
         {
             AllowAutoRedirect = false,
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
+            AutomaticDecompression = DecompressionMethods.All,
             PooledConnectionLifetime = TimeSpan.FromMinutes(1),
             ConnectCallback = async (context, token) =>
             {

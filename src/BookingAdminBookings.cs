@@ -62,8 +62,8 @@ public static partial class BookingAdminBookings
     /// gives def.
     /// </summary>
     static int Int(string s, int def, int min, int max)
-        => int.TryParse(s.Trim(), NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var n)
-            ? System.Math.Clamp(n, min, max) : def;
+        => int.TryParse(s.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n)
+            ? Math.Clamp(n, min, max) : def;
 
     // ---------------------------------------------------------------- Liste
 

@@ -37,7 +37,7 @@ public static class BookingAdminChannels
         var mapped = new HashSet<long>((await BookingRentlio.MapAsync(ctx.Data, ct)).Select(m => m.UnitId));
         // The newline joins the intro paragraphs with a blank line and also splits a feed's error
         // text from its last change.
-        var nl = System.Environment.NewLine;
+        var nl = Environment.NewLine;
         // The feed table is left out (null) when there are no feeds; a feed's status is "pasted"
         // when it has no URL, otherwise its last error with the time of its last change, otherwise
         // when it was last read; a unit mapped to Rentlio says that Rentlio is its source.

@@ -301,10 +301,10 @@ internal static partial class BookingOps
     /// and ok. When data or undo is null, the key is left out entirely rather than written as JSON
     /// null.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject Answer(
-        string status, string message, System.Text.Json.Nodes.JsonNode? data = null, System.Text.Json.Nodes.JsonNode? undo = null)
+    private static JsonObject Answer(
+        string status, string message, JsonNode? data = null, JsonNode? undo = null)
     {
-        var o = new System.Text.Json.Nodes.JsonObject { ["status"] = status, ["message"] = message };
+        var o = new JsonObject { ["status"] = status, ["message"] = message };
         if (data is not null) o["data"] = data;
         if (undo is not null) o["undo"] = undo;
         return o;
@@ -315,7 +315,7 @@ internal static partial class BookingOps
     /// The restore handlers parse exactly these args, so the JSON passed here is the contract
     /// between a write and its reversal.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject Undo(string name, System.Text.Json.Nodes.JsonNode args)
+    private static JsonObject Undo(string name, JsonNode args)
         => new() { ["name"] = name, ["args"] = args };
 
     /// <summary>
@@ -323,34 +323,34 @@ internal static partial class BookingOps
     /// can look up keys without null checks. A required field that is then missing surfaces as
     /// Refused or a failed answer.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject Args(System.Text.Json.Nodes.JsonNode? args)
-        => args as System.Text.Json.Nodes.JsonObject ?? new System.Text.Json.Nodes.JsonObject();
+    private static JsonObject Args(JsonNode? args)
+        => args as JsonObject ?? new JsonObject();
 
     /// <summary>
     /// A JSON string is returned as is, and any other JSON scalar as its ToString text, so the
     /// number 3 reads as "3" and true as "true". Objects, arrays, JSON null and missing keys give
     /// null, which lets callers accept ids as numbers or as text.
     /// </summary>
-    private static string? Str(System.Text.Json.Nodes.JsonObject o, string key)
-        => o[key] is System.Text.Json.Nodes.JsonValue v ? v.TryGetValue<string>(out var s) ? s : v.ToString() : null;
+    private static string? Str(JsonObject o, string key)
+        => o[key] is JsonValue v ? v.TryGetValue<string>(out var s) ? s : v.ToString() : null;
 
     /// <summary>
     /// Only a real JSON boolean counts. The string "true" or the number 1 give null, which callers
     /// either treat as absent or refuse.
     /// </summary>
-    private static bool? Flag(System.Text.Json.Nodes.JsonObject o, string key)
-        => o[key] is System.Text.Json.Nodes.JsonValue v && v.TryGetValue<bool>(out var b) ? b : null;
+    private static bool? Flag(JsonObject o, string key)
+        => o[key] is JsonValue v && v.TryGetValue<bool>(out var b) ? b : null;
 
     /// <summary>
     /// Eine ganze Zahl aus der Operation: als Zahl 178 oder als Text „178“.
     /// Fehlt das Feld, ist das Ergebnis null; alles andere wird abgelehnt.
     /// </summary>
-    private static long? Whole(System.Text.Json.Nodes.JsonObject o, string key)
+    private static long? Whole(JsonObject o, string key)
     {
         // A key that is present but holds JSON null is treated like a missing key. Args built from
         // nullable values, such as a null type in a channel undo, therefore read back as null.
         if (!o.TryGetPropertyValue(key, out var raw) || raw is null) return null;
-        if (raw is System.Text.Json.Nodes.JsonValue v)
+        if (raw is JsonValue v)
         {
             // The readers go from narrow to wide: long first, then int, then a double only if it
             // has no fraction and stays below 1e15 in magnitude. So 178.0 becomes 178, while 12.5
@@ -361,7 +361,7 @@ internal static partial class BookingOps
             // Text is trimmed and may carry a leading sign, but no thousands separators or
             // decimals. " -3 " gives -3, while "1.000" and "12,5" are refused.
             if (v.TryGetValue<string>(out var s) && long.TryParse(s.Trim(),
-                System.Globalization.NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var parsed))
+                NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var parsed))
                 return parsed;
         }
         // This is reached for arrays, objects, booleans and unparseable text alike. The key name
@@ -374,21 +374,21 @@ internal static partial class BookingOps
     /// -999. The clamp runs on the long before the int cast, so very large inputs cannot wrap
     /// around.
     /// </summary>
-    private static int? IntIn(System.Text.Json.Nodes.JsonObject o, string key, int min, int max)
+    private static int? IntIn(JsonObject o, string key, int min, int max)
         => Whole(o, key) is { } w ? (int)Math.Clamp(w, min, max) : null;
 
     /// <summary>
     /// Zero is accepted and negatives are refused. A missing field stays null so callers can fall
     /// back to an existing value or a default.
     /// </summary>
-    private static long? Cents(System.Text.Json.Nodes.JsonObject o, string key)
+    private static long? Cents(JsonObject o, string key)
         => Whole(o, key) is not { } w ? null : w >= 0 ? w : throw new Refused(key + " darf nicht negativ sein (ganze Cent).");
 
     /// <summary>
     /// Carriage returns are stripped before B.Clip sees the text. A missing key stays null, so the
     /// field is left unchanged, while an empty string is kept and written.
     /// </summary>
-    private static string? Text(System.Text.Json.Nodes.JsonObject o, string key, int max)
+    private static string? Text(JsonObject o, string key, int max)
     {
         var s = Str(o, key);
         return s is null ? null : B.Clip(s.Replace("\r", ""), max);
@@ -412,7 +412,7 @@ internal static partial class BookingOps
     }
 
     /// <summary>Ein Datum, als Text verlangt: JJJJ-MM-TT.</summary>
-    private static string Day(System.Text.Json.Nodes.JsonObject o, string key)
+    private static string Day(JsonObject o, string key)
         => B.Day(Str(o, key)) is { } d ? B.Iso(d) : throw new Refused(key + " braucht ein Datum (JJJJ-MM-TT).");
 
     /// <summary>
@@ -438,14 +438,14 @@ internal static partial class BookingOps
     /// Führt eine Operation aus; Ablehnungen, Netz- und Zeitfehler kommen als
     /// `failed` mit deutschem Satz zurück.
     /// </summary>
-    private static async System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> Guard(Func<System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode>> run)
+    private static async Task<JsonNode> Guard(Func<Task<JsonNode>> run)
     {
         // Only the four listed exception types become a failed answer; any other exception passes
         // through Guard. Several list handlers are not wrapped in Guard and instead catch Refused
         // from HouseAsync themselves.
         try { return await run(); }
         catch (Refused e) { return Answer("failed", e.Message); }
-        catch (System.Net.Http.HttpRequestException e) { return Answer("failed", BookingStrings.Shown(BookingStrings.German, e.Message)); }
+        catch (HttpRequestException e) { return Answer("failed", BookingStrings.Shown(BookingStrings.German, e.Message)); }
         catch (TaskCanceledException) { return Answer("failed", "Keine Antwort innerhalb von 20 Sekunden."); }
         catch (UnavailableException e) { return Answer("failed", e.Message); }
     }
@@ -460,7 +460,7 @@ internal static partial class BookingOps
     /// <summary>
     /// Ein Objekt nach id, slug oder Name; ohne Angabe das einzige Objekt.
     /// </summary>
-    private static async Task<Property> HouseAsync(BookingStore store, System.Text.Json.Nodes.JsonObject o, CancellationToken ct, string key = "house", bool required = true)
+    private static async Task<Property> HouseAsync(BookingStore store, JsonObject o, CancellationToken ct, string key = "house", bool required = true)
     {
         // The matching order matters: the id text is tried first, then the input passed through
         // B.Slug against each slug, then the name ignoring case. An input "2" thus selects house 2
@@ -499,7 +499,7 @@ internal static partial class BookingOps
     /// Falls back to the generic id key, so {"unit": 3} and {"id": 3} address the same unit. The
     /// named key is checked first.
     /// </summary>
-    private static string? KeyOf(System.Text.Json.Nodes.JsonObject o, string key)
+    private static string? KeyOf(JsonObject o, string key)
         => Str(o, key) ?? Str(o, "id");
 
     private static async Task<Fee?> FeeAsync(BookingStore store, long id, CancellationToken ct)
@@ -516,7 +516,7 @@ internal static partial class BookingOps
     /// when both are absent. A stay given as non-numeric text makes Whole refuse instead of falling
     /// back to number.
     /// </summary>
-    private static async Task<Booking> StayOfAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonObject o, CancellationToken ct)
+    private static async Task<Booking> StayOfAsync(IPluginContext ctx, JsonObject o, CancellationToken ct)
         => (Whole(o, "stay") ?? Whole(o, "id")) is { } id
                 ? await BookingFlow.GetAsync(ctx.Data, id, ct) ?? throw new Refused($"Anfrage/Buchung {id} nicht gefunden.")
                 : Str(o, "number")?.Trim() is { Length: > 0 } number
@@ -529,9 +529,9 @@ internal static partial class BookingOps
     /// dictionary gets an empty unit_name, one without payments gets paid_cents 0 through
     /// GetValueOrDefault, and created is null when Created is null.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject StayShort(Booking b, IReadOnlyDictionary<long, Unit> units, IReadOnlyDictionary<long, long> paid)
+    private static JsonObject StayShort(Booking b, IReadOnlyDictionary<long, Unit> units, IReadOnlyDictionary<long, long> paid)
     {
-        var o = new System.Text.Json.Nodes.JsonObject
+        var o = new JsonObject
         {
             ["id"] = b.Id, ["number"] = b.Number, ["status"] = b.Status,
             ["unit"] = b.UnitId, ["unit_name"] = units.TryGetValue(b.UnitId, out var u) ? u.Name : "",
@@ -544,7 +544,7 @@ internal static partial class BookingOps
         return o;
     }
 
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> StayListAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> StayListAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             // status may be a single value or an array of values. Every entry must pass
@@ -586,14 +586,14 @@ internal static partial class BookingOps
             // The count in the message is the full filtered total, and only the returned array is
             // cut to limit, so the caller can tell when the results were truncated.
             return Answer("applied", $"{list.Count} Anfrage(n)/Buchung(en), Beträge in Cent {cur}" + (list.Count > limit ? $", die ersten {limit}." : "."),
-                new System.Text.Json.Nodes.JsonArray(list.Take(limit).Select(b => StayShort(b, units, paid)).ToArray<System.Text.Json.Nodes.JsonNode?>()));
+                new JsonArray(list.Take(limit).Select(b => StayShort(b, units, paid)).ToArray<JsonNode?>()));
         });
 
     /// <summary>
     /// Eine Anfrage oder Buchung vollständig: Rechnung, Gast, Fristen,
     /// Zahlungen, Zahlungsplan und Verlauf.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> StayReadAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> StayReadAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var b = await StayOfAsync(ctx, Args(args), ct);
             var store = new BookingStore(ctx.Data);
@@ -614,14 +614,14 @@ internal static partial class BookingOps
             data["hold_until"] = b.Status == "request" ? Stamp(b.HoldUntil) : null;
             data["offer_until"] = b.Status == "offer" ? Stamp(b.OfferUntil) : null;
             data["confirmed_at"] = Stamp(b.ConfirmedAt);
-            data["extras"] = new System.Text.Json.Nodes.JsonArray(b.Extras.Select<long, System.Text.Json.Nodes.JsonNode?>(x => System.Text.Json.Nodes.JsonValue.Create(x)).ToArray());
-            data["lines"] = new System.Text.Json.Nodes.JsonArray(b.Lines.Select<QuoteLine, System.Text.Json.Nodes.JsonNode?>(l => new System.Text.Json.Nodes.JsonObject
+            data["extras"] = new JsonArray(b.Extras.Select<long, JsonNode?>(x => JsonValue.Create(x)).ToArray());
+            data["lines"] = new JsonArray(b.Lines.Select<QuoteLine, JsonNode?>(l => new JsonObject
             {
                 ["kind"] = l.Kind, ["text"] = l.Text, ["quantity"] = l.Quantity,
                 ["unit_cents"] = l.Unit, ["amount_cents"] = l.Amount, ["detail"] = l.Detail,
             }).ToArray());
             var payments = await BookingPayments.ListAsync(ctx.Data, b.Id, ct);
-            data["payments"] = new System.Text.Json.Nodes.JsonArray(payments.Select<Payment, System.Text.Json.Nodes.JsonNode?>(p => new System.Text.Json.Nodes.JsonObject
+            data["payments"] = new JsonArray(payments.Select<Payment, JsonNode?>(p => new JsonObject
             {
                 ["id"] = p.Id, ["day"] = B.Iso(p.Day), ["amount_cents"] = p.Amount, ["method"] = p.Method, ["note"] = p.Note,
             }).ToArray());
@@ -630,7 +630,7 @@ internal static partial class BookingOps
             if (b.Status == "confirmed")
             {
                 var plan = await BookingPayments.PlanAsync(ctx, b, ct);
-                data["plan"] = new System.Text.Json.Nodes.JsonObject
+                data["plan"] = new JsonObject
                 {
                     ["deposit_cents"] = plan.Deposit, ["deposit_due"] = B.Iso(plan.DepositDue),
                     ["rest_cents"] = plan.Rest, ["rest_due"] = B.Iso(plan.RestDue),
@@ -639,7 +639,7 @@ internal static partial class BookingOps
             }
             // Each history entry is a timestamp and text pair, with the timestamp in round-trip
             // format.
-            data["history"] = new System.Text.Json.Nodes.JsonArray(b.History.Select(h => (System.Text.Json.Nodes.JsonNode?)new System.Text.Json.Nodes.JsonObject
+            data["history"] = new JsonArray(b.History.Select(h => (JsonNode?)new JsonObject
             {
                 ["at"] = h.Item1.ToString("o", CultureInfo.InvariantCulture), ["text"] = h.Item2,
             }).ToArray());
@@ -650,7 +650,7 @@ internal static partial class BookingOps
     /// <summary>
     /// Preis und Verfügbarkeit eines Aufenthalts, wie ein Gast sie bekäme; schreibt nichts.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> PriceCheckAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> PriceCheckAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             var store = new BookingStore(ctx.Data);
@@ -686,7 +686,7 @@ internal static partial class BookingOps
     /// Schaltet eine Anfrage oder Buchung weiter wie die Knöpfe im Admin. Das Angebot geht immer an
     /// den Gast, die übrigen Mails nur mit notify. Eine Rentlio-Buchung wird in Rentlio geändert.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> StayMoveAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> StayMoveAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             var b = await StayOfAsync(ctx, o, ct);
@@ -732,15 +732,15 @@ internal static partial class BookingOps
     /// <summary>
     /// Ein Objekt als Zeile, mit der Zahl seiner Einheiten.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> HouseListAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> HouseListAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         // Not wrapped in Guard and ignores its arguments. Units are loaded once and counted per
         // house, inactive ones included.
         var store = new BookingStore(ctx.Data);
         var all = await store.UnitsAsync(ct);
-        var arr = new System.Text.Json.Nodes.JsonArray();
+        var arr = new JsonArray();
         foreach (var h in await store.PropertiesAsync(ct))
-            arr.Add(new System.Text.Json.Nodes.JsonObject
+            arr.Add(new JsonObject
             {
                 ["id"] = h.Id, ["name"] = h.Name, ["slug"] = h.Slug, ["address"] = h.Address,
                 ["country"] = h.Country, ["check_in"] = h.CheckIn, ["check_out"] = h.CheckOut,
@@ -749,7 +749,7 @@ internal static partial class BookingOps
         return Answer("applied", arr.Count + " Objekt(e).", arr);
     }
 
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> HouseReadAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> HouseReadAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var store = new BookingStore(ctx.Data);
             var o = Args(args);
@@ -759,12 +759,12 @@ internal static partial class BookingOps
             var h = await HouseAsync(store, o, ct, key);
             var data = HouseJson(h);
             var units = (await store.UnitsAsync(ct)).Where(u => u.PropertyId == h.Id).ToList();
-            data["units"] = new System.Text.Json.Nodes.JsonArray(units.Select<Unit, System.Text.Json.Nodes.JsonNode>(UnitShort).ToArray());
+            data["units"] = new JsonArray(units.Select<Unit, JsonNode>(UnitShort).ToArray());
             // Seasons are built from this house's unit list, so each season's rates name only this
             // house's units.
             data["seasons"] = await SeasonsJsonAsync(store, h, units, ct);
             var fees = await store.FeesAsync(h.Id, ct);
-            data["fees"] = new System.Text.Json.Nodes.JsonArray(fees.Select<Fee, System.Text.Json.Nodes.JsonNode>(FeeJson).ToArray());
+            data["fees"] = new JsonArray(fees.Select<Fee, JsonNode>(FeeJson).ToArray());
             data["currency"] = BookingPlugin.Currency(ctx);
             return Answer("applied", h.Name, data);
         });
@@ -772,7 +772,7 @@ internal static partial class BookingOps
     /// <summary>
     /// `undo`: das Objekt wieder entfernen.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> HouseCreateAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> HouseCreateAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             // HouseValues validates every field first, so a bad country or time is refused before
             // the duplicate check or any write.
@@ -784,7 +784,7 @@ internal static partial class BookingOps
             // nothing.
             if ((await store.PropertiesAsync(ct)).FirstOrDefault(h => string.Equals(h.Name, name, StringComparison.OrdinalIgnoreCase)) is { } same)
                 return Answer("skipped-exists", "Das Objekt „" + name + "“ gibt es schon.",
-                    new System.Text.Json.Nodes.JsonObject { ["id"] = same.Id });
+                    new JsonObject { ["id"] = same.Id });
             // TryAdd keeps the values the caller gave and fills only the gaps, for example country
             // HR and check-in 15:00 when they are omitted.
             v.TryAdd("country", "HR");
@@ -800,14 +800,14 @@ internal static partial class BookingOps
             // The undo removes by id, and HouseRemoveAsync refuses if units were added to the
             // house in the meantime.
             return Answer("applied", "Objekt „" + name + "“ angelegt.",
-                new System.Text.Json.Nodes.JsonObject { ["id"] = id, ["slug"] = (string)v["slug"]! },
-                Undo(HouseRemove.Name, new System.Text.Json.Nodes.JsonObject { ["id"] = id }));
+                new JsonObject { ["id"] = id, ["slug"] = (string)v["slug"]! },
+                Undo(HouseRemove.Name, new JsonObject { ["id"] = id }));
         });
 
     /// <summary>
     /// `undo`: das Objekt, wie es vor der Änderung stand.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> HouseUpdateAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> HouseUpdateAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             var store = new BookingStore(ctx.Data);
@@ -821,13 +821,13 @@ internal static partial class BookingOps
             // The undo snapshot is HouseJson of the row loaded before the update, so house.restore
             // writes back every text field and sort as they were.
             return Answer("applied", "Objekt „" + (v.GetValueOrDefault("name") as string ?? h.Name) + "“ geändert.",
-                new System.Text.Json.Nodes.JsonObject { ["id"] = h.Id }, Undo(HouseRestore.Name, HouseJson(h)));
+                new JsonObject { ["id"] = h.Id }, Undo(HouseRestore.Name, HouseJson(h)));
         });
 
     /// <summary>
     /// Entfernt ein Objekt samt Saisons und Gebühren, solange es keine Einheiten hat.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> HouseRemoveAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> HouseRemoveAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var store = new BookingStore(ctx.Data);
         // Not wrapped in Guard; it serves as house.create's undo and reads id from those args. A
@@ -851,13 +851,13 @@ internal static partial class BookingOps
     /// The snapshot's slug is ignored, and only the listed keys holding scalar values are written,
     /// so a missing field leaves its column as it is.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> HouseRestoreAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> HouseRestoreAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var o = Args(args);
         var store = new BookingStore(ctx.Data);
         var p = await store.PropertyAsync(Whole(o, "id") ?? 0, ct);
         if (p is null) return Answer("skipped", "Das Objekt gibt es nicht mehr.");
-        var v = new System.Collections.Generic.Dictionary<string, object?>();
+        var v = new Dictionary<string, object?>();
         foreach (var key in new[] { "name", "address", "country", "check_in", "check_out", "description", "directions", "house_rules", "checkout_info" })
             if (Str(o, key) is { } s) v[key] = s;
         if (Whole(o, "sort") is { } sort) v["sort"] = sort;
@@ -881,7 +881,7 @@ internal static partial class BookingOps
     /// Its keys are exactly the ones house.restore reads back, plus slug, which restore skips. A
     /// field added here without reading it in HouseRestoreAsync would be ignored by undo.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject HouseJson(Property p)
+    private static JsonObject HouseJson(Property p)
         => new()
         {
             ["id"] = p.Id, ["name"] = p.Name, ["slug"] = p.Slug, ["address"] = p.Address,
@@ -894,11 +894,11 @@ internal static partial class BookingOps
     /// Die Felder aus der Operation, geprüft und so geordnet, wie die Tabelle sie
     /// trägt; was nicht genannt wird, bleibt.
     /// </summary>
-    private static System.Collections.Generic.Dictionary<string, object?> HouseValues(System.Text.Json.Nodes.JsonObject o)
+    private static Dictionary<string, object?> HouseValues(JsonObject o)
     {
         // Each field goes into v only when it is present. That lets update leave unnamed fields
         // alone and lets create notice that a name is missing.
-        var v = new System.Collections.Generic.Dictionary<string, object?>();
+        var v = new Dictionary<string, object?>();
         var name = Str(o, "name");
         // A name that is empty after B.Clip is refused rather than stored.
         if (name is not null) v["name"] = B.Clip(name, 120) is { Length: > 0 } n ? n : throw new Refused("Der Name darf nicht leer sein.");
@@ -930,16 +930,16 @@ internal static partial class BookingOps
         return v;
     }
 
-    private static System.Text.Json.Nodes.JsonObject UnitShort(Unit u)
+    private static JsonObject UnitShort(Unit u)
         => new()
         {
             ["id"] = u.Id, ["house"] = u.PropertyId, ["name"] = u.Name, ["slug"] = u.Slug,
             ["guests_std"] = u.GuestsStd, ["guests_max"] = u.GuestsMax, ["bedrooms"] = u.Bedrooms,
             ["base_price_cents"] = u.BasePrice, ["base_min_nights"] = u.BaseMinNights,
-            ["active"] = u.Active, ["contains"] = new System.Text.Json.Nodes.JsonArray(u.Contains.Select(c => (System.Text.Json.Nodes.JsonNode?)System.Text.Json.Nodes.JsonValue.Create(c)).ToArray()),
+            ["active"] = u.Active, ["contains"] = new JsonArray(u.Contains.Select(c => (JsonNode?)JsonValue.Create(c)).ToArray()),
         };
 
-    private static System.Text.Json.Nodes.JsonObject UnitJson(Unit u)
+    private static JsonObject UnitJson(Unit u)
     {
         var o = UnitShort(u);
         o["description"] = u.Description;
@@ -955,10 +955,10 @@ internal static partial class BookingOps
     /// Die Felder aus der Operation, geprüft und so geordnet, wie die Tabelle sie
     /// trägt: nur die genannten ändern sich.
     /// </summary>
-    private static async Task<System.Collections.Generic.Dictionary<string, object?>> UnitValuesAsync(
-        BookingStore store, System.Text.Json.Nodes.JsonObject o, System.Collections.Generic.List<Unit> all, Unit? u, Property house, CancellationToken ct)
+    private static async Task<Dictionary<string, object?>> UnitValuesAsync(
+        BookingStore store, JsonObject o, List<Unit> all, Unit? u, Property house, CancellationToken ct)
     {
-        var v = new System.Collections.Generic.Dictionary<string, object?>();
+        var v = new Dictionary<string, object?>();
         // property_id is written for a new unit and when the unit moves to another house.
         // Otherwise the column is left out, so an update without house does not touch it.
         if (u is null || u.PropertyId != house.Id) v["property_id"] = house.Id;
@@ -1007,7 +1007,7 @@ internal static partial class BookingOps
             // themselves. Units of other houses, or other whole houses, are refused with the list
             // of possible ones.
             var own = all.Where(x => x.Id != u?.Id && x.PropertyId == house.Id && x.Contains.Count == 0).ToList();
-            var ids = new System.Collections.Generic.List<long>();
+            var ids = new List<long>();
             foreach (var item in arr)
             {
                 var key = item is JsonValue jv ? jv.TryGetValue<string>(out var s) ? s : jv.ToString() : "";
@@ -1034,7 +1034,7 @@ internal static partial class BookingOps
     /// Not wrapped in Guard, so a Refused from HouseAsync is caught here. Only a non-empty house
     /// filters the list. Inactive units are included unless includeInactive is false.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> UnitListAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> UnitListAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var o = Args(args);
         var store = new BookingStore(ctx.Data);
@@ -1049,13 +1049,13 @@ internal static partial class BookingOps
         var list = (await store.UnitsAsync(ct))
             .Where(u => (house is null || u.PropertyId == house) && (inactive || u.Active)).ToList();
         return Answer("applied", list.Count + " Einheit(en), Beträge in Cent " + BookingPlugin.Currency(ctx) + ".",
-            new System.Text.Json.Nodes.JsonArray(list.Select<Unit, System.Text.Json.Nodes.JsonNode>(UnitShort).ToArray()));
+            new JsonArray(list.Select<Unit, JsonNode>(UnitShort).ToArray()));
     }
 
     /// <summary>
     /// Eine Einheit vollständig, mit ihren Saisonpreisen.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> UnitReadAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> UnitReadAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var store = new BookingStore(ctx.Data);
             var all = await store.UnitsAsync(ct);
@@ -1066,8 +1066,8 @@ internal static partial class BookingOps
             // Rates come out in the house's season order, one for each season that has a rate for
             // this unit. Seasons without a rate are skipped, and there the unit's base price
             // applies.
-            data["rates"] = new System.Text.Json.Nodes.JsonArray(
-                seasons.Select(s => rates.FirstOrDefault(r => r.SeasonId == s.Id) is { } r ? RateJson(r, u, s) : (System.Text.Json.Nodes.JsonNode?)null).OfType<System.Text.Json.Nodes.JsonNode>().ToArray());
+            data["rates"] = new JsonArray(
+                seasons.Select(s => rates.FirstOrDefault(r => r.SeasonId == s.Id) is { } r ? RateJson(r, u, s) : (JsonNode?)null).OfType<JsonNode>().ToArray());
             data["currency"] = BookingPlugin.Currency(ctx);
             return Answer("applied", u.Name, data);
         });
@@ -1075,7 +1075,7 @@ internal static partial class BookingOps
     /// <summary>
     /// `undo`: die Einheit wieder entfernen.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> UnitCreateAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> UnitCreateAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             var name = Str(o, "name");
@@ -1089,7 +1089,7 @@ internal static partial class BookingOps
             // same name in another house is allowed.
             if (all.FirstOrDefault(u => u.PropertyId == house.Id && string.Equals(u.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)) is { } same)
                 return Answer("skipped-exists", $"Die Einheit „{same.Name}“ gibt es in „{house.Name}“ schon.",
-                    new System.Text.Json.Nodes.JsonObject { ["id"] = same.Id, ["slug"] = same.Slug });
+                    new JsonObject { ["id"] = same.Id, ["slug"] = same.Slug });
             // With no existing unit, UnitValuesAsync always sets property_id, the guest counts and
             // contains, so only the defaults added below are missing.
             var v = await UnitValuesAsync(store, o, all, null, house, ct);
@@ -1102,14 +1102,14 @@ internal static partial class BookingOps
             var id = await store.Units.InsertAsync(v, ct);
             ctx.Log($"Einheit #{id} „{v["name"]}“ angelegt über eine Operation");
             return Answer("applied", $"Einheit „{v["name"]}“ in „{house.Name}“ angelegt.",
-                new System.Text.Json.Nodes.JsonObject { ["id"] = id, ["slug"] = (string)v["slug"]! },
-                Undo(UnitRemove.Name, new System.Text.Json.Nodes.JsonObject { ["id"] = id }));
+                new JsonObject { ["id"] = id, ["slug"] = (string)v["slug"]! },
+                Undo(UnitRemove.Name, new JsonObject { ["id"] = id }));
         });
 
     /// <summary>
     /// `undo`: die Einheit, wie sie vor der Änderung stand.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> UnitUpdateAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> UnitUpdateAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             var store = new BookingStore(ctx.Data);
@@ -1131,7 +1131,7 @@ internal static partial class BookingOps
             // The undo snapshot is UnitJson of the unit loaded before the write. unit.restore maps
             // its house, contains and *_cents keys back to their columns.
             return Answer("applied", "Einheit „" + (v.GetValueOrDefault("name") as string ?? u.Name) + "“ geändert" + (switchedOff ? " (nicht mehr buchbar)." : "."),
-                new System.Text.Json.Nodes.JsonObject { ["id"] = u.Id, ["slug"] = v.GetValueOrDefault("slug") as string ?? u.Slug },
+                new JsonObject { ["id"] = u.Id, ["slug"] = v.GetValueOrDefault("slug") as string ?? u.Slug },
                 Undo(UnitRestore.Name, UnitJson(u)));
         });
 
@@ -1139,7 +1139,7 @@ internal static partial class BookingOps
     /// Entfernt eine Einheit, solange sie keine belegten Nächte hat, und nimmt sie
     /// aus jedem ganzen Haus, das sie enthielt.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> UnitRemoveAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> UnitRemoveAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         // Not wrapped in Guard; it serves as unit.create's undo and reads id from those args.
         var store = new BookingStore(ctx.Data);
@@ -1155,7 +1155,7 @@ internal static partial class BookingOps
         // Uses the unit list loaded before the delete to remove the id from every whole house that
         // listed it. For example, contains "2,3,5" becomes "2,5" when unit 3 goes.
         foreach (var h in all.Where(x => x.Contains.Contains(u.Id)))
-            await store.Units.UpdateAsync(h.Id, new System.Collections.Generic.Dictionary<string, object?>
+            await store.Units.UpdateAsync(h.Id, new Dictionary<string, object?>
             {
                 ["contains"] = string.Join(",", h.Contains.Where(c => c != u.Id)),
             }, ct);
@@ -1166,13 +1166,13 @@ internal static partial class BookingOps
     /// Writes a UnitJson snapshot back onto an existing unit; a unit deleted since then is not
     /// recreated.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> UnitRestoreAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> UnitRestoreAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var o = Args(args);
         var store = new BookingStore(ctx.Data);
         var u = await store.UnitAsync(Whole(o, "id") ?? 0, ct);
         if (u is null) return Answer("skipped", "Die Einheit gibt es nicht mehr.");
-        var v = new System.Collections.Generic.Dictionary<string, object?>();
+        var v = new Dictionary<string, object?>();
         foreach (var key in new[] { "name", "slug", "description", "image", "checklist" })
             if (Str(o, key) is { } s) v[key] = s;
         // The snapshot's keys differ from the column names for the house and cent fields, so each
@@ -1197,8 +1197,8 @@ internal static partial class BookingOps
     /// <summary>
     /// The field names match what SeasonRestoreAsync reads for each recorded rate.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject RateJson(Rate r, Unit u, Season s)
-        => new System.Text.Json.Nodes.JsonObject
+    private static JsonObject RateJson(Rate r, Unit u, Season s)
+        => new JsonObject
         {
             ["season"] = s.Id,
             ["season_name"] = s.Name,
@@ -1206,7 +1206,7 @@ internal static partial class BookingOps
             ["unit_name"] = u.Name,
             ["price_cents"] = r.Price,
             ["min_nights"] = r.MinNights,
-            ["arrival_days"] = new System.Text.Json.Nodes.JsonArray(r.ArrivalDays.Select(d => (System.Text.Json.Nodes.JsonNode?)System.Text.Json.Nodes.JsonValue.Create(d)).ToArray()),
+            ["arrival_days"] = new JsonArray(r.ArrivalDays.Select(d => (JsonNode?)JsonValue.Create(d)).ToArray()),
             ["week_price_cents"] = r.WeekPrice,
             ["extra_person_cents"] = r.ExtraPerson,
         };
@@ -1216,30 +1216,30 @@ internal static partial class BookingOps
     /// name, from, to, rank, color and rates SeasonRestoreAsync reads. Rates of other seasons, and
     /// rates whose unit is not in units, are left out.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject SeasonJson(Season s, IReadOnlyList<Unit> units, IReadOnlyList<Rate> rates)
+    private static JsonObject SeasonJson(Season s, IReadOnlyList<Unit> units, IReadOnlyList<Rate> rates)
         => new()
         {
             ["id"] = s.Id, ["house"] = s.PropertyId, ["name"] = s.Name,
             ["from"] = B.Iso(s.From), ["to"] = B.Iso(s.To), ["rank"] = s.Rank, ["color"] = s.Color,
-            ["rates"] = new System.Text.Json.Nodes.JsonArray(rates.Where(r => r.SeasonId == s.Id)
+            ["rates"] = new JsonArray(rates.Where(r => r.SeasonId == s.Id)
                 .Select(r => units.FirstOrDefault(u => u.Id == r.UnitId) is { } u ? RateJson(r, u, s) : null)
-                .OfType<System.Text.Json.Nodes.JsonNode>().ToArray()),
+                .OfType<JsonNode>().ToArray()),
         };
 
     /// <summary>
     /// The rates of all given units are fetched once and shared by every season of the house.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonArray> SeasonsJsonAsync(BookingStore store, Property h, List<Unit> units, CancellationToken ct)
+    private static async Task<JsonArray> SeasonsJsonAsync(BookingStore store, Property h, List<Unit> units, CancellationToken ct)
     {
         var rates = await store.RatesAsync(units.Select(u => u.Id), ct);
-        return new System.Text.Json.Nodes.JsonArray((await store.SeasonsAsync(h.Id, ct))
-            .Select<Season, System.Text.Json.Nodes.JsonNode>(s => SeasonJson(s, units, rates)).ToArray());
+        return new JsonArray((await store.SeasonsAsync(h.Id, ct))
+            .Select<Season, JsonNode>(s => SeasonJson(s, units, rates)).ToArray());
     }
 
     /// <summary>
     /// Anreisetage als Liste oder als Text „6,7“: 1 = Montag … 7 = Sonntag.
     /// </summary>
-    private static IReadOnlyList<int> ArrivalDays(System.Text.Json.Nodes.JsonNode? n)
+    private static IReadOnlyList<int> ArrivalDays(JsonNode? n)
     {
         // Accepts null for no restriction, an array, comma-separated text such as "6,7", or a
         // single scalar such as the number 6. Each entry is trimmed and must be a plain whole
@@ -1266,7 +1266,7 @@ internal static partial class BookingOps
     /// Die Raten aus der Operation; nicht genannte Felder einer Rate kommen aus der
     /// bestehenden Rate, sonst aus der Einheit.
     /// </summary>
-    private static List<RateChange> RateChanges(System.Text.Json.Nodes.JsonObject o, List<Unit> houseUnits, IReadOnlyList<Rate> existing, long seasonId)
+    private static List<RateChange> RateChanges(JsonObject o, List<Unit> houseUnits, IReadOnlyList<Rate> existing, long seasonId)
     {
         // Runs before any write, so a bad rate refuses the whole call. Absent or null rates yield
         // no changes.
@@ -1312,9 +1312,9 @@ internal static partial class BookingOps
     /// <summary>
     /// Die Felder einer Saison; ein vertauschter Zeitraum wird umgedreht.
     /// </summary>
-    private static System.Collections.Generic.Dictionary<string, object?> SeasonValues(System.Text.Json.Nodes.JsonObject o, Season? s)
+    private static Dictionary<string, object?> SeasonValues(JsonObject o, Season? s)
     {
-        var v = new System.Collections.Generic.Dictionary<string, object?>();
+        var v = new Dictionary<string, object?>();
         var name = Str(o, "name");
         if (name is not null) v["name"] = B.Clip(name, 80) is { Length: > 0 } n ? n : throw new Refused("Der Name darf nicht leer sein.");
         // from and to are handled as a pair whenever either is given or the season is new, and the
@@ -1342,7 +1342,7 @@ internal static partial class BookingOps
     /// Not wrapped in Guard; a house filter is resolved with HouseAsync and its Refused is caught
     /// here.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> SeasonListAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> SeasonListAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var o = Args(args);
         var store = new BookingStore(ctx.Data);
@@ -1353,14 +1353,14 @@ internal static partial class BookingOps
             catch (Refused r) { return Answer("failed", r.Message); }
         }
         var all = await store.UnitsAsync(ct);
-        var arr = new System.Text.Json.Nodes.JsonArray();
+        var arr = new JsonArray();
         foreach (var h in houses)
             foreach (var n in await SeasonsJsonAsync(store, h, all.Where(u => u.PropertyId == h.Id).ToList(), ct))
                 arr.Add(n.DeepClone());
         return Answer("applied", arr.Count + " Saison(s), Beträge in Cent " + BookingPlugin.Currency(ctx) + ".", arr);
     }
 
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> SeasonCreateAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> SeasonCreateAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             var store = new BookingStore(ctx.Data);
@@ -1379,7 +1379,7 @@ internal static partial class BookingOps
             if ((await store.SeasonsAsync(house.Id, ct)).FirstOrDefault(s => string.Equals(s.Name, (string)v["name"]!, StringComparison.OrdinalIgnoreCase)
                 && B.Iso(s.From) == (string)v["from_day"]! && B.Iso(s.To) == (string)v["to_day"]!) is { } same)
                 return Answer("skipped-exists", "Die Saison „" + same.Name + "“ gibt es in diesem Zeitraum schon (season.update ändert ihre Preise).",
-                    new System.Text.Json.Nodes.JsonObject { ["id"] = same.Id });
+                    new JsonObject { ["id"] = same.Id });
             v["property_id"] = house.Id;
             v.TryAdd("rank", 1);
             v.TryAdd("color", "#2563eb");
@@ -1390,11 +1390,11 @@ internal static partial class BookingOps
             ctx.Log($"Saison #{id} „{v["name"]}“ angelegt über eine Operation");
             return Answer("applied", $"Saison „{v["name"]}“ ({B.Date((string)v["from_day"]!)} – {B.Date((string)v["to_day"]!)}) angelegt"
                 + (changes.Count > 0 ? $", {changes.Count} Preis(e)." : "."),
-                new System.Text.Json.Nodes.JsonObject { ["id"] = id },
-                Undo(SeasonRemove.Name, new System.Text.Json.Nodes.JsonObject { ["id"] = id }));
+                new JsonObject { ["id"] = id },
+                Undo(SeasonRemove.Name, new JsonObject { ["id"] = id }));
         });
 
-    private static async Task<(Season Season, List<Unit> Units, List<Rate> Rates)> SeasonOfAsync(BookingStore store, System.Text.Json.Nodes.JsonObject o, CancellationToken ct)
+    private static async Task<(Season Season, List<Unit> Units, List<Rate> Rates)> SeasonOfAsync(BookingStore store, JsonObject o, CancellationToken ct)
     {
         // season wins over id. The unit list and rates are limited to the season's own house,
         // which RateChanges and SeasonJson rely on.
@@ -1407,7 +1407,7 @@ internal static partial class BookingOps
     /// <summary>
     /// `undo`: die Saison mit ihren Preisen, wie sie vor der Änderung stand.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> SeasonUpdateAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> SeasonUpdateAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             var store = new BookingStore(ctx.Data);
@@ -1428,7 +1428,7 @@ internal static partial class BookingOps
                 new JsonObject { ["id"] = s.Id }, Undo(SeasonRestore.Name, before));
         });
 
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> SeasonDeleteAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> SeasonDeleteAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var store = new BookingStore(ctx.Data);
             var (s, units, rates) = await SeasonOfAsync(store, Args(args), ct);
@@ -1436,14 +1436,14 @@ internal static partial class BookingOps
             // season with a new id, since the old id no longer exists.
             await store.DeleteSeasonAsync(s.Id, ct);
             return Answer("applied", "Saison „" + s.Name + "“ gelöscht.",
-                new System.Text.Json.Nodes.JsonObject { ["id"] = s.Id }, Undo(SeasonRestore.Name, SeasonJson(s, units, rates)));
+                new JsonObject { ["id"] = s.Id }, Undo(SeasonRestore.Name, SeasonJson(s, units, rates)));
         });
 
     /// <summary>
     /// Not wrapped in Guard; it serves as season.create's undo and deletes through
     /// DeleteSeasonAsync, as season.delete does. A season already gone gives skipped.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> SeasonRemoveAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> SeasonRemoveAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var store = new BookingStore(ctx.Data);
         var s = await store.SeasonAsync(Whole(Args(args), "id") ?? 0, ct);
@@ -1456,7 +1456,7 @@ internal static partial class BookingOps
     /// Stellt eine Saison mit ihren Preisen wieder her; Einheiten ohne
     /// aufgezeichnete Rate verlieren ihre Rate in dieser Saison.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> SeasonRestoreAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> SeasonRestoreAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var o = Args(args);
         var store = new BookingStore(ctx.Data);
@@ -1466,7 +1466,7 @@ internal static partial class BookingOps
         if (await store.PropertyAsync(houseId, ct) is null) return Answer("skipped", "Das Objekt der Saison gibt es nicht mehr.");
         // Values are taken from the snapshot as they are, without the SeasonValues checks. Absent
         // texts become "", and rank defaults to 1.
-        var v = new System.Collections.Generic.Dictionary<string, object?>
+        var v = new Dictionary<string, object?>
         {
             ["property_id"] = houseId, ["name"] = Str(o, "name") ?? "", ["from_day"] = Str(o, "from") ?? "",
             ["to_day"] = Str(o, "to") ?? "", ["rank"] = Whole(o, "rank") ?? 1L, ["color"] = Str(o, "color") ?? "",
@@ -1481,7 +1481,7 @@ internal static partial class BookingOps
         }
         else
             id = await store.Seasons.InsertAsync(v, ct);
-        var recorded = o["rates"] as System.Text.Json.Nodes.JsonArray ?? new System.Text.Json.Nodes.JsonArray();
+        var recorded = o["rates"] as JsonArray ?? new JsonArray();
         var recordedOn = recorded.OfType<JsonObject>().ToList();
         // Every unit of the house is reset. Units without a recorded rate get a null price, which
         // drops any rate added since. For example, a snapshot with rates for units 3 and 4, taken
@@ -1503,7 +1503,7 @@ internal static partial class BookingOps
     /// Serves as the undo snapshot for fee.update and fee.delete, and FeeRestoreAsync reads these
     /// keys. unit 0 means every unit of the house.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject FeeJson(Fee f)
+    private static JsonObject FeeJson(Fee f)
         => new()
         {
             ["id"] = f.Id, ["house"] = f.PropertyId, ["unit"] = f.UnitId, ["name"] = f.Name,
@@ -1514,9 +1514,9 @@ internal static partial class BookingOps
     /// <summary>
     /// Die Felder einer Gebühr aus der Operation; nicht genannte bleiben.
     /// </summary>
-    private static System.Collections.Generic.Dictionary<string, object?> FeeValues(System.Text.Json.Nodes.JsonObject o, System.Collections.Generic.List<Unit> houseUnits)
+    private static Dictionary<string, object?> FeeValues(JsonObject o, List<Unit> houseUnits)
     {
-        var v = new System.Collections.Generic.Dictionary<string, object?>();
+        var v = new Dictionary<string, object?>();
         var name = Str(o, "name");
         if (name is not null) v["name"] = B.Clip(name, 120) is { Length: > 0 } n ? n : throw new Refused("Der Name darf nicht leer sein.");
         if (Cents(o, "amount_cents") is { } a) v["amount"] = a;
@@ -1545,7 +1545,7 @@ internal static partial class BookingOps
     /// Not wrapped in Guard, like the other list handlers. Without house, the fees of every house
     /// are listed, grouped by house.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> FeeListAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> FeeListAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var o = Args(args);
         var store = new BookingStore(ctx.Data);
@@ -1555,7 +1555,7 @@ internal static partial class BookingOps
             try { all = [await HouseAsync(store, o, ct)]; }
             catch (Refused r) { return Answer("failed", r.Message); }
         }
-        var arr = new System.Text.Json.Nodes.JsonArray();
+        var arr = new JsonArray();
         foreach (var h in all)
             foreach (var f in await store.FeesAsync(h.Id, ct)) arr.Add(FeeJson(f));
         return Answer("applied", arr.Count + " Gebühr(en), Beträge in Cent " + BookingPlugin.Currency(ctx) + ".", arr);
@@ -1564,7 +1564,7 @@ internal static partial class BookingOps
     /// <summary>
     /// `undo`: die Gebühr wieder entfernen.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> FeeCreateAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> FeeCreateAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             var store = new BookingStore(ctx.Data);
@@ -1589,18 +1589,18 @@ internal static partial class BookingOps
             if (existing.FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase)
                 && f.UnitId == (long)fee["unit_id"]!) is { } same)
                 return Answer("skipped-exists", "Die Gebühr „" + same.Name + "“ gibt es schon (fee.update ändert sie).",
-                    new System.Text.Json.Nodes.JsonObject { ["id"] = same.Id });
+                    new JsonObject { ["id"] = same.Id });
             var id = await store.Fees.InsertAsync(fee, ct);
             ctx.Log($"Gebühr #{id} „{name}“ angelegt über eine Operation");
             return Answer("applied", "Gebühr „" + name + "“ angelegt.",
-                new System.Text.Json.Nodes.JsonObject { ["id"] = id },
-                Undo(FeeRemove.Name, new System.Text.Json.Nodes.JsonObject { ["id"] = id }));
+                new JsonObject { ["id"] = id },
+                Undo(FeeRemove.Name, new JsonObject { ["id"] = id }));
         });
 
     /// <summary>
     /// fee wins over id, and unknown ids are refused.
     /// </summary>
-    private static async Task<Fee> FeeOfAsync(BookingStore store, System.Text.Json.Nodes.JsonObject o, CancellationToken ct)
+    private static async Task<Fee> FeeOfAsync(BookingStore store, JsonObject o, CancellationToken ct)
         => (Whole(o, "fee") ?? Whole(o, "id")) is { } id
             ? await FeeAsync(store, id, ct) ?? throw new Refused($"Gebühr {id} nicht gefunden.")
             : throw new Refused("Bitte die Gebühr angeben (fee: id).");
@@ -1608,7 +1608,7 @@ internal static partial class BookingOps
     /// <summary>
     /// `undo`: die Gebühr, wie sie vor der Änderung stand.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> FeeUpdateAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> FeeUpdateAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             var store = new BookingStore(ctx.Data);
@@ -1619,24 +1619,24 @@ internal static partial class BookingOps
             await store.Fees.UpdateAsync(f.Id, v, ct);
             // The undo snapshot is the fee as loaded before the write.
             return Answer("applied", "Gebühr „" + (v.GetValueOrDefault("name") as string ?? f.Name) + "“ geändert.",
-                new System.Text.Json.Nodes.JsonObject { ["id"] = f.Id }, Undo(FeeRestore.Name, FeeJson(f)));
+                new JsonObject { ["id"] = f.Id }, Undo(FeeRestore.Name, FeeJson(f)));
         });
 
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> FeeDeleteAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> FeeDeleteAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var store = new BookingStore(ctx.Data);
             var f = await FeeOfAsync(store, Args(args), ct);
             // Restoring this snapshot inserts the fee again with a new id, because the old row is
             // gone.
             await store.Fees.DeleteAsync(f.Id, ct);
-            return Answer("applied", "Gebühr „" + f.Name + "“ gelöscht.", new System.Text.Json.Nodes.JsonObject { ["id"] = f.Id }, Undo(FeeRestore.Name, FeeJson(f)));
+            return Answer("applied", "Gebühr „" + f.Name + "“ gelöscht.", new JsonObject { ["id"] = f.Id }, Undo(FeeRestore.Name, FeeJson(f)));
         });
 
     /// <summary>
     /// Not wrapped in Guard; it serves as fee.create's undo, and a fee already deleted gives
     /// skipped.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> FeeRemoveAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> FeeRemoveAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var store = new BookingStore(ctx.Data);
         var f = await FeeAsync(store, Whole(Args(args), "id") ?? 0, ct);
@@ -1650,14 +1650,14 @@ internal static partial class BookingOps
     /// exists, or inserted anew with a new id. Missing snapshot fields fall back to the same
     /// defaults as fee.create.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> FeeRestoreAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> FeeRestoreAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var o = Args(args);
         var store = new BookingStore(ctx.Data);
         var house = Whole(o, "house") ?? 0L;
         if (await store.PropertyAsync(house, ct) is null)
             return Answer("skipped", "Das Objekt der Gebühr gibt es nicht mehr.");
-        var v = new System.Collections.Generic.Dictionary<string, object?>
+        var v = new Dictionary<string, object?>
         {
             ["property_id"] = house, ["unit_id"] = Whole(o, "unit") ?? 0L,
             ["name"] = Str(o, "name") ?? "", ["amount"] = Whole(o, "amount_cents") ?? 0L,
@@ -1712,7 +1712,7 @@ internal static partial class BookingOps
     /// Die Portal-Kalender je Einheit mit ihrem Stand und die Rentlio-Anbindung mit der Zuordnung;
     /// Adressen nur als Hostname.
     /// </summary>
-    private static async Task<System.Text.Json.Nodes.JsonNode> ChannelListAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static async Task<JsonNode> ChannelListAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
     {
         var units = (await new BookingStore(ctx.Data).UnitsAsync(ct)).ToDictionary(u => u.Id);
         // Je Portal-Kalender: Einheit, Name, nur der Host der Adresse (sie trägt oft ein Token),
@@ -1746,7 +1746,7 @@ internal static partial class BookingOps
             new JsonObject { ["feeds"] = feeds, ["rentlio"] = rentlio });
     }
 
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> ChannelSyncAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> ChannelSyncAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             var o = Args(args);
             var feedId = Whole(o, "feed");
@@ -1800,13 +1800,13 @@ internal static partial class BookingOps
             return Answer("applied", lines.Count == 0 ? "Nichts abzugleichen." : string.Join("; ", lines));
         });
 
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> ChannelTypesAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> ChannelTypesAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => Guard(async () => {
             if (!BookingRentlio.Connected(ctx))
                 throw new Refused("Rentlio ist nicht verbunden (API-Schlüssel unter Einstellungen → Kanäle).");
-            var list = new System.Text.Json.Nodes.JsonArray();
+            var list = new JsonArray();
             foreach (var t in await BookingRentlio.TypesAsync(ctx, ct))
-                list.Add(new System.Text.Json.Nodes.JsonObject
+                list.Add(new JsonObject
                 {
                     ["property"] = t.PropertyId, ["property_name"] = t.PropertyName,
                     ["type"] = t.TypeId, ["name"] = t.TypeName, ["max_persons"] = t.MaxOccupancy,
@@ -1819,17 +1819,17 @@ internal static partial class BookingOps
     /// channel.map and channel.restore share one core. Only channel.map passes undoable, so running
     /// the restore produces no further undo record.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> ChannelMapAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> ChannelMapAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => ChannelMapCoreAsync(ctx, args, ct, true);
 
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> ChannelRestoreAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct)
+    private static Task<JsonNode> ChannelRestoreAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct)
         => ChannelMapCoreAsync(ctx, args, ct, false);
 
     /// <summary>
     /// Ordnet eine Einheit einem Rentlio-Unit-Type zu oder löst die Zuordnung;
     /// `undo` (nur bei channel.map): die vorige Zuordnung.
     /// </summary>
-    private static System.Threading.Tasks.Task<System.Text.Json.Nodes.JsonNode> ChannelMapCoreAsync(IPluginContext ctx, System.Text.Json.Nodes.JsonNode? args, CancellationToken ct, bool undoable)
+    private static Task<JsonNode> ChannelMapCoreAsync(IPluginContext ctx, JsonNode? args, CancellationToken ct, bool undoable)
         => Guard(async () => {
             // Checked before any argument is read, so an unconnected site is refused even when the
             // input is also invalid.
@@ -1869,7 +1869,7 @@ internal static partial class BookingOps
             // The undo carries the previous type id, or null if the unit was unmapped, so
             // channel.restore either maps back or unmaps.
             return Answer("applied", message,
-                new System.Text.Json.Nodes.JsonObject { ["unit"] = unit.Id, ["type"] = type },
-                undoable ? Undo(ChannelRestore.Name, new System.Text.Json.Nodes.JsonObject { ["unit"] = unit.Id, ["type"] = before?.TypeId }) : null);
+                new JsonObject { ["unit"] = unit.Id, ["type"] = type },
+                undoable ? Undo(ChannelRestore.Name, new JsonObject { ["unit"] = unit.Id, ["type"] = before?.TypeId }) : null);
         });
 }

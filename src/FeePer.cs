@@ -21,5 +21,5 @@ public static class FeePer
     /// Array.Exists matches the whole key case-sensitively, so "Night" comes back unchanged, while
     /// "person_night" is looked up as booking.per.person_night.
     /// </summary>
-    public static string Label(Tr t, string k) => System.Array.Exists(Keys, x => x == k) ? t("booking.per." + k) : k;
+    public static string Label(Tr t, string k) => Array.Exists(Keys, x => x == k) ? t("booking.per." + k) : k;
 }
