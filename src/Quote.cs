@@ -6,7 +6,7 @@
 namespace NorreRo.Plugin.Booking;
 
 /// <summary>
-/// A folio line on its way to being sterling text and whole pence.
+/// A folio line: its text and its amounts in whole cents.
 /// </summary>
 public sealed record QuoteLine(
     string Kind,
