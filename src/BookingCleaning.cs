@@ -537,6 +537,6 @@ public static class BookingCleaning
 
         // Paper and margins are applied after all the content, just before rendering.
         pdf = pdf.Page(page.Paper, page.Margins);
-        return PluginResult.File(new PdfRenderer().SetHeader(page.Header).Render(pdf), "application/pdf");
+        return PluginResult.File(new PdfRenderer().SetHeader(page.Head).Render(pdf), "application/pdf");
     }
 }

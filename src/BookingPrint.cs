@@ -53,10 +53,9 @@ public static class BookingPrint
         // Sprache des Gasts; ohne Angabe bleibt der Beleg deutsch.
         public Tr T { get; init; } = BookingStrings.German;
 
-        /// <summary>Papier und Ränder (mm) der Seite, der Kopf rechts oben.</summary>
+        /// <summary>Papier und Ränder (mm) der Seite.</summary>
         public string Paper => "A4";
         public double Margins => 18;
-        public IReadOnlyList<string> Header => Head;
     }
 
     /// <summary>Der Briefkopf aus den Druckeinstellungen, in der Sprache des Kontexts; ohne Kopfzeilen

@@ -36,6 +36,6 @@ internal sealed class PrintLayout
     public byte[] ToBytes()
     {
         if (lh.Foot.Count > 0) doc.Text("").Text(string.Join("\n", lh.Foot));
-        return new PdfRenderer().SetHeader(lh.Header).Render(doc.Page(lh.Paper, lh.Margins));
+        return new PdfRenderer().SetHeader(lh.Head).Render(doc.Page(lh.Paper, lh.Margins));
     }
 }
