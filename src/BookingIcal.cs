@@ -437,12 +437,12 @@ public static class BookingIcal
         var events = new List<IcsEvent>();
         Dictionary<string, string>? cur = null;
 
-        foreach (var line0 in lines)
+        foreach (var line in lines)
         {
             // Each BEGIN:VEVENT starts a fresh property map with case-insensitive names.
-            if (line0.Equals("BEGIN:VEVENT", StringComparison.OrdinalIgnoreCase)) { cur = new(StringComparer.OrdinalIgnoreCase); continue; }
+            if (line.Equals("BEGIN:VEVENT", StringComparison.OrdinalIgnoreCase)) { cur = new(StringComparer.OrdinalIgnoreCase); continue; }
 
-            if (line0.Equals("END:VEVENT", StringComparison.OrdinalIgnoreCase))
+            if (line.Equals("END:VEVENT", StringComparison.OrdinalIgnoreCase))
             {
                 // Make may reject an event, for example a cancelled one, in which case it is not
                 // added.
@@ -457,14 +457,14 @@ public static class BookingIcal
             // Lines outside an event, such as calendar headers, are ignored.
             if (cur is null) continue;
 
-            var colon = line0.IndexOf(':');
+            var colon = line.IndexOf(':');
             if (colon <= 0) continue;
 
             // Parameters after the first semicolon are dropped. "DTSTART;VALUE=DATE:20250610" is
             // stored as DTSTART with the value 20250610.
-            var name = line0[..colon].Split(';')[0].Trim();
+            var name = line[..colon].Split(';')[0].Trim();
             // TryAdd keeps the first occurrence when a property repeats within an event.
-            cur.TryAdd(name, line0[(colon + 1)..].Trim());
+            cur.TryAdd(name, line[(colon + 1)..].Trim());
         }
 
         return events;
