@@ -276,9 +276,9 @@ var form=document.getElementById('anfrage');if(form)form.scrollIntoView({behavio
         // TakenDaysAsync.
         for (var tag = from; tag < to; tag = tag.AddDays(1))
         {
-            // RateOf returns a pair, and only its second item is used here, for MinNights and
+            // RateOf returns a pair, and only its rate row is used here, for MinNights and
             // ArrivalDays.
-            var rt = Pricing.RateOf(unit, tag, seasons, rates).Item2;
+            var rt = Pricing.RateOf(unit, tag, seasons, rates).Rate;
             // Only days whose floored minimum differs from baseMin are written out. Example:
             // baseMin 3 and a day rate of 7 adds that day with 7; a day rate of 0 becomes 1 and is
             // added because 1 differs from 3.

@@ -430,7 +430,7 @@ internal static partial class BookingOps
     /// Built once from the first element of each BookingAdmin.Countries entry. HouseValues checks
     /// the upper-cased input against it and lists all codes in its refusal.
     /// </summary>
-    private static readonly string[] CountryCodes = BookingAdmin.Countries.Select(c => c.Item1).ToArray();
+    private static readonly string[] CountryCodes = BookingAdmin.Countries.Select(c => c.Code).ToArray();
 
     // ------------------------- Helfer ------------------------------------
 
@@ -641,7 +641,7 @@ internal static partial class BookingOps
             // format.
             data["history"] = new JsonArray(b.History.Select(h => (JsonNode?)new JsonObject
             {
-                ["at"] = h.Item1.ToString("o", CultureInfo.InvariantCulture), ["text"] = h.Item2,
+                ["at"] = h.At.ToString("o", CultureInfo.InvariantCulture), ["text"] = h.Status,
             }).ToArray());
             data["currency"] = BookingPlugin.Currency(ctx);
             return Answer("applied", $"{b.Number}: {BookingStatus.Label(b.Status)}, {b.Name}", data);
